@@ -49,3 +49,12 @@ public enum DuplicateReason
     ExactHash,
     SimilarContent
 }
+
+/// <summary>
+/// Indexing state of an asset; NeedsIndexing marks one whose analysis has to run again.
+/// </summary>
+public enum AssetState
+{
+    Ready,
+    NeedsIndexing
+}
