@@ -81,6 +81,11 @@ public partial class App : Application
         _serviceProvider.GetRequiredService<TaggingQueue>().Start();
         _serviceProvider.GetRequiredService<PhotoshopBridgeService>().Start();
 
+        // Watch the auto-import folders. Not awaited: the first database read must not hold up
+        // the window, and a failure only means no auto-import this session (it is logged as an
+        // unobserved task exception).
+        _ = _serviceProvider.GetRequiredService<WatcherService>().StartAutoImportAsync();
+
         // Start the local API server
         var localApi = _serviceProvider.GetRequiredService<LocalApiService>();
         localApi.Start();
@@ -113,7 +118,10 @@ public partial class App : Application
         if (source == null) return;
 
         // Walk up to see if we clicked on a focusable element
-        for (var current = source; current != null; current = VisualTreeHelper.GetParent(current))
+        // A Run or Hyperlink inside text is not a Visual, and VisualTreeHelper throws on it; the
+        // logical tree leads from it to its TextBlock.
+        for (var current = source; current != null;
+             current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current))
         {
             if (current is TextBox or ComboBox or PasswordBox or RichTextBox)
                 return; // User is interacting with a focusable element — let normal flow handle it
@@ -336,7 +344,8 @@ public partial class App : Application
         services.AddSingleton<EmbeddingSearchService>();
 
         // Photoshop panel bridge
-        var photoshopBridge = new PhotoshopBridgeService();
+        var photoshopBridge = new PhotoshopBridgeService(
+            settingsService.Get("PhotoshopBridgePort", PhotoshopBridgeService.DefaultPort));
         services.AddSingleton<IPhotoshopBridge>(photoshopBridge);
         // The same instance is registered under the interface and the concrete type so that both
         // resolve to one bridge; Start and Dispose act on it through the concrete type.
@@ -356,7 +365,9 @@ public partial class App : Application
             sp.GetRequiredService<MovImportService>(),
             inboxRootResolver: () => sp.GetRequiredService<SettingsService>().Get(
                 "ExtensionImport.InboxRoot",
-                ExtensionImportService.DefaultInboxRoot)));
+                ExtensionImportService.DefaultInboxRoot),
+            // Browser imports count against the same trial limit as folder imports.
+            license: sp.GetRequiredService<ILicenseService>()));
 
         // Local API server
         services.AddSingleton(sp => new LocalApiService(
@@ -368,6 +379,10 @@ public partial class App : Application
 
         // Application services
         services.AddScoped<ILibraryService, LibraryService>();
+        // LibraryService reads series names, sizes and media kinds through this.
+        services.AddSingleton<IMetadataService, MetadataService>();
+        // Auto-import of watched folders; it caps trial imports through the licence service.
+        services.AddSingleton<WatcherService>();
 
         // ViewModels & Windows
         services.AddTransient<Desktop.ViewModels.MainViewModel>();

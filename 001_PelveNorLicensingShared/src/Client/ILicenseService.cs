@@ -12,6 +12,9 @@ public interface ILicenseService
     LicenseTier CurrentTier { get; }
     int TrialAssetLimit { get; }
 
+    /// <summary>This machine's fingerprint, which the server binds a key to (shown when activating).</summary>
+    string MachineFingerprint => LicenseService.ThisMachineFingerprint;
+
     event EventHandler<LicenseStatus>? LicenseStatusChanged;
 
     int AssetsRemainingInTrial(int currentAssetCount);

@@ -93,9 +93,7 @@ public partial class PreviewOverlay : UserControl
         }
         catch
         {
-            PreviewImage.Source = !string.IsNullOrEmpty(asset.ThumbnailPath)
-                ? new BitmapImage(new Uri(asset.ThumbnailPath, UriKind.Absolute))
-                : null;
+            PreviewImage.Source = LoadThumbnail(asset.ThumbnailPath);
         }
 
         // Update info
@@ -112,6 +110,31 @@ public partial class PreviewOverlay : UserControl
         // Show/hide nav arrows
         PrevArrow.Visibility = _assets.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
         NextArrow.Visibility = _assets.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>
+    /// The fallback when WPF cannot open the original (PSD, EXR, a moved file). A missing or
+    /// corrupt thumbnail gives an empty preview instead of an exception from the catch block.
+    /// </summary>
+    private static BitmapImage? LoadThumbnail(string? path)
+    {
+        if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
+        try
+        {
+            var bitmap = new BitmapImage();
+            bitmap.BeginInit();
+            bitmap.UriSource = new Uri(path, UriKind.Absolute);
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.EndInit();
+            bitmap.Freeze();
+            return bitmap;
+        }
+        catch
+        {
+            // WPF's decoders fail with many exception types (IO, format, COM); any of them only
+            // means there is nothing to show.
+            return null;
+        }
     }
 
     private void OnBackdropClick(object sender, MouseButtonEventArgs e)

@@ -28,7 +28,7 @@ public partial class CreateTagDialog : Window
     public string? TagColor { get; private set; }
 
     /// <summary>Selected tag category.</summary>
-    public TagCategory TagCategory { get; private set; } = TagCategory.Primary;
+    public TagCategory TagCategory { get; private set; } = TagCategory.Type;
 
     public CreateTagDialog()
     {

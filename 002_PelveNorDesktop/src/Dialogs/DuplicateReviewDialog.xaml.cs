@@ -37,7 +37,7 @@ public partial class DuplicateReviewDialog : Window
         {
             Index = i,
             Title = $"Group {i + 1} ({g.Assets.Count} files)",
-            Subtitle = g.Reason == DuplicateReason.Exact ? "Exact match" : "Similar content"
+            Subtitle = g.Reason == DuplicateReason.ExactHash ? "Exact match" : "Similar content"
         }).ToList();
 
         GroupList.ItemsSource = _groupItems;

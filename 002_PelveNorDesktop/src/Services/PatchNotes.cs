@@ -6,7 +6,7 @@ namespace PelveNor.Desktop.Services;
 /// <summary>
 /// Release notes for UI tutorial dialogs. Each version is a rigid pair of bullet
 /// lists with the same length; consumers pick the language matching their own UI
-/// language (e.g. via LanguageInfo.Resolve(SettingsService)). When shipping a new release,
+/// language (e.g. via LocaleManager.Instance.CurrentLanguage). When shipping a new release,
 /// add an entry keyed by the new version here.
 /// </summary>
 internal static class PatchNotes

@@ -347,7 +347,7 @@ public partial class MainViewModel : ObservableObject
 
         // Example: 5 remaining shows the count, 0 or less shows the limit-reached text, and 11 or
         // more shows nothing.
-        var remaining = _licenseService.AssetsRemainingInTrial(Assets.Count);
+        var remaining = _licenseService.AssetsRemainingInTrial(_libraryAssetCount);
         if (remaining <= 0)
             TrialWarningText = Strings.StatusTrialLimitReached;
         else if (remaining <= 10)
@@ -602,13 +602,20 @@ public partial class MainViewModel : ObservableObject
             ? SelectedAssets.ToList()
             : SelectedAsset != null ? new List<AssetViewModel> { SelectedAsset } : null;
         if (targets == null || targets.Count == 0) return;
+        // Libraries sit behind the licence here as on every other way into them.
+        if (!RequireLicense("Collections", "Organize assets into libraries and mood boards.")) return;
 
         var added = 0;
         foreach (var t in targets)
         {
             var result = await _libraryService.AddAssetToCollectionAsync(t.Id, collection.Id);
             if (result.IsSuccess) added++;
+            // The tile's library names follow the store, as in BulkAddToCollection.
+            if (result.IsSuccess && !t.CollectionNames.Contains(collection.Name))
+                t.CollectionNames.Add(collection.Name);
         }
+        // Library counts in the sidebar follow the new members.
+        await LoadCollectionsAsync();
         StatusText = targets.Count == 1
             ? string.Format(Strings.StatusAddedToLibrary, collection.Name)
             : string.Format(Strings.StatusAssignedToCollections, added, 1);

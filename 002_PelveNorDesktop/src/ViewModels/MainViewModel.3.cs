@@ -87,11 +87,9 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        // The member order is lost here, because targets follow the order of Assets and not
-        // MemberIdsInOrder. Members that are not loaded in Assets, for example because they are
-        // filtered out, are silently left out of the placement.
-        var memberIds = group.MemberIdsInOrder.ToHashSet();
-        var targets = Assets.Where(a => memberIds.Contains(a.Id)).ToList();
+        // Targets follow MemberIdsInOrder, so the layers keep the group's member order, and they
+        // come from the group itself, so members filtered out of the grid are placed too.
+        var targets = MembersInOrder(group);
 
         List<string> warnings = new();
         if (targets.Any(a => a.IsMovFrame))
@@ -178,7 +176,9 @@ public partial class MainViewModel : ObservableObject
     private async Task CheckPsConnectionAsync()
     {
         var connected = await _psBridge.IsConnectedAsync();
-        var helpDialog = new Dialogs.PsIntegrationHelpDialog(connected.IsSuccess)
+        // Connected only when the check ran and found the panel, not merely when it ran.
+        IsPhotoshopConnected = connected.IsSuccess && connected.Value;
+        var helpDialog = new Dialogs.PsIntegrationHelpDialog(IsPhotoshopConnected)
         {
             Owner = System.Windows.Application.Current.MainWindow
         };
@@ -306,6 +306,9 @@ public partial class MainViewModel : ObservableObject
     private async Task AddTagToSelectedAssetAsync()
     {
         if (SelectedAsset is null) return;
+        // Captured once, so a click on another tile while the picker is open or the tags are saved
+        // cannot move the remaining tags to that tile.
+        var asset = SelectedAsset;
 
         var allTags = await _libraryService.GetAllTagsAsync();
         var allTagVm = allTags.Select(t => new TagViewModel(t)).ToList();
@@ -319,12 +322,12 @@ public partial class MainViewModel : ObservableObject
 
         foreach (var tag in dialog.SelectedTags)
         {
-            var result = await _libraryService.AddTagToAssetAsync(SelectedAsset.Id, tag.Id);
+            var result = await _libraryService.AddTagToAssetAsync(asset.Id, tag.Id);
             if (result.IsSuccess)
-                SelectedAsset.AddTagLocal(tag.Name, TagSource.User, isConfirmed: true);
+                asset.AddTagLocal(tag.Name, TagSource.Manual, isConfirmed: true);
         }
         await LoadTagsAsync();
-        StatusText = string.Format(Locale.Strings.StatusTagsUpdated, SelectedAsset.FileName);
+        StatusText = string.Format(Locale.Strings.StatusTagsUpdated, asset.FileName);
     }
 
     [RelayCommand]
@@ -487,6 +490,12 @@ public partial class MainViewModel : ObservableObject
                 // delete keeps every asset visible.
                 var toRemove = Assets.Where(a => dialog.AssetIdsToDelete.Contains(a.Id)).ToList();
                 foreach (var a in toRemove) Assets.Remove(a);
+                // Deleted assets leave the selection too, so the count and the focus stay true.
+                foreach (var a in toRemove) SelectedAssets.Remove(a);
+                if (SelectedAsset is not null && dialog.AssetIdsToDelete.Contains(SelectedAsset.Id))
+                    SelectedAsset = null;
+                SelectedCount = SelectedAssets.Count;
+                await LoadGroupsAsync();
                 StatusText = string.Format(Locale.Strings.StatusDeletedDuplicates, delResult.Value);
             }
             else

@@ -41,10 +41,10 @@ public partial class MainViewModel : ObservableObject
                 UpdateTrialWarning();
             });
 
-            // The trial cap counts every asset in the grid, not just this rescan's imports, so it
-            // is recomputed per folder as the progress callback grows Assets; a licensed build
+            // The trial cap counts every asset in the library, not just this rescan's imports, so it
+            // is recomputed per folder from the library's own count; a licensed build
             // passes null for no limit.
-            var remaining = maxAssets.HasValue ? maxAssets.Value - Assets.Count : (int?)null;
+            var remaining = maxAssets.HasValue ? maxAssets.Value - await CountLibraryAssetsAsync() : (int?)null;
             // Once the trial cap is reached the remaining folders are not scanned at all; a cap of
             // 500 with 498 loaded leaves 2 for this folder and 0 for the next.
             if (remaining.HasValue && remaining.Value <= 0) break;
@@ -85,7 +85,7 @@ public partial class MainViewModel : ObservableObject
                         Assets.Add(new AssetViewModel(asset));
                         UpdateTrialWarning();
                     });
-                    var remaining = maxAssets.HasValue ? maxAssets.Value - Assets.Count : (int?)null;
+                    var remaining = maxAssets.HasValue ? maxAssets.Value - await CountLibraryAssetsAsync() : (int?)null;
                     if (remaining.HasValue && remaining.Value <= 0) break;
                     // No skip callback is passed here, so a second failure to process videos does
                     // not reopen the dialog in this run.
@@ -106,8 +106,11 @@ public partial class MainViewModel : ObservableObject
         // Busy ends before the tag reload, so the final status text is set after the UI is no
         // longer marked busy.
         EndBusy();
+        if (maxAssets.HasValue) await CountLibraryAssetsAsync();
         UpdateTrialWarning();
         await LoadTagsAsync();
+        // A fresh search folds new video frames into their group tiles.
+        await RefreshCurrentViewAsync();
         // The up-to-date message shows whenever nothing was imported, including when the trial cap
         // stopped the scan before any folder produced assets.
         StatusText = totalImported > 0
@@ -302,82 +305,4 @@ public partial class MainViewModel : ObservableObject
         _settings.Save();
     }
 
-    [ObservableProperty]
-    public partial string SearchQuery { get; set; } = "";
-
-    [ObservableProperty]
-    public partial AssetViewModel? SelectedAsset { get; set; }
-
-    [ObservableProperty]
-    public partial string StatusText { get; set; } = PelveNor.Desktop.Locale.Strings.StatusReady;
-
-    [ObservableProperty]
-    public partial bool UseAndLogic { get; set; }
-
-    [ObservableProperty]
-    public partial int GridColumns { get; set; } = 4;
-
-    [ObservableProperty]
-    public partial string TagSearch { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string LibrarySearch { get; set; } = "";
-
-    [ObservableProperty]
-    public partial int MinRating { get; set; }
-
-    [ObservableProperty]
-    public partial int MaxRating { get; set; } = 5;
-
-    [ObservableProperty]
-    public partial BlendMode? SelectedBlendModeFilter { get; set; }
-
-    [ObservableProperty]
-    public partial bool FilterFavorites { get; set; }
-
-    [ObservableProperty]
-    public partial string? SelectedColorFilter { get; set; }
-
-    [ObservableProperty]
-    public partial bool FilterUntagged { get; set; }
-
-    [ObservableProperty]
-    public partial bool FilterNoCollection { get; set; }
-
-    [ObservableProperty]
-    public partial bool AiSearchEnabled { get; set; }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SmartObjectEmbeddedLabel))]
-    [NotifyPropertyChangedFor(nameof(SmartObjectLinkedLabel))]
-    public partial bool PhotoshopPlaceLinked { get; set; } = true;
-
-    [ObservableProperty]
-    public partial PelveNor.Core.Photoshop.PhotoshopGuidesPreset PhotoshopGuides { get; set; } = PelveNor.Core.Photoshop.PhotoshopGuidesPreset.Off;
-
-    public string SmartObjectEmbeddedLabel => PelveNor.Desktop.Locale.Strings.SmartObjectEmbedded;
-    public string SmartObjectLinkedLabel => PelveNor.Desktop.Locale.Strings.SmartObjectLinked;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ClipModelB32Label))]
-    [NotifyPropertyChangedFor(nameof(ClipModelB16Label))]
-    public partial string ClipModelId { get; set; } = PelveNor.Core.Tagging.ClipModels.DefaultModelId;
-
-    public string ClipModelB32Label => PelveNor.Desktop.Locale.Strings.ClipModelB32;
-    public string ClipModelB16Label => PelveNor.Desktop.Locale.Strings.ClipModelB16;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ThumbnailBackgroundBrush))]
-    public partial string ThumbnailBackgroundMode { get; set; } = "Dark";
-
-    /// <summary>
-    /// Light and Auto give fixed dark greys, 0x1A and 0x12 per channel; any other mode, including
-    /// the default Dark, is transparent. A new brush is built on each read.
-    /// </summary>
-    public System.Windows.Media.Brush ThumbnailBackgroundBrush =>
-        ThumbnailBackgroundMode == "Light"
-            ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x1A, 0x1A, 0x1A))
-            : ThumbnailBackgroundMode == "Auto"
-                ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x12, 0x12, 0x12))
-                : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
 }

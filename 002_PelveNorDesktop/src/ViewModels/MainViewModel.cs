@@ -18,21 +18,6 @@ namespace PelveNor.Desktop.ViewModels;
 /// </summary>
 public partial class MainViewModel : ObservableObject
 {
-    private readonly ILibraryService _libraryService;
-    private readonly ILicenseService _licenseService;
-    private readonly SettingsService _settings;
-    private readonly TaggingQueue _taggingQueue;
-    private readonly IThumbnailService _thumbnailService;
-    private readonly IDuplicateDetectionService _duplicateService;
-    private readonly ClipModelManager _clipModelManager;
-    private readonly ClipTaggerService _clipTaggerService;
-    private readonly PhotoshopBridgeService _psBridge;
-    private readonly UpdateService _updateService;
-    private readonly EmbeddingSearchService _embeddingSearch;
-    private readonly FfmpegManager _ffmpegManager;
-    private readonly MovImportService _movImport;
-    private readonly ExtensionImportService _extensionImport;
-    private readonly Dispatcher _dispatcher;
 
     [ObservableProperty] private AssetViewModel? _selectedAsset;
     private int _busyCount;
@@ -60,7 +45,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool _isPhotoshopConnected;
     private bool _suppressCollectionPrompt;
     private Timer? _psCheckTimer;
-    private int _tagRefreshScheduled;
     private HashSet<int>? _librariesScopedTagIds;
     private CancellationTokenSource? _searchCts;
     private CancellationTokenSource? _loadCts;
@@ -209,6 +193,7 @@ public partial class MainViewModel : ObservableObject
                 SelectedAssets.Remove(t);
                 Assets.Remove(t);
             }
+            SelectedCount = SelectedAssets.Count;
             // Clears focus when the focused tile was among those deleted, including the fallback
             // case where it was the only target.
             if (SelectedAsset is not null && ids.Contains(SelectedAsset.Id))
@@ -225,6 +210,10 @@ public partial class MainViewModel : ObservableObject
             // Tag and collection counts are reloaded only after a successful delete.
             await LoadTagsAsync();
             await LoadCollectionsAsync();
+            // Deleted members leave their group tiles, and the trial count drops.
+            await LoadGroupsAsync();
+            _libraryAssetCount -= result.Value;
+            UpdateTrialWarning();
             StatusText = string.Format(
                 deleteFromDisk ? Strings.StatusDeletedFromDisk : Strings.StatusDeletedFromApp,
                 result.Value);

@@ -42,6 +42,9 @@ public class AppDbContext : DbContext
             entity.Property(at => at.Source).HasDefaultValue(TagSource.Manual);
             entity.Property(at => at.Confidence).HasDefaultValue(1.0f);
             entity.Property(at => at.IsConfirmedByUser).HasDefaultValue(false);
+            // With the CLR default 0 as sentinel, an explicit Confidence of 0 would be taken as
+            // "unset" and stored as 1.0; no real confidence is negative, so -1 marks "unset".
+            entity.Property(at => at.Confidence).HasSentinel(-1f);
         });
 
         modelBuilder.Entity<CollectionAsset>(entity =>
@@ -76,6 +79,14 @@ public class AppDbContext : DbContext
                 .WithMany(g => g.Assets)
                 .HasForeignKey(a => a.GroupId)
                 .OnDelete(DeleteBehavior.SetNull);
+
+            // Asset.Tags reads the same AssetTags join rows as a skip navigation; without this
+            // EF would add an Asset foreign key column to Tags instead.
+            entity.HasMany(a => a.Tags)
+                .WithMany()
+                .UsingEntity<AssetTag>(
+                    r => r.HasOne(at => at.Tag).WithMany(t => t.AssetTags).HasForeignKey(at => at.TagId),
+                    l => l.HasOne(at => at.Asset).WithMany(a => a.AssetTags).HasForeignKey(at => at.AssetId));
         });
 
         modelBuilder.Entity<AssetGroup>(entity =>
@@ -88,6 +99,10 @@ public class AppDbContext : DbContext
         {
             // Keyed by AssetId alone, so each asset can have at most one pending tagging entry.
             entity.HasKey(p => p.AssetId);
+            // The key is the asset's Id, never one SQLite makes up.
+            entity.Property(p => p.AssetId).ValueGeneratedNever();
+            // Rows written without a time (raw inserts) still sort into the queue order.
+            entity.Property(p => p.EnqueuedAt).HasDefaultValueSql("CURRENT_TIMESTAMP");
         });
 
         modelBuilder.Entity<Tag>(entity =>

@@ -40,4 +40,15 @@ public class Asset
     public ICollection<CollectionAsset> CollectionAssets { get; set; } = new List<CollectionAsset>();
     // Skip navigation over the AssetTags join rows (configured in AppDbContext).
     public ICollection<Tag> Tags { get; set; } = new List<Tag>();
+
+    // Filled by the folder-collection scan and single-file import (LibraryService.6): the folder
+    // collection the file sits in, a readable name, the media kind, "16-9" style aspect ratio and
+    // the "Name - N" series it belongs to.
+    public int? CollectionId { get; set; }
+    public string DisplayName { get; set; } = string.Empty;
+    public MediaType MediaType { get; set; }
+    public string? AspectRatio { get; set; }
+    public string? SeriesName { get; set; }
+    public int? SeriesNumber { get; set; }
+    public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
 }

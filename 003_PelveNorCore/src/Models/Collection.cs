@@ -11,6 +11,10 @@ public class Collection
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
     public int SortOrder { get; set; }
     public ICollection<CollectionAsset> CollectionAssets { get; set; } = new List<CollectionAsset>();
+
+    // A folder collection mirrors a subfolder of a scanned root (LibraryService.ScanAsync).
+    public string? RootFolderPath { get; set; }
+    public bool IsFolderCollection { get; set; }
 }
 
 /// <summary>
@@ -22,4 +26,7 @@ public class CollectionAsset
     public Collection Collection { get; set; } = null!;
     public int AssetId { get; set; }
     public Asset Asset { get; set; } = null!;
+
+    // Position of the asset inside a folder collection, 1-based in the order files were added.
+    public int Order { get; set; }
 }

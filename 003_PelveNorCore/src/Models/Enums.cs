@@ -11,7 +11,10 @@ public enum TagCategory
     Color,      // color: red, blue, warm tone, cool tone
     BlendMode,  // stored as a tag for filtering purposes
     Pack,       // which pack this asset came from
-    Custom
+    Custom,
+    Cc0,        // public-domain licence marker; kept when unused tags are purged
+    Format,     // file format and resolution tags (PNG, Video, 1080p, 16:9)
+    Primary     // category of tags the user creates by hand (Create Tag dialog)
 }
 
 public enum TagSource
@@ -57,4 +60,36 @@ public enum AssetState
 {
     Ready,
     NeedsIndexing
+}
+
+/// <summary>
+/// Kind of file by extension, used by the folder-collection scan for format tags and statistics;
+/// Unknown covers formats the list does not name (PSD, EXR, TIFF...).
+/// </summary>
+public enum MediaType
+{
+    Unknown,
+    JPG,
+    PNG,
+    GIF,
+    WebP,
+    SVG,
+    MP4,
+    WebM,
+    MOV,
+    AVI,
+    MP3,
+    WAV,
+    OGG,
+    FLAC
+}
+
+/// <summary>
+/// The folder-collection scan's name for the source of the tags it derives from the file itself;
+/// they are stored as TagSource.Keyword (derived from the file name), so clearing AI tags and
+/// re-tagging treat them like the other automatic tags.
+/// </summary>
+public static class TagSourceType
+{
+    public const TagSource Auto = TagSource.Keyword;
 }

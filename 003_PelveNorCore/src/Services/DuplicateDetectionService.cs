@@ -20,7 +20,7 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
     }
 
     public async Task<List<DuplicateGroup>> FindDuplicatesAsync(
-        IProgress<(int Done, int Total)>? progress = null,
+        IProgress<(int current, int total)>? progress = null,
         CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);

@@ -122,7 +122,7 @@ public sealed class EmbeddingSearchService
         float[]? queryEmbedding = ClipTaggerService.DeserializeEmbedding(self.ClipEmbedding);
         if (queryEmbedding is null) return new List<(int, float)>();
 
-        var hits = await RankBySimilarityAsync(queryEmbedding, maxResults + 1, excludeId: assetId);
+        var hits = await RankBySimilarityAsync(queryEmbedding, maxResults, excludeId: assetId);
         return hits;
     }
 

@@ -16,6 +16,8 @@ public sealed class FfmpegManager
 		"PelveNor", "ffmpeg");
 	private static readonly string CachedFfmpeg = Path.Combine(CacheDir, "ffmpeg.exe");
 	private static readonly string CachedFfprobe = Path.Combine(CacheDir, "ffprobe.exe");
+	// Off Windows (e.g. Debian's ffmpeg package) the binaries on PATH carry no .exe suffix.
+	private static readonly string ExeSuffix = OperatingSystem.IsWindows() ? ".exe" : "";
 
 	// gyan.dev "essentials" build — zip with ffmpeg.exe + ffprobe.exe inside /bin/.
 	private const string EssentialsZipUrl = "https://www.gyan.dev/ffmpeg/builds/ffmpeg-release-essentials.zip";
@@ -53,8 +55,8 @@ public sealed class FfmpegManager
 			if (_resolved) return;
 
 			// Cache directory first — that's where DownloadAsync writes.
-			_ffmpegPath = File.Exists(CachedFfmpeg) ? CachedFfmpeg : ResolveFromPath("ffmpeg.exe");
-			_ffprobePath = File.Exists(CachedFfprobe) ? CachedFfprobe : ResolveFromPath("ffprobe.exe");
+			_ffmpegPath = File.Exists(CachedFfmpeg) ? CachedFfmpeg : ResolveFromPath("ffmpeg" + ExeSuffix);
+			_ffprobePath = File.Exists(CachedFfprobe) ? CachedFfprobe : ResolveFromPath("ffprobe" + ExeSuffix);
 
 			_resolved = true;
 		}

@@ -5,7 +5,7 @@ namespace PelveNor.Core.Services;
 /// <summary>
 /// Main library API. Most mutations return Result so callers can show failures without exceptions.
 /// </summary>
-public interface ILibraryService
+public partial interface ILibraryService
 {
     // ---------- Watched Folders ----------
 
@@ -19,17 +19,21 @@ public interface ILibraryService
     /// Scans a watched folder and imports any supported files that aren't already in the library.
     /// Returns the count of newly imported assets.
     ///
-    /// When <paramref name="maxAssets"/> is non-null, the scan stops once that many assets have been
+    /// When <paramref name="limit"/> is non-null, the scan stops once that many assets have been
     /// imported.
+    /// A video counts once per frame it adds. <paramref name="forceReprocess"/> also re-checks the
+    /// files already in the library under the folder and rebuilds thumbnails that have gone
+    /// missing.
     /// </summary>
     Task<Result<int>> ScanFolderAsync(
         int watchedFolderId,
         CancellationToken ct = default,
         IProgress<Asset>? progress = null,
-        int? maxAssets = null,
-        int movFrameCap = 300,
-        Action<string>? onMovSkippedNoFfmpeg = null,
-        bool includeVideos = true);
+        int? limit = null,
+        int movFrameCapOverride = 300,
+        Action<string>? onMovsSkippedNoFfmpeg = null,
+        bool includeVideos = true,
+        bool forceReprocess = false);
 
     // ---------- Assets ----------
 
@@ -241,7 +245,7 @@ public interface ILibraryService
     /// <summary>
     /// Returns all assets whose thumbnail is missing.
     /// </summary>
-    Task<List<(int Id, string SourceFilePath)>> FindAssetsWithMissingThumbnailsAsync();
+    Task<List<(int assetId, string sourcePath)>> FindAssetsWithMissingThumbnailsAsync();
 
     /// <summary>
     /// Sets the ThumbnailPath column for one asset.

@@ -23,4 +23,10 @@ public interface IThumbnailService
     /// Returns the absolute path to the thumbnails directory.
     /// </summary>
     string GetThumbnailDirectory();
+
+    /// <summary>
+    /// Path of the source's cached thumbnail, generating it first when it does not exist yet;
+    /// null when it cannot be generated. Blocks, so call it off the UI thread.
+    /// </summary>
+    string? GetThumbnailPath(string sourceFilePath);
 }

@@ -372,7 +372,7 @@ namespace PelveNor.Core.Services
             return Result<bool>.Success(true);
         }
 
-        public async Task<Result<int>> DeleteAssetsAsync(IEnumerable<int> assetIds, bool deleteFilesFromDisk = false)
+        private async Task<Result<int>> DeleteAssetsTrackedAsync(IEnumerable<int> assetIds, bool deleteFilesFromDisk = false)
         {
             // Ids are not de-duplicated. The returned count is the number of assets actually
             // found, not the number of ids passed in.

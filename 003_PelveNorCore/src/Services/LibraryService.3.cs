@@ -84,7 +84,7 @@ public partial class LibraryService : ILibraryService
                     Tags = a.Tags.Select(t => t.Value).ToList(),
                     TagConfidences = a.AssetTags
                         .Where(at => at.Confidence != null)
-                        .Select(at => new { TagValue = at.Tag.Value, at.Confidence })
+                        .Select(at => new { TagValue = at.Tag.Value, Confidence = (float?)at.Confidence })
                         .ToList()
                 })
                 .ToListAsync();
@@ -97,8 +97,8 @@ public partial class LibraryService : ILibraryService
             {
                 TotalAssets = assets.Count,
                 TotalSize = assets.Sum(a => a.FileSize),
-                TotalPins = 0,
-                NeverPlacedCount = 0,
+                TotalPins = assets.Count(a => a.SourceUrl != null),
+                NeverPlacedCount = assets.Count(a => a.TimesPlaced == 0),
                 NeedsIndexingCount = await db.Assets.CountAsync(a => a.AssetState == AssetState.NeedsIndexing),
                 DuplicateCount = groupMembers.Count - hashCounts.Values.Sum(),
                 SourceCounts = assets
@@ -163,6 +163,9 @@ public partial class LibraryService : ILibraryService
                     .Select(g => (Style: TagNaming.Display(g.Key), Count: g.Count()))
                     .ToList()
             };
+            // The totals and distributions (GetStatsAsync) and the media breakdown of the
+            // folder-collection scan belong on the same figures.
+            stats.Merge(await GetStatsAsync(), await GetMediaStatsAsync());
             return stats;
         }
         finally
@@ -209,7 +212,7 @@ public partial class LibraryService : ILibraryService
     /// The counts come from the links that were loaded, so every link row is read into memory just
     /// to count them.
     /// </summary>
-    public async Task<List<(Collection Collection, int AssetCount)>> GetAllCollectionsWithCountsAsync()
+    public async Task<List<(Collection collection, int count)>> GetAllCollectionsWithCountsAsync()
     {
         var db = _dbFactory.CreateDbContext();
         try
@@ -356,7 +359,9 @@ public partial class LibraryService : ILibraryService
                 }
                 else
                 {
-                    row.CollectionId = targetCollectionId;
+                    // CollectionId is part of the link's key, so the link is replaced, not edited.
+                    db.CollectionAssets.Remove(row);
+                    db.CollectionAssets.Add(new CollectionAsset { CollectionId = targetCollectionId, AssetId = row.AssetId, Order = row.Order });
                     // Adding to the set here is what catches an asset that appears in more than
                     // one source.
                     targetAssetIdSet.Add(row.AssetId);
@@ -515,6 +520,10 @@ public partial class LibraryService : ILibraryService
     /// </summary>
     public async Task<Result<AssetGroup>> CreateGroupAsync(string name, IEnumerable<int> assetIds)
     {
+        // A group needs a name; an empty one is refused before any lookup.
+        if (string.IsNullOrWhiteSpace(name))
+            return Result<AssetGroup>.Failure("Group name cannot be empty.");
+
         var ids = assetIds.Distinct().ToList();
         if (ids.Count == 0)
             return Result<AssetGroup>.Failure("No assets selected.");

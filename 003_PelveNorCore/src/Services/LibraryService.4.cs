@@ -6,7 +6,7 @@ namespace PelveNor.Core.Services;
 
 public partial class LibraryService : ILibraryService
 {
-    public async Task<Result<int>> BulkDeleteAssetsAsync(IEnumerable<int> assetIds, bool deleteFilesFromDisk = false)
+    public async Task<Result<int>> DeleteAssetsAsync(IEnumerable<int> assetIds, bool deleteFilesFromDisk = false)
     {
         try
         {
@@ -64,6 +64,12 @@ public partial class LibraryService : ILibraryService
             // This uses group IDs read before the delete, since the asset rows that named them no
             // longer exist.
             await PurgeEmptyGroupsAsync(db, affectedGroupIds);
+
+            // Tags left without any asset link are purged with the assets, except CC0 markers.
+            // This runs after the link delete above, so "no links" covers the batch's own.
+            await db.Tags
+                .Where(t => !t.AssetTags.Any() && t.Category != TagCategory.Cc0)
+                .ExecuteDeleteAsync();
 
             // Remove the source files only when the caller asked for it
             if (deleteFilesFromDisk)

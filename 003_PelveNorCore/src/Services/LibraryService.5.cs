@@ -42,7 +42,7 @@ namespace PelveNor.Core.Services
             return Result<int>.Success(toAdd.Count);
         }
 
-        public async Task<Result<AssetGroup>> CreateGroupAsync(string name, IEnumerable<int> assetIds)
+        private async Task<Result<AssetGroup>> CreateNamedGroupAsync(string name, IEnumerable<int> assetIds)
         {
             var trimmed = name.Trim();
             if (string.IsNullOrEmpty(trimmed)) return Result<AssetGroup>.Failure("Group name cannot be empty.");

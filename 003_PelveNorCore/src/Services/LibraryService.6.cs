@@ -23,14 +23,9 @@ public class ScanResult
 }
 
 /// <summary>
-/// Detected grouping of assets that appear to belong to a series.
-/// </summary>
-public record DetectedSeries(string SeriesName, MediaType MediaType, List<string> FilePaths, string SuggestedRootPath);
-
-/// <summary>
 /// Interface for library management.
 /// </summary>
-public interface ILibraryService
+public partial interface ILibraryService
 {
     Task<ScanResult> ScanAsync(List<string> rootPaths, IProgress<ScanProgress>? progress = null, CancellationToken ct = default);
     Task<Asset> ImportFileAsync(string filePath, CancellationToken ct = default);
@@ -47,11 +42,8 @@ public interface ILibraryService
 
 public partial class LibraryService : ILibraryService
 {
-    private readonly IDbContextFactory<AppDbContext> _dbFactory;
-    private readonly IThumbnailService _thumbnails;
+    private readonly ThumbnailAdapter _thumbnails;
     private readonly IMetadataService _metadata;
-    private readonly SubscriptionService _subscriptions;
-    private readonly IServiceProvider _services;
 
     /// <summary>
     /// File names skipped during scanning, matched case-insensitively; they are neither counted in
@@ -61,20 +53,6 @@ public partial class LibraryService : ILibraryService
     {
         "Thumbs.db", ".DS_Store", "desktop.ini", ".gitkeep",
     };
-
-    public LibraryService(
-        IDbContextFactory<AppDbContext> dbFactory,
-        IThumbnailService thumbnails,
-        IMetadataService metadata,
-        SubscriptionService subscriptions,
-        IServiceProvider services)
-    {
-        _dbFactory = dbFactory;
-        _thumbnails = thumbnails;
-        _metadata = metadata;
-        _subscriptions = subscriptions;
-        _services = services;
-    }
 
     /// <summary>
     /// Scan one or more root folders. Each immediate subfolder becomes a collection.
@@ -106,7 +84,7 @@ public partial class LibraryService : ILibraryService
         }
 
         // --- Phase 2: Single DB load for all existing assets ---
-        var existingAssets = await db.Assets
+        var existingAssets = await db.Assets.Include(a => a.AssetTags)
             .ToDictionaryAsync(a => a.FilePath, a => a, StringComparer.OrdinalIgnoreCase);
 
         // --- Map folders to collections ---
@@ -157,6 +135,10 @@ public partial class LibraryService : ILibraryService
         if (db.ChangeTracker.HasChanges())
             await db.SaveChangesAsync();
 
+        // Links added in this pass are not saved yet, so the saved count alone would give them all
+        // the same Order; this counts them per collection on top of it.
+        var pendingOrder = new Dictionary<int, int>();
+
         // Build asset map to collection (only add if not already mapped)
         foreach (var (rootPath, filePath) in allFiles)
         {
@@ -171,11 +153,12 @@ public partial class LibraryService : ILibraryService
             if (!existingAssets.TryGetValue(filePath, out var asset)) continue;
             if (!existingCollectionAssets.Contains((col.Id, asset.Id)))
             {
+                pendingOrder[col.Id] = pendingOrder.GetValueOrDefault(col.Id) + 1;
                 db.CollectionAssets.Add(new CollectionAsset
                 {
                     CollectionId = col.Id,
                     AssetId = asset.Id,
-                    Order = db.CollectionAssets.Count(ca => ca.CollectionId == col.Id) + 1
+                    Order = db.CollectionAssets.Count(ca => ca.CollectionId == col.Id) + pendingOrder[col.Id]
                 });
             }
         }
@@ -245,7 +228,6 @@ public partial class LibraryService : ILibraryService
                     if (UpdateAssetTagsWithMetadata(existing, filePath, rootPath, dimensions))
                     {
                         autoTagged++;
-                        db.AssetTags.AddRange(existing.AssetTags.Where(at => at.AssetId == existing.Id && at.TagId != existing.AssetTags.First().TagId));
                     }
                     result.AutoTaggedCount += autoTagged;
                 }
@@ -260,11 +242,11 @@ public partial class LibraryService : ILibraryService
                         FilePath = filePath,
                         FileName = Path.GetFileName(filePath),
                         DisplayName = Path.GetFileNameWithoutExtension(filePath).Replace('_', ' ').Replace('.', ' '),
-                        Extension = Path.GetExtension(filePath),
-                        FileSizeBytes = new FileInfo(filePath).Length,
+                        FileType = Path.GetExtension(filePath).ToLowerInvariant(),
+                        FileSize = new FileInfo(filePath).Length,
                         MediaType = GetMediaType(Path.GetExtension(filePath)),
-                        Width = dimensions?.Width,
-                        Height = dimensions?.Height,
+                        Width = dimensions?.Width ?? 0,
+                        Height = dimensions?.Height ?? 0,
                         AspectRatio = dimensions?.AspectRatio
                     };
 
@@ -421,11 +403,11 @@ public partial class LibraryService : ILibraryService
             FilePath = filePath,
             FileName = Path.GetFileName(filePath),
             DisplayName = Path.GetFileNameWithoutExtension(filePath).Replace('_', ' ').Replace('.', ' '),
-            Extension = ext,
-            FileSizeBytes = fileInfo.Length,
+            FileType = ext.ToLowerInvariant(),
+            FileSize = fileInfo.Length,
             MediaType = mediaType,
-            Width = dimensions?.Width,
-            Height = dimensions?.Height,
+            Width = dimensions?.Width ?? 0,
+            Height = dimensions?.Height ?? 0,
             AspectRatio = dimensions?.AspectRatio
         };
 
@@ -622,10 +604,11 @@ public partial class LibraryService : ILibraryService
             var paths = sorted.Select(a => a.FilePath).ToList();
 
             detected.Add(new DetectedSeries(
-                SeriesName: sorted[0].SeriesName!,
+                SeriesName: ExtractSeriesName(sorted[0].FileName)!,
                 MediaType: mediaType,
                 FilePaths: paths,
-                SuggestedRootPath: Path.GetDirectoryName(sorted[0].FilePath)!
+                SuggestedRootPath: Path.GetDirectoryName(sorted[0].FilePath)!,
+                AssetIds: sorted.Select(a => a.Id).ToList()
             ));
         }
 
@@ -657,13 +640,13 @@ public partial class LibraryService : ILibraryService
         return missing;
     }
 
-    public async Task<LibraryStats> GetStatsAsync()
+    private async Task<LibraryStats> GetMediaStatsAsync()
     {
         await using var db = _dbFactory.CreateDbContext();
 
         var totalAssets = await db.Assets.CountAsync();
         var totalCollections = await db.Collections.CountAsync();
-        var totalSize = await db.Assets.SumAsync(a => (long?)a.FileSizeBytes) ?? 0;
+        var totalSize = await db.Assets.SumAsync(a => (long?)a.FileSize) ?? 0;
 
         var typeRaw = await db.Assets
             .GroupBy(a => a.MediaType)
@@ -672,7 +655,7 @@ public partial class LibraryService : ILibraryService
         var assetsByType = typeRaw.ToDictionary(x => x.Type, x => x.Count);
 
         var extRaw = await db.Assets
-            .GroupBy(a => a.Extension)
+            .GroupBy(a => a.FileType)
             .Select(g => new { Ext = g.Key, Count = g.Count() })
             .ToListAsync();
         var assetsByExt = extRaw.ToDictionary(x => x.Ext, x => x.Count);
@@ -681,7 +664,7 @@ public partial class LibraryService : ILibraryService
             .GroupBy(a => a.AspectRatio)
             .Select(g => new { Ratio = g.Key, Count = g.Count() })
             .ToListAsync();
-        var assetsByAspect = aspectRaw.ToDictionary(x => x.Ratio, x => x.Count);
+        var assetsByAspect = aspectRaw.ToDictionary(x => x.Ratio ?? "unknown", x => x.Count);
 
         // Assets with no stored dimensions fall into one group whose key is just the "×"
         // separator.
@@ -841,7 +824,7 @@ public partial class LibraryService : ILibraryService
         return changed;
     }
 
-    private static Tag? GetTagForMediaType(MediaType type) => type switch
+    private static Tag? NewTagForMediaType(MediaType type) => type switch
     {
         MediaType.JPG => new Tag { Name = "JPG", Category = TagCategory.Format, Color = "#b8a99a" },
         MediaType.PNG => new Tag { Name = "PNG", Category = TagCategory.Format, Color = "#b8a99a" },
@@ -854,12 +837,12 @@ public partial class LibraryService : ILibraryService
     };
 
     /// <summary>
-    /// Each call opens its own context and queries by name; a missing tag gives 0.
+    /// Each call opens its own context and queries by name; a missing tag is created first.
     /// </summary>
     private int GetTagId(string name)
     {
         using var db = _dbFactory.CreateDbContext();
         var tag = db.Tags.FirstOrDefault(t => t.Name == name);
-        return tag?.Id ?? 0;
+        return tag?.Id ?? FindOrCreateTag(name, TagCategory.Format, null).Id;
     }
 }

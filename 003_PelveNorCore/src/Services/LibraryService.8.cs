@@ -12,7 +12,7 @@ namespace PelveNor.Core.Services;
 public partial class LibraryService : ILibraryService
 {
     /// <summary>監視フォルダごとの配下アセット件数を取得。</summary>
-    public async Task<Dictionary<int, int>> GetWatchedFolderCountsAsync()
+    public async Task<Dictionary<int, int>> GetWatchedFolderAssetCountsAsync()
     {
         await using var db = _dbFactory.CreateDbContext();
         var paths = await db.WatchedFolders.Select(wf => new { wf.Id, wf.Path }).ToListAsync();

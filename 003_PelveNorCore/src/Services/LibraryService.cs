@@ -21,13 +21,18 @@ public partial class LibraryService : ILibraryService
         IThumbnailService thumbnailService,
         PelveNor.Core.Tagging.TaggingQueue? taggingQueue = null,
         MovImportService? movImport = null,
-        PelveNor.Core.Tagging.ExemplarTagger? exemplarTagger = null)
+        PelveNor.Core.Tagging.ExemplarTagger? exemplarTagger = null,
+        IMetadataService? metadata = null)
     {
         _dbFactory = dbFactory;
         _thumbnailService = thumbnailService;
         _taggingQueue = taggingQueue;
         _movImport = movImport;
         _exemplarTagger = exemplarTagger;
+        // The folder-collection calls (LibraryService.6) read files through these two; the
+        // metadata reader has no state, so one is made when DI has none registered.
+        _thumbnails = new ThumbnailAdapter(thumbnailService);
+        _metadata = metadata ?? new MetadataService();
     }
 
     // ─── Watched Folders & Scanning ────────────────────────────────────────
@@ -101,7 +106,8 @@ public partial class LibraryService : ILibraryService
         int? maxAssets = null,
         int movFrameCap = 300,
         Action<string>? onMovSkippedNoFfmpeg = null,
-        bool includeVideos = true)
+        bool includeVideos = true,
+        bool forceReprocess = false)
     {
         await using var db = _dbFactory.CreateDbContext();
         var folder = await db.WatchedFolders.FindAsync(new object[] { watchedFolderId }, ct);
@@ -133,9 +139,15 @@ public partial class LibraryService : ILibraryService
         // again.
         var newFiles = files.Where(f => !existingSet.Contains(f) && !importedMovs.Contains(f)).ToList();
 
-        // Cap: if maxAssets set, import at most (maxAssets - existingCount) new files this pass.
+        // Videos this pass leaves out must not use up the cap either.
+        if (!includeVideos)
+            newFiles = newFiles.Where(f => !MovExtensions.Contains(Path.GetExtension(f))).ToList();
+
+        // Cap: if maxAssets set, import at most maxAssets new files this pass. The caller passes
+        // what the trial leaves of its library-wide limit, so the library size is not subtracted
+        // again here.
         if (maxAssets.HasValue)
-            newFiles = newFiles.Take(maxAssets.Value - existingCount).ToList();
+            newFiles = newFiles.Take(maxAssets.Value).ToList();
 
         // Videos go through the MOV importer (which owns its own ffmpeg frame
         // pipeline). Peel them off so the static-image pipeline doesn't try.
@@ -216,10 +228,15 @@ public partial class LibraryService : ILibraryService
         {
             // Videos are imported only after every still image is saved, so a slow ffmpeg run does
             // not hold up the image batches.
-            var movImported = await ProcessMovsAsync(
-                movFiles, movFrameCap, progress, onMovSkippedNoFfmpeg, ct);
+            var movImported = await ImportMovsWithinBudgetAsync(
+                movFiles, movFrameCap, maxAssets - imported, progress, onMovSkippedNoFfmpeg, ct);
             imported += movImported;
         }
+
+        // A forced rescan also re-checks what the folder already held: a thumbnail whose cache
+        // file was wiped is rebuilt for files still on disk.
+        if (forceReprocess)
+            await RebuildMissingThumbnailsAsync(folder.Path, ct);
 
         // LastScanned is updated only when the scan finishes without an exception. A cancelled
         // scan that breaks out of its loops still reaches this line.
@@ -249,7 +266,7 @@ public partial class LibraryService : ILibraryService
 
         // When ffmpeg is missing, the whole video list is reported once through the callback and
         // counted as zero, instead of failing for each file.
-        if (!MovImportService.IsFFmpegAvailable())
+        if (!_movImport.IsFfmpegAvailable)
         {
             // Surface the skip so the console can emit
             // "Skipped N .MOV files (ffmpeg unavailable)".
@@ -266,7 +283,7 @@ public partial class LibraryService : ILibraryService
             var result = await _movImport.ImportMovAsync(mov, movFrameCap, progress, ct);
             // A failed import is left out of the total and the loop keeps going; the result's
             // error is not reported here.
-            if (result.IsSuccess) total += result.Value;
+            if (result.IsSuccess) total += result.Value!.Assets.Count;
         }
         return total;
     }
@@ -393,7 +410,7 @@ public partial class LibraryService : ILibraryService
             .ToListAsync();
     }
 
-    public async Task<List<(Tag Tag, int Count)>> GetAllTagsWithCountsAsync()
+    public async Task<List<(Tag tag, int count)>> GetAllTagsWithCountsAsync()
     {
         using var db = _dbFactory.CreateDbContext();
         // Count AssetTag rows per tag, so unused tags are still represented
@@ -413,7 +430,7 @@ public partial class LibraryService : ILibraryService
             .ToList();
     }
 
-    public async Task<List<(int AssetId, string FilePath)>> FindAssetsWithMissingThumbnailsAsync()
+    private async Task<List<(int AssetId, string FilePath)>> FindAssetsWithNullThumbnailAsync()
     {
         using var db = _dbFactory.CreateDbContext();
         // Only assets whose ThumbnailPath is null are returned. A path that is set but points to a

@@ -30,16 +30,16 @@ public sealed class LocalApiService : IDisposable
     public bool IsRunning => _listener?.IsListening == true;
 
     public LocalApiService(string appVersion,
-        Func<Task<string?>>? requestPairing = null,
-        Func<string, bool>? validateToken = null,
+        Func<Task<string?>>? pairingRequestor = null,
+        Func<string, bool>? tokenValidator = null,
         Func<bool>? isPaired = null,
-        Func<ImportRequest, CancellationToken, Task<Result<ImportResult>>>? import = null)
+        Func<ImportRequest, CancellationToken, Task<Result<ImportResult>>>? importHandler = null)
     {
         _appVersion = appVersion;
-        _requestPairing = requestPairing!;
-        _validateToken = validateToken!;
+        _requestPairing = pairingRequestor!;
+        _validateToken = tokenValidator!;
         _isPaired = isPaired!;
-        _import = import!;
+        _import = importHandler!;
     }
 
     public void Start()

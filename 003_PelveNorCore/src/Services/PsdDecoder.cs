@@ -85,10 +85,13 @@ internal static class PsdDecoder
             var compression = ReadUInt16BE(reader);
 
             // Channels beyond those used are left unread; the composite planes follow directly.
+            // RLE is the exception: the row-count tables of every stored channel come before any
+            // data, so the reader is told the stored channel count as well.
+            var isPsb = version == 2;
             if (colorMode == 3 && (channels == 3 || channels == 4))
-                return DecodeRgb(reader, width, height, channels, compression);
+                return DecodeRgb(reader, width, height, channels, compression, isPsb);
             if (colorMode == 1 && channels >= 1)
-                return DecodeGrayscale(reader, width, height, compression);
+                return DecodeGrayscale(reader, width, height, channels, compression, isPsb);
 
             return null; // Unsupported color mode
         }
@@ -98,7 +101,7 @@ internal static class PsdDecoder
         }
     }
 
-    private static SKBitmap? DecodeRgb(BinaryReader reader, int w, int h, int channels, int compression)
+    private static SKBitmap? DecodeRgb(BinaryReader reader, int w, int h, int channels, int compression, bool isPsb)
     {
         // For example, 256 x 128 gives 32768 bytes per plane and 131072 bytes in the output
         // bitmap.
@@ -112,7 +115,7 @@ internal static class PsdDecoder
         }
         else if (compression == 1)
         {
-            planes = ReadRlePlanes(reader, effectiveChannels, planeSize, h);
+            planes = ReadRlePlanes(reader, effectiveChannels, channels, planeSize, h, isPsb);
         }
         else
         {
@@ -142,7 +145,7 @@ internal static class PsdDecoder
         return bmp;
     }
 
-    private static SKBitmap? DecodeGrayscale(BinaryReader reader, int w, int h, int compression)
+    private static SKBitmap? DecodeGrayscale(BinaryReader reader, int w, int h, int channels, int compression, bool isPsb)
     {
         var planeSize = w * h;
         byte[][]? planes;
@@ -153,7 +156,7 @@ internal static class PsdDecoder
         }
         else if (compression == 1)
         {
-            planes = ReadRlePlanes(reader, 1, planeSize, h);
+            planes = ReadRlePlanes(reader, 1, channels, planeSize, h, isPsb);
         }
         else
         {
@@ -193,14 +196,15 @@ internal static class PsdDecoder
         return result;
     }
 
-    private static byte[][]? ReadRlePlanes(BinaryReader reader, int planeCount, int planeSize, int height)
+    private static byte[][]? ReadRlePlanes(BinaryReader reader, int planeCount, int storedChannels, int planeSize, int height, bool isPsb)
     {
         // RLE: byte counts first (2 bytes per scanline per channel), then RLE-encoded data
-        var scanlineCounts = new ushort[planeCount * height];
+        // PSB widens each count to 4 bytes.
+        var scanlineCounts = new int[storedChannels * height];
         // All counts for every channel come first, ordered by channel and then by row, before any
         // encoded data.
         for (var i = 0; i < scanlineCounts.Length; i++)
-            scanlineCounts[i] = ReadUInt16BE(reader);
+            scanlineCounts[i] = isPsb ? (int)ReadUInt32BE(reader) : ReadUInt16BE(reader);
 
         var result = new byte[planeCount][];
 

@@ -46,6 +46,17 @@ public class ThumbnailService : IThumbnailService
         }, ct);
     }
 
+    /// <summary>
+    /// Synchronous, for the library scan's worker threads: the scan stores the path on the new
+    /// asset, so the file is made here when missing (an existing file is a cache hit). Null when
+    /// the image cannot be decoded or written.
+    /// </summary>
+    public string? GetThumbnailPath(string sourceFilePath)
+    {
+        var result = GenerateThumbnail(sourceFilePath);
+        return result.IsSuccess ? result.Value!.ThumbnailPath : null;
+    }
+
     private Result<ThumbnailResult> GenerateThumbnail(string sourceFilePath)
     {
         try
@@ -104,7 +115,7 @@ public class ThumbnailService : IThumbnailService
         return Convert.ToHexString(digest, 0, 4).ToLowerInvariant();
     }
 
-    private static SKBitmap? DecodeImage(string filePath)
+    internal static SKBitmap? DecodeImage(string filePath)
     {
         var ext = Path.GetExtension(filePath);
 
@@ -131,7 +142,7 @@ public class ThumbnailService : IThumbnailService
         return MagickFallbackDecode(filePath);
     }
 
-    private static SKBitmap? MagickFallbackDecode(string filePath)
+    internal static SKBitmap? MagickFallbackDecode(string filePath)
     {
         try
         {

@@ -18,16 +18,20 @@ public sealed class ClipModelManager
     ];
 
     private readonly Func<string?>? _modelIdProvider;
-    public ClipModelManager(Func<string?>? modelIdProvider = null)
+    public ClipModelManager(Func<string?>? modelIdProvider = null, string? modelsRoot = null)
     {
         _modelIdProvider = modelIdProvider;
+        // The app never passes a root; tests point it at a temp folder instead of ApplicationData.
+        ClipRootDir = modelsRoot ?? DefaultClipRootDir;
         // Runs on every construction. It returns early when no flat-layout files remain.
         MigrateLegacyLayout();
     }
 
-    private static readonly string ClipRootDir = Path.Combine(
+    private static readonly string DefaultClipRootDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "PelveNor", "models", "clip");
+
+    private readonly string ClipRootDir;
 
     /// <summary>The selected model id, falling back to the default if unset/unknown.</summary>
     public string CurrentModelId
@@ -49,8 +53,25 @@ public sealed class ClipModelManager
     public string VisualModelPath => Path.Combine(CurrentModelDir, "visual.onnx");
     public string TextModelPath => Path.Combine(CurrentModelDir, "text.onnx");
 
+    /// <summary>
+    /// The tokenizer files the download puts beside the models: vocab.json (token → id) and
+    /// merges.txt. A line-per-token vocab.txt placed there by hand is still read when no
+    /// vocab.json exists.
+    /// </summary>
+    public string VocabPath
+    {
+        get
+        {
+            string json = Path.Combine(CurrentModelDir, "vocab.json");
+            string txt = Path.Combine(CurrentModelDir, "vocab.txt");
+            return !File.Exists(json) && File.Exists(txt) ? txt : json;
+        }
+    }
+
+    public string MergesPath => Path.Combine(CurrentModelDir, "merges.txt");
+
     /// <summary>Files are laid out per model id; one-time migration from the old flat layout.</summary>
-    private static void MigrateLegacyLayout()
+    private void MigrateLegacyLayout()
     {
         try
         {
@@ -85,7 +106,12 @@ public sealed class ClipModelManager
         }
     }
 
-    public bool ModelsExist => File.Exists(VisualModelPath) && File.Exists(TextModelPath);
+    /// <summary>
+    /// The tokenizer files count too: without them the text features would come from hashed
+    /// words instead of the model's vocabulary, and a download fetches only what is missing.
+    /// </summary>
+    public bool ModelsExist => File.Exists(VisualModelPath) && File.Exists(TextModelPath) &&
+                               File.Exists(VocabPath) && File.Exists(MergesPath);
 
     public event Action<string, double>? DownloadProgress;
     public string? LastError { get; private set; }
@@ -104,6 +130,9 @@ public sealed class ClipModelManager
             {
                 ($"https://huggingface.co/{repo}/resolve/main/onnx/vision_model.onnx?download=true", VisualModelPath),
                 ($"https://huggingface.co/{repo}/resolve/main/onnx/text_model.onnx?download=true", TextModelPath),
+                // The tokenizer the text model was exported with; ClipTokenizer reads both.
+                ($"https://huggingface.co/{repo}/resolve/main/vocab.json?download=true", VocabPath),
+                ($"https://huggingface.co/{repo}/resolve/main/merges.txt?download=true", MergesPath),
             };
 
             using var handler = new HttpClientHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 5 };

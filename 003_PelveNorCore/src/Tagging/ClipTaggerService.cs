@@ -338,7 +338,7 @@ namespace PelveNor.Core.Tagging
                 .ToArray();
 
             var modelDir = Path.GetDirectoryName(_modelManager.TextModelPath)!;
-            var vocabPath = Path.Combine(modelDir, "vocab.txt");
+            var vocabPath = _modelManager.VocabPath;
             var mergesPath = Path.Combine(modelDir, "merges.txt");
             var tokenizer = new ClipTokenizer(
                 File.Exists(vocabPath) ? vocabPath : null,
@@ -575,7 +575,7 @@ namespace PelveNor.Core.Tagging
                 // The tokenizer is rebuilt on every call from vocab and merges files next to the
                 // text model. Either file is passed as null when it is absent.
                 var modelDir = Path.GetDirectoryName(_modelManager.TextModelPath)!;
-                var vocabPath = Path.Combine(modelDir, "vocab.txt");
+                var vocabPath = _modelManager.VocabPath;
                 var mergesPath = Path.Combine(modelDir, "merges.txt");
                 var tokenizer = new ClipTokenizer(File.Exists(vocabPath) ? vocabPath : null, File.Exists(mergesPath) ? mergesPath : null);
 

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace PelveNor.Core.Tagging;
@@ -85,9 +86,9 @@ internal sealed class ClipTokenizer
         foreach (Match match in TokenPattern.Matches(text))
         {
             var word = match.Value;
-            // Each word becomes space-separated characters plus a trailing "</w>" end-of-word
-            // piece, e.g. "fog" -> "f o g </w>".
-            var chars = string.Join(" ", word.Select(c => c.ToString())) + " </w>";
+            // Each word becomes space-separated characters with the end-of-word marker on the last
+            // one, e.g. "fog" -> "f o g</w>", the form CLIP's merges and vocabulary use.
+            var chars = string.Join(" ", word.Select(c => c.ToString())) + "</w>";
             var bpeTokens = ApplyBpe(chars).Split(' ');
             foreach (var t in bpeTokens)
             {
@@ -154,6 +155,11 @@ internal sealed class ClipTokenizer
 
     private static Dictionary<string, int> LoadVocab(string path)
     {
+        // The downloaded vocab.json is one JSON object mapping each token to its id.
+        if (path.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+            return JsonSerializer.Deserialize<Dictionary<string, int>>(File.ReadAllText(path))
+                   ?? throw new InvalidDataException("empty vocabulary");
+
         var vocab = new Dictionary<string, int>();
         var id = 0;
         foreach (var line in File.ReadLines(path))

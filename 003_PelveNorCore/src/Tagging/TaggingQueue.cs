@@ -31,6 +31,13 @@ public sealed class TaggingQueue : IDisposable
     private          int                       _processedCount;
     private readonly ExemplarTagger?           _exemplarTagger;
 
+    /// <summary>
+    /// The pending-row writes, chained in enqueue order. RemovePendingAsync waits for them, so a
+    /// row cannot be written after its asset was already tagged and then resume at every start.
+    /// </summary>
+    private          Task                      _persistTail = Task.CompletedTask;
+    private readonly object                    _persistLock = new();
+
     private bool _disposed;
 
     /// <summary>Number of assets waiting in the queue.</summary>
@@ -73,6 +80,11 @@ public sealed class TaggingQueue : IDisposable
         // thread by PersistPendingAsync.
         var ids     = assetIds as IReadOnlyCollection<int> ?? assetIds.ToList();
         var written = 0;
+        // Persist to pending_taggings so a restart can resume work that was enqueued but never
+        // processed. The write is queued before any id reaches a worker, which removes the row
+        // once tagging finishes; an id refused after Stop keeps its row and resumes next start.
+        lock (_persistLock)
+            _persistTail = _persistTail.ContinueWith(_ => PersistPendingAsync(ids), TaskScheduler.Default).Unwrap();
         foreach (var id in ids)
             if (_channel.Writer.TryWrite(id))
                 written++;
@@ -83,11 +95,6 @@ public sealed class TaggingQueue : IDisposable
         if (written > 0)
         {
             ProgressChanged?.Invoke(_processedCount, _totalEnqueued, true);
-
-            // Persist to pending_taggings (fire-and-forget) so a restart can resume
-            // work that was enqueued but never processed. Removed per-asset in
-            // ProcessAssetAsync once tagging finishes.
-            _ = Task.Run(() => PersistPendingAsync(ids));
         }
     }
 
@@ -124,6 +131,9 @@ public sealed class TaggingQueue : IDisposable
     /// </summary>
     private async Task RemovePendingAsync(int assetId, AppDbContext db, CancellationToken ct)
     {
+        Task persisted;
+        lock (_persistLock) persisted = _persistTail;
+        await persisted;
         var row = await db.PendingTaggings.FirstOrDefaultAsync(p => p.AssetId == assetId, ct);
         if (row != null) db.PendingTaggings.Remove(row);
     }
@@ -136,6 +146,9 @@ public sealed class TaggingQueue : IDisposable
         if (_consumerTask != null) return;
         _cts          = new CancellationTokenSource();
         _consumerTask = Task.Run(() => ConsumeAsync(_cts.Token));
+        // Rows written from now on belong to ids this session already put in the channel, so the
+        // resume below leaves them out instead of tagging those assets twice.
+        var startedAt = DateTime.UtcNow;
 
         // Resume any work left over from a previous session (restart-interrupted tagging).
         // Fire-and-forget: failures are logged and otherwise ignored.
@@ -146,7 +159,8 @@ public sealed class TaggingQueue : IDisposable
                 await using var db = await _dbFactory.CreateDbContextAsync();
                 // Resumed in original enqueue order. These ids already have pending rows, so they
                 // are not persisted again.
-                var pending = await db.PendingTaggings.OrderBy(p => p.EnqueuedAt).Select(p => p.AssetId).ToListAsync();
+                var pending = await db.PendingTaggings.Where(p => p.EnqueuedAt < startedAt)
+                    .OrderBy(p => p.EnqueuedAt).Select(p => p.AssetId).ToListAsync();
                 if (pending.Count == 0) return;
                 _logger.LogMessage($"[Queue] resuming {pending.Count} assets from previous session");
                 var written = 0;
@@ -258,6 +272,8 @@ public sealed class TaggingQueue : IDisposable
 
         var asset = await db.Assets
             .Include(a => a.AssetTags)
+            // The Tag is read by the manual-Type-tag skip rule and the manual-tag guard below.
+            .ThenInclude(at => at.Tag)
             .FirstOrDefaultAsync(a => a.Id == assetId, ct);
 
         // A deleted asset still has its pending row cleared, so it is not resumed forever.

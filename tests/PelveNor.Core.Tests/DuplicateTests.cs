@@ -1,0 +1,102 @@
+using Microsoft.EntityFrameworkCore;
+using PelveNor.Core.Models;
+using PelveNor.Core.Services;
+using SkiaSharp;
+using Xunit;
+
+namespace PelveNor.Core.Tests;
+
+public class DuplicateTests
+{
+    [Fact]
+    public async Task Copy_and_resized_copy_are_grouped_and_hashes_are_saved()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        var folder = env.Folder("pack");
+        var original = Draw(folder, "flare.png", 400, 300, stripes: false);
+        var copy = Path.Combine(folder, "flare copy.png");
+        File.Copy(original, copy);
+        var resized = Draw(folder, "flare small.jpg", 160, 120, stripes: false);
+        var unrelated = Draw(folder, "grain.png", 400, 300, stripes: true);
+        var missing = Path.Combine(folder, "gone.png");
+        var ids = await AddAssetsAsync(env, original, copy, resized, unrelated, missing);
+
+        var groups = await env.Get<IDuplicateDetectionService>().FindDuplicatesAsync();
+
+        var group = Assert.Single(groups);
+        Assert.Equal(ids[..3].Order(), group.Assets.Select(a => a.Id).Order());
+        await using var db = env.CreateDb();
+        var hashes = await db.Assets.OrderBy(a => a.Id).Select(a => a.PerceptualHash).ToListAsync();
+        // Hashes are stored for the next run; the unreadable file stays unhashed so it is retried.
+        Assert.All(hashes[..4], h => Assert.NotNull(h));
+        Assert.Null(hashes[4]);
+    }
+
+    [Fact]
+    public async Task Hashes_within_ten_bits_form_a_similar_content_group()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        const ulong seed = 0x213C3DD2EDFC5221;
+        var ids = await AddAssetsAsync(env, "a.png", "b.png", "c.png");
+        await using (var db = env.CreateDb())
+        {
+            var assets = await db.Assets.OrderBy(a => a.Id).ToListAsync();
+            assets[0].PerceptualHash = seed;
+            assets[1].PerceptualHash = seed ^ 0x3FF;             // 10 bits away: similar
+            assets[2].PerceptualHash = seed ^ 0xFFFF_0000_0000_0000; // 16 bits away: not
+            await db.SaveChangesAsync();
+        }
+
+        var groups = await env.Get<IDuplicateDetectionService>().FindDuplicatesAsync();
+
+        var group = Assert.Single(groups);
+        Assert.Equal(DuplicateReason.SimilarContent, group.Reason);
+        Assert.Equal(ids[..2], group.Assets.Select(a => a.Id).Order());
+    }
+
+    private static async Task<int[]> AddAssetsAsync(TestEnvironment env, params string[] paths)
+    {
+        await using var db = env.CreateDb();
+        var assets = paths.Select(p => new Asset
+        {
+            FilePath = p,
+            FileName = Path.GetFileName(p),
+            FileType = Path.GetExtension(p).TrimStart('.'),
+        }).ToList();
+        db.Assets.AddRange(assets);
+        await db.SaveChangesAsync();
+        return assets.Select(a => a.Id).ToArray();
+    }
+
+    /// <summary>
+    /// The same drawing at any size (an orange disc and a white block on black), or an unrelated
+    /// one (yellow stripes on navy).
+    /// </summary>
+    private static string Draw(string folder, string fileName, int width, int height, bool stripes)
+    {
+        using var bitmap = new SKBitmap(width, height);
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            canvas.Scale(width / 400f, height / 300f);
+            canvas.Clear(stripes ? SKColors.Navy : SKColors.Black);
+            using var paint = new SKPaint { IsAntialias = true };
+            if (stripes)
+            {
+                paint.Color = SKColors.Yellow;
+                for (var i = 0; i < 5; i++) canvas.DrawRect(0, i * 60, 400, 25, paint);
+            }
+            else
+            {
+                paint.Color = SKColors.Orange;
+                canvas.DrawCircle(120, 110, 80, paint);
+                paint.Color = SKColors.White;
+                canvas.DrawRect(250, 180, 120, 90, paint);
+            }
+        }
+        var format = fileName.EndsWith(".jpg") ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png;
+        using var data = bitmap.Encode(format, 90);
+        var path = Path.Combine(folder, fileName);
+        File.WriteAllBytes(path, data.ToArray());
+        return path;
+    }
+}

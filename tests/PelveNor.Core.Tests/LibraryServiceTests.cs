@@ -1,0 +1,147 @@
+using Microsoft.EntityFrameworkCore;
+using PelveNor.Core.Models;
+using PelveNor.Core.Tagging;
+using SkiaSharp;
+using Xunit;
+
+namespace PelveNor.Core.Tests;
+
+/// <summary>Watched folders, scanning and thumbnails through the library as the app wires it.</summary>
+public class LibraryServiceTests
+{
+    [Fact]
+    public async Task Scan_of_a_watched_folder_imports_its_pictures_and_search_finds_them()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        var folder = env.Folder("watched");
+        TestEnvironment.DrawPng(folder, "red light leak.png", SKColors.Red);
+        TestEnvironment.DrawPng(folder, "blue dust.png", SKColors.Blue);
+
+        var added = await env.Library.AddWatchedFolderAsync(folder);
+        Assert.True(added.IsSuccess, added.Error);
+        var scanned = await env.Library.ScanFolderAsync(added.Value!.Id);
+
+        Assert.True(scanned.IsSuccess, scanned.Error);
+        Assert.Equal(2, scanned.Value);
+        var found = await env.Library.SearchAssetsAsync();
+        Assert.Equal(new[] { "blue dust.png", "red light leak.png" }, found.Select(a => a.FileName).Order());
+    }
+
+    [Fact]
+    public async Task The_shipped_migration_matches_the_model()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        await using var db = env.CreateDb();
+
+        Assert.False(db.Database.HasPendingModelChanges());
+    }
+
+    [Fact]
+    public async Task Scan_builds_each_asset_once_with_thumbnail_and_blend_hint_reports_it_and_queues_it_for_tagging()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        var folder = env.Folder("packs");
+        TestEnvironment.DrawPng(env.Folder("packs", "sub"), "warm glow.png", SKColors.Orange, 40, 20);
+        TestEnvironment.DrawPng(folder, "grunge edge.png", SKColors.DarkGray);
+        File.WriteAllText(Path.Combine(folder, "readme.txt"), "not a picture");
+        var watched = (await env.Library.AddWatchedFolderAsync(folder)).Value!;
+
+        var reported = new List<Asset>();
+        var first = await env.Library.ScanFolderAsync(watched.Id, progress: new SyncProgress<Asset>(reported.Add));
+        var second = await env.Library.ScanFolderAsync(watched.Id);
+
+        Assert.Equal(2, first.Value);
+        Assert.Equal(0, second.Value);
+        Assert.Equal(2, reported.Count);
+        var assets = await env.Library.GetAllAssetsAsync();
+        Assert.Equal(2, assets.Count);
+        var glow = assets.Single(a => a.FileName == "warm glow.png");
+        Assert.Equal(BlendMode.Screen, glow.SuggestedBlendMode);
+        Assert.Equal(BlendMode.Multiply, assets.Single(a => a.FileName == "grunge edge.png").SuggestedBlendMode);
+        Assert.Equal((".png", 40, 20), (glow.FileType, glow.Width, glow.Height));
+        Assert.True(File.Exists(glow.ThumbnailPath));
+        Assert.Equal(2, env.Get<TaggingQueue>().TotalEnqueued);
+        Assert.NotNull((await env.Library.GetWatchedFoldersAsync()).Single().LastScanned);
+    }
+
+    [Fact]
+    public async Task Scan_limit_is_what_the_trial_leaves_so_the_library_stops_at_the_trial_limit()
+    {
+        const int trialLimit = 3;
+        await using var env = await TestEnvironment.CreateAsync();
+        await env.ImportPngsAsync("first", "a.png", "b.png");
+        var folder = env.Folder("second");
+        foreach (var name in new[] { "c.png", "d.png", "e.png" })
+            TestEnvironment.DrawPng(folder, name, SKColors.Green);
+        File.WriteAllBytes(Path.Combine(folder, "clip.mov"), new byte[64]);
+        var watched = (await env.Library.AddWatchedFolderAsync(folder)).Value!;
+
+        // The caller passes the remaining budget, as MainViewModel does: limit - library size.
+        var remaining = trialLimit - (await env.Library.GetAllAssetsAsync()).Count;
+        var capped = await env.Library.ScanFolderAsync(watched.Id, limit: remaining, includeVideos: false);
+        var nothingLeft = await env.Library.ScanFolderAsync(watched.Id, limit: 0, includeVideos: false);
+
+        Assert.Equal(1, capped.Value);
+        Assert.Equal(0, nothingLeft.Value);
+        Assert.Equal(trialLimit, (await env.Library.GetAllAssetsAsync()).Count);
+        // Without a limit the rest comes in; the video stays out when videos are not included.
+        Assert.Equal(2, (await env.Library.ScanFolderAsync(watched.Id, includeVideos: false)).Value);
+        Assert.DoesNotContain(await env.Library.GetAllAssetsAsync(), a => a.FileName == "clip.mov");
+    }
+
+    [Fact]
+    public async Task Watched_folders_are_added_listed_counted_toggled_and_removed_with_or_without_their_assets()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        var kept = await env.ImportPngsAsync("kept", "a.png", "b.png");
+        await env.ImportPngsAsync("dropped", "c.png");
+        var folders = await env.Library.GetWatchedFoldersAsync();
+        var keptFolder = folders.Single(f => f.Path.EndsWith("kept"));
+        var droppedFolder = folders.Single(f => f.Path.EndsWith("dropped"));
+
+        Assert.False((await env.Library.AddWatchedFolderAsync(keptFolder.Path)).IsSuccess);
+        Assert.False((await env.Library.AddWatchedFolderAsync(Path.Combine(env.Dir, "missing"))).IsSuccess);
+        var counts = await env.Library.GetWatchedFolderAssetCountsAsync();
+        Assert.Equal(2, counts[keptFolder.Id]);
+        Assert.Equal(1, counts[droppedFolder.Id]);
+
+        Assert.True((await env.Library.UpdateWatchedFolderAsync(keptFolder.Id, autoImport: false)).IsSuccess);
+        Assert.False((await env.Library.GetWatchedFoldersAsync()).Single(f => f.Id == keptFolder.Id).AutoImport);
+
+        await env.Library.RemoveWatchedFolderAsync(keptFolder.Id);
+        await env.Library.RemoveWatchedFolderAsync(droppedFolder.Id, deleteAssets: true);
+
+        Assert.Empty(await env.Library.GetWatchedFoldersAsync());
+        Assert.Equal(kept.Keys.Order(), (await env.Library.GetAllAssetsAsync()).Select(a => a.FileName).Order());
+    }
+
+    [Fact]
+    public async Task Missing_thumbnails_are_found_set_and_rebuilt_by_a_forced_rescan()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        var assets = await env.ImportPngsAsync("pics", "never.png", "wiped.png", "fine.png");
+        var never = assets["never.png"];
+        var wiped = assets["wiped.png"];
+        await using (var db = env.CreateDb())
+            await db.Assets.Where(a => a.Id == never.Id).ExecuteUpdateAsync(s => s.SetProperty(a => a.ThumbnailPath, (string?)null));
+        File.Delete(wiped.ThumbnailPath!);
+
+        var missing = await env.Library.FindAssetsWithMissingThumbnailsAsync();
+
+        Assert.Equal(new[] { never.Id, wiped.Id }.Order(), missing.Select(m => m.assetId).Order());
+        Assert.Equal(wiped.FilePath, missing.Single(m => m.assetId == wiped.Id).sourcePath);
+
+        Assert.True((await env.Library.SetAssetThumbnailPathAsync(never.Id, assets["fine.png"].ThumbnailPath!)).IsSuccess);
+        var watched = (await env.Library.GetWatchedFoldersAsync()).Single();
+        await env.Library.ScanFolderAsync(watched.Id, forceReprocess: true);
+
+        Assert.True(File.Exists(wiped.ThumbnailPath));
+        Assert.Empty(await env.Library.FindAssetsWithMissingThumbnailsAsync());
+    }
+}
+
+/// <summary>Progress that reports on the calling thread, so the test sees every report before the scan returns.</summary>
+internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
+}
