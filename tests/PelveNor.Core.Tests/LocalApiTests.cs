@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -32,6 +33,8 @@ public sealed class LocalApiTests : IAsyncLifetime
     private string _pinServerUrl = null!;
     private string _inbox = null!;
     private byte[] _png = null!;
+    // What the pin server answers, by path; anything else is 404.
+    private readonly Dictionary<string, (string Type, byte[] Bytes)> _served = new();
     private readonly HttpClient _http = new();
     private readonly List<Asset> _announced = new();
 
@@ -40,6 +43,8 @@ public sealed class LocalApiTests : IAsyncLifetime
         _env = await TestEnvironment.CreateAsync();
         _inbox = Path.Combine(_env.Dir, "inbox");
         _png = File.ReadAllBytes(TestEnvironment.DrawPng(_env.Folder("drawn"), "pin.png", SKColors.OrangeRed));
+        _served["/pin.png"] = ("image/png", _png);
+        _served["/not-an-image.png"] = ("image/png", "<html>sign in</html>"u8.ToArray());
         _import = new ExtensionImportService(
             _env.Get<IDbContextFactory<AppDbContext>>(),
             _env.Get<IThumbnailService>(),
@@ -123,6 +128,24 @@ public sealed class LocalApiTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Import_VideoPin_BecomesFrameGroupCarryingSourceUrl()
+    {
+        _served["/pin.mp4"] = ("video/mp4", MakeClip());
+
+        using var response = await PostImportAsync(Pin("https://pins.example/video", "pin.mp4"));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var id = (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("assetId").GetInt32();
+        await using var db = _env.CreateDb();
+        var frames = await db.Assets.OrderBy(a => a.FrameIndex).ToListAsync();
+        Assert.Equal(3, frames.Count);
+        Assert.Equal(id, frames[0].Id);
+        Assert.All(frames, f => Assert.Equal("https://pins.example/video", f.SourceUrl));
+        Assert.All(frames, f => Assert.NotNull(f.GroupId));
+        lock (_announced) Assert.Equal(3, _announced.Count);
+    }
+
+    [Fact]
     public async Task Import_BadImageUrl_Is422()
     {
         using var missing = await PostImportAsync(Pin("https://pins.example/7", "missing.png"));
@@ -154,6 +177,24 @@ public sealed class LocalApiTests : IAsyncLifetime
         Assert.Equal((HttpStatusCode)422, response.StatusCode);
         await using (var db = _env.CreateDb())
             Assert.Equal(limit, await db.Assets.CountAsync());
+    }
+
+    /// <summary>A 3-frame 16×16 MP4 made with ffmpeg.</summary>
+    private byte[] MakeClip()
+    {
+        var path = Path.Combine(_env.Folder("drawn"), "clip.mp4");
+        var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
+        foreach (var arg in new[]
+                 {
+                     "-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc=size=16x16:rate=3",
+                     "-frames:v", "3", "-pix_fmt", "yuv420p", path,
+                 })
+            psi.ArgumentList.Add(arg);
+        using var ffmpeg = Process.Start(psi)!;
+        var error = ffmpeg.StandardError.ReadToEnd();
+        ffmpeg.WaitForExit();
+        Assert.True(ffmpeg.ExitCode == 0, error);
+        return File.ReadAllBytes(path);
     }
 
     private object Pin(string sourceUrl, string file, string title = "") => new
@@ -190,7 +231,7 @@ public sealed class LocalApiTests : IAsyncLifetime
         }
     }
 
-    /// <summary>Serves /pin.png and a non-image at /not-an-image.png; anything else is 404.</summary>
+    /// <summary>Serves <see cref="_served"/> on a free loopback port.</summary>
     private void StartPinServer()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -208,13 +249,10 @@ public sealed class LocalApiTests : IAsyncLifetime
                 HttpListenerContext ctx;
                 try { ctx = await _pinServer.GetContextAsync(); }
                 catch (Exception) { return; }
-                var (status, type, bytes) = ctx.Request.Url!.AbsolutePath switch
-                {
-                    "/pin.png" => (200, "image/png", _png),
-                    "/not-an-image.png" => (200, "image/png", "<html>sign in</html>"u8.ToArray()),
-                    _ => (404, "text/plain", "not found"u8.ToArray()),
-                };
-                ctx.Response.StatusCode = status;
+                var (type, bytes) = _served.TryGetValue(ctx.Request.Url!.AbsolutePath, out var found)
+                    ? found
+                    : ("text/plain", "not found"u8.ToArray());
+                ctx.Response.StatusCode = found.Bytes != null ? 200 : 404;
                 ctx.Response.ContentType = type;
                 await ctx.Response.OutputStream.WriteAsync(bytes);
                 ctx.Response.Close();

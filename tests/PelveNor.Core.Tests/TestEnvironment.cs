@@ -138,9 +138,10 @@ public sealed class TestEnvironment : IAsyncDisposable
         // Disposing stops the tagging queue and the CLIP sessions before their files go.
         await Services.DisposeAsync();
         SqliteConnection.ClearAllPools();
-        // The tagging queue writes its pending rows from a background task that may still be
-        // finishing, so a folder that comes back or won't go is tried again briefly.
-        for (var attempt = 0; attempt < 5 && Directory.Exists(Dir); attempt++)
+        // Background work (the tagging queue writing its pending rows, a thumbnail being saved)
+        // may still be finishing and bring files back, so the folder is tried again for up to
+        // about three seconds.
+        for (var attempt = 0; attempt < 30 && Directory.Exists(Dir); attempt++)
         {
             if (attempt > 0) await Task.Delay(100);
             DeleteFolder(Dir);

@@ -13,8 +13,7 @@ public enum TagCategory
     Pack,       // which pack this asset came from
     Custom,
     Cc0,        // public-domain licence marker; kept when unused tags are purged
-    Format,     // file format and resolution tags (PNG, Video, 1080p, 16:9)
-    Primary     // category of tags the user creates by hand (Create Tag dialog)
+    Format      // file format and resolution tags (PNG, Video, 1080p, 16:9)
 }
 
 public enum TagSource

@@ -57,7 +57,6 @@ public partial class LibraryService : ILibraryService
                     {
                         progress?.Report(asset);
                     }
-                    _taggingQueue?.EnqueueMany(assets.Select(a => a.Id));
                 }
             }
             catch (OperationCanceledException)

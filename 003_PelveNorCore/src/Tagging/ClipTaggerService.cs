@@ -655,8 +655,15 @@ namespace PelveNor.Core.Tagging
         public void Dispose()
         {
             // Caches and the init flag are not reset here.
-            _visualSession?.Dispose();
-            _textSession?.Dispose();
+            // Under the init lock, so a queue worker unloading the models at the same moment (the
+            // queue goes idle as the app exits) cannot free the same native sessions twice.
+            lock (_initLock)
+            {
+                _visualSession?.Dispose();
+                _textSession?.Dispose();
+                _visualSession = null;
+                _textSession = null;
+            }
         }
     }
 }

@@ -11,7 +11,7 @@ using PelveNor.Core.Data;
 namespace PelveNor.Core.Migrations
 {
     [DbContext(typeof(AppDbContext))]
-    [Migration("20261213154511_InitialCreate")]
+    [Migration("20261213155212_InitialCreate")]
     partial class InitialCreate
     {
         /// <inheritdoc />
