@@ -22,6 +22,8 @@ public partial class MainWindow : Window
     private const string LibraryDragFormat = "PelveNor.Library";
 
     private Point? _dragStart;
+    /// <summary>A plain press inside a multi-selection, applied on release if no drag started.</summary>
+    private AssetViewModel? _pendingPlainClick;
     private bool _libraryDragged;
 
     public MainWindow()
@@ -105,8 +107,12 @@ public partial class MainWindow : Window
         }
         var ctrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
         var shift = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
-        // A press on a tile already in a multi-selection keeps the selection, so it can be dragged.
-        if (!(asset.IsSelected && !ctrl && !shift && Vm.SelectedAssets.Count > 1))
+        // A press on a tile already in a multi-selection keeps the selection, so it can be dragged;
+        // released without a drag, it selects just that tile.
+        _pendingPlainClick = null;
+        if (asset.IsSelected && !ctrl && !shift && Vm.SelectedAssets.Count > 1)
+            _pendingPlainClick = asset;
+        else
             Vm.SelectAsset(asset, ctrl, shift);
         _dragStart = e.GetPosition(this);
     }
@@ -143,7 +149,13 @@ public partial class MainWindow : Window
         DragDrop.DoDragDrop((DependencyObject)sender, data, DragDropEffects.Copy);
     }
 
-    private void OnGridMouseUp(object sender, MouseButtonEventArgs e) => _dragStart = null;
+    private void OnGridMouseUp(object sender, MouseButtonEventArgs e)
+    {
+        if (_pendingPlainClick != null && _dragStart != null)
+            Vm.SelectAsset(_pendingPlainClick, ctrl: false, shift: false);
+        _pendingPlainClick = null;
+        _dragStart = null;
+    }
 
     private void OnGroupTileMouseDown(object sender, MouseButtonEventArgs e)
     {

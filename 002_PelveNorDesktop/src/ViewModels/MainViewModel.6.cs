@@ -238,7 +238,12 @@ public partial class MainViewModel : ObservableObject
             // An asset that is not in any group gets no cover change and shows no message.
             if (assetEntity != null && assetEntity.GroupId.HasValue)
             {
-                await _libraryService.SetGroupCoverAsync(assetEntity.GroupId.Value, asset.Id);
+                var result = await _libraryService.SetGroupCoverAsync(assetEntity.GroupId.Value, asset.Id);
+                if (!result.IsSuccess)
+                {
+                    StatusText = result.Error ?? Strings.SomethingWentWrong;
+                    return;
+                }
 
                 // Only a group that is already loaded in Groups gets its thumbnail updated on
                 // screen.

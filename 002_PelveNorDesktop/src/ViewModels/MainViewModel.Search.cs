@@ -39,6 +39,8 @@ public partial class MainViewModel
 
     partial void OnSelectedGroupChanged(AssetGroupViewModel? value) => _ = SearchAsync();
 
+    partial void OnSearchedQueryChanged(string? value) => OnPropertyChanged(nameof(CanSearch));
+
     partial void OnSimilarToAssetNameChanged(string? value)
     {
         if (value == null) _similarToAssetId = null;
@@ -314,12 +316,7 @@ public partial class MainViewModel
     {
         asset ??= SelectedAsset;
         if (asset == null) return;
-        if (!RequireLicense("AI Search", "Find visually similar assets with the CLIP model.")) return;
-        if (!CanUseAiSearch)
-        {
-            StatusText = Strings.StatusClipModelNeedsDownload;
-            return;
-        }
+        if (!EnsureAiSearchReady("Find visually similar assets with the CLIP model.")) return;
         _similarToAssetId = asset.Id;
         SimilarToAssetName = asset.FileName;
         await SearchAsync();
@@ -332,17 +329,23 @@ public partial class MainViewModel
     [RelayCommand]
     private void ToggleAiSearch()
     {
-        if (!AiSearchEnabled)
-        {
-            if (!RequireLicense("AI Search", "Search your library by describing what you want to see.")) return;
-            OnPropertyChanged(nameof(CanUseAiSearch));
-            if (!CanUseAiSearch)
-            {
-                StatusText = Strings.StatusClipModelNeedsDownload;
-                return;
-            }
-        }
+        if (!AiSearchEnabled && !EnsureAiSearchReady("Search your library by describing what you want to see."))
+            return;
         AiSearchEnabled = !AiSearchEnabled;
+    }
+
+    /// <summary>
+    /// AI and similar search need the licence and the CLIP models: the upgrade prompt asks for the
+    /// first, and a missing model set is offered for download.
+    /// </summary>
+    private bool EnsureAiSearchReady(string description)
+    {
+        if (!RequireLicense("AI Search", description)) return false;
+        if (!CanUseAiSearch && Dialogs.ConfirmDialog.Ask(System.Windows.Application.Current.MainWindow,
+                Strings.DownloadAIModelsQuestion, Strings.DownloadAIModelsMsg, Strings.Download, Strings.Cancel))
+            DownloadModels();
+        OnPropertyChanged(nameof(CanUseAiSearch));
+        return CanUseAiSearch;
     }
 
     /// <summary>
