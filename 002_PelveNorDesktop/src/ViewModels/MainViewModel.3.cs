@@ -42,7 +42,7 @@ public partial class MainViewModel : ObservableObject
             // An extracted MOV frame is a temporary file, so it is always embedded and never
             // linked, whatever the linked-placement setting says.
             bool linked = PhotoshopPlaceLinked && !asset.IsMovFrame;
-            var result = await _psBridge.PlaceAssetAsync(path, asset.SuggestedBlendMode, createGroup: true, placeLinked: linked);
+            var result = await _psBridge.PlaceAssetAsync(path, asset.SuggestedBlendMode, autoScale: true, linked: linked);
             if (result.IsSuccess)
             {
                 // The database is updated before the in-memory counter, so when the increment call
@@ -496,6 +496,8 @@ public partial class MainViewModel : ObservableObject
                     SelectedAsset = null;
                 SelectedCount = SelectedAssets.Count;
                 await LoadGroupsAsync();
+                _libraryAssetCount -= delResult.Value;
+                UpdateTrialWarning();
                 StatusText = string.Format(Locale.Strings.StatusDeletedDuplicates, delResult.Value);
             }
             else
@@ -561,9 +563,19 @@ public partial class MainViewModel : ObservableObject
     {
         var dialog = new Dialogs.WatchedFoldersDialog(_libraryService)
         {
+            // With the licence service the dialog imports a folder it adds, within the trial.
+            License = _licenseService,
             Owner = System.Windows.Application.Current.MainWindow
         };
         dialog.ShowDialog();
+        // Folders added or removed change the library itself, so the tags, the groups and the
+        // trial count follow before the grid does.
+        if (dialog.FoldersChanged)
+        {
+            _libraryAssetCountLoaded = false;
+            await LoadTagsAsync();
+            await LoadGroupsAsync();
+        }
         if (dialog.FoldersChanged)
             await SearchAsync();
     }

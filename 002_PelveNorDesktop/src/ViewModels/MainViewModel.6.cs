@@ -197,6 +197,7 @@ public partial class MainViewModel : ObservableObject
                 : string.Format(Strings.StatusGroupDeleted, group.Name);
             if (choice == 2)
             {
+                _libraryAssetCount -= result.Value;
                 await LoadTagsAsync();
                 await LoadCollectionsAsync();
             }

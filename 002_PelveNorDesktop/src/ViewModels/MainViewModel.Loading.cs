@@ -13,9 +13,11 @@ public partial class MainViewModel
 
     /// <summary>
     /// Assets in the whole library, for the trial limit; the grid holds only what the filters
-    /// let through, so its count can't be used. Refreshed by CountLibraryAssetsAsync.
+    /// let through, so its count can't be used. CountLibraryAssetsAsync sets it; imports and
+    /// deletes move it on in between.
     /// </summary>
     private int _libraryAssetCount;
+    private bool _libraryAssetCountLoaded;
 
     /// <summary>Reloads the tag list with counts; ticked tag filters stay ticked.</summary>
     private async Task LoadTagsAsync()
@@ -216,6 +218,7 @@ public partial class MainViewModel
     private async Task<int> CountLibraryAssetsAsync()
     {
         _libraryAssetCount = (await _libraryService.GetAllAssetsAsync()).Count;
+        _libraryAssetCountLoaded = true;
         return _libraryAssetCount;
     }
 }

@@ -109,7 +109,8 @@ public partial class MainViewModel
                     .ToList();
             }
 
-            if (!_licenseService.IsLicensed)
+            // Counted once; imports and deletes keep the count current from then on.
+            if (!_licenseService.IsLicensed && !_libraryAssetCountLoaded)
             {
                 await CountLibraryAssetsAsync();
                 ct.ThrowIfCancellationRequested();
