@@ -657,8 +657,13 @@ namespace PelveNor.Core.Tagging
             // Caches and the init flag are not reset here.
             // Under the init lock, so a queue worker unloading the models at the same moment (the
             // queue goes idle as the app exits) cannot free the same native sessions twice.
-            _visualSession?.Dispose();
-            _textSession?.Dispose();
+            lock (_initLock)
+            {
+                _visualSession?.Dispose();
+                _textSession?.Dispose();
+                _visualSession = null;
+                _textSession = null;
+            }
         }
     }
 }
