@@ -400,9 +400,10 @@ public partial class App : Application
         _serviceProvider?.GetService<UpdateService>()?.Dispose();
         _serviceProvider?.GetService<PhotoshopBridgeService>()?.Dispose();
         _serviceProvider?.GetService<LocalApiService>()?.Dispose();
-        _serviceProvider?.GetService<TaggingLogger>()?.Dispose();
         _serviceProvider?.GetService<TaggingQueue>()?.Dispose();
         _serviceProvider?.GetService<ClipTaggerService>()?.Dispose();
+        // The logger goes after the queue and CLIP, whose last writes would otherwise throw.
+        _serviceProvider?.GetService<TaggingLogger>()?.Dispose();
         _serviceProvider?.Dispose();
 
         // Clean up full-resolution video frame cache

@@ -73,20 +73,49 @@ public class LibraryServiceTests
         var folder = env.Folder("second");
         foreach (var name in new[] { "c.png", "d.png", "e.png" })
             TestEnvironment.DrawPng(folder, name, SKColors.Green);
-        File.WriteAllBytes(Path.Combine(folder, "clip.mov"), new byte[64]);
         var watched = (await env.Library.AddWatchedFolderAsync(folder)).Value!;
 
         // The caller passes the remaining budget, as MainViewModel does: limit - library size.
         var remaining = trialLimit - (await env.Library.GetAllAssetsAsync()).Count;
-        var capped = await env.Library.ScanFolderAsync(watched.Id, limit: remaining, includeVideos: false);
-        var nothingLeft = await env.Library.ScanFolderAsync(watched.Id, limit: 0, includeVideos: false);
+        var capped = await env.Library.ScanFolderAsync(watched.Id, limit: remaining);
+        var nothingLeft = await env.Library.ScanFolderAsync(watched.Id, limit: 0);
 
         Assert.Equal(1, capped.Value);
         Assert.Equal(0, nothingLeft.Value);
         Assert.Equal(trialLimit, (await env.Library.GetAllAssetsAsync()).Count);
-        // Without a limit the rest comes in; the video stays out when videos are not included.
-        Assert.Equal(2, (await env.Library.ScanFolderAsync(watched.Id, includeVideos: false)).Value);
-        Assert.DoesNotContain(await env.Library.GetAllAssetsAsync(), a => a.FileName == "clip.mov");
+        // Without a limit the rest comes in.
+        Assert.Equal(2, (await env.Library.ScanFolderAsync(watched.Id)).Value);
+    }
+
+    [Fact]
+    public async Task Scan_leaves_videos_out_when_asked_and_joins_them_as_one_sealed_frame_group_within_the_limit()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        var folder = env.Folder("mixed");
+        TestEnvironment.DrawPng(folder, "dust.png", SKColors.Gray);
+        var clip = TestEnvironment.MakeClip(folder, "leak.mov"); // 10 frames
+        var watched = (await env.Library.AddWatchedFolderAsync(folder)).Value!;
+
+        var stills = await env.Library.ScanFolderAsync(watched.Id, includeVideos: false);
+
+        Assert.Equal(1, stills.Value);
+        Assert.Equal("dust.png", (await env.Library.GetAllAssetsAsync()).Single().FileName);
+
+        // The trial cap counts frames: a limit of 3 takes 3 of the video's 10.
+        var reported = new List<Asset>();
+        var capped = await env.Library.ScanFolderAsync(watched.Id, progress: new SyncProgress<Asset>(reported.Add), limit: 3);
+
+        Assert.Equal(3, capped.Value);
+        Assert.Equal(3, reported.Count);
+        await using (var db = env.CreateDb())
+        {
+            var group = await db.AssetGroups.Include(g => g.Assets).SingleAsync();
+            Assert.Equal(clip, group.SourceMovPath);
+            Assert.Equal(reported.Select(a => a.Id).Order(), group.Assets.Select(a => a.Id).Order());
+        }
+        Assert.False((await env.Library.RemoveAssetsFromGroupAsync(reported.Select(a => a.Id))).IsSuccess);
+        // The video counts as imported, so a rescan leaves it alone.
+        Assert.Equal(0, (await env.Library.ScanFolderAsync(watched.Id)).Value);
     }
 
     [Fact]
@@ -138,10 +167,4 @@ public class LibraryServiceTests
         Assert.True(File.Exists(wiped.ThumbnailPath));
         Assert.Empty(await env.Library.FindAssetsWithMissingThumbnailsAsync());
     }
-}
-
-/// <summary>Progress that reports on the calling thread, so the test sees every report before the scan returns.</summary>
-internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
-{
-    public void Report(T value) => report(value);
 }

@@ -73,6 +73,22 @@ public sealed class LicenseServiceTests : IDisposable
         AssertTrial(service);
     }
 
+    [Fact]
+    public async Task Clear_RemovesSavedKey_AndReportsNotActivated()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(KeyPath)!);
+        File.WriteAllText(KeyPath, "PNOR-1234-5678-9ABC");
+        var service = new LicenseService($"http://127.0.0.1:{FreePort()}/", KeyPath);
+        var reported = new List<LicenseStatus>();
+        service.LicenseStatusChanged += (_, s) => reported.Add(s);
+
+        await service.ClearAsync();
+
+        Assert.False(File.Exists(KeyPath));
+        Assert.Equal(LicenseStatus.NotActivated, Assert.Single(reported));
+        AssertTrial(service);
+    }
+
     // A server's "Valid" is not taken on trust: the facts it returns must fit a paid licence for this machine.
     [Theory]
     [InlineData("Pro", "2000-01-01T00:00:00Z", true, LicenseStatus.Expired)]

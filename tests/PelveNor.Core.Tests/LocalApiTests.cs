@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -130,7 +129,9 @@ public sealed class LocalApiTests : IAsyncLifetime
     [Fact]
     public async Task Import_VideoPin_BecomesFrameGroupCarryingSourceUrl()
     {
-        _served["/pin.mp4"] = ("video/mp4", MakeClip());
+        // 3 frames; their previews go to the test process's app-data folder, deleted at its exit.
+        var clip = TestEnvironment.MakeClip(_env.Folder("drawn"), "clip.mp4", "testsrc=size=16x16:rate=3:duration=1");
+        _served["/pin.mp4"] = ("video/mp4", File.ReadAllBytes(clip));
 
         using var response = await PostImportAsync(Pin("https://pins.example/video", "pin.mp4"));
 
@@ -177,24 +178,6 @@ public sealed class LocalApiTests : IAsyncLifetime
         Assert.Equal((HttpStatusCode)422, response.StatusCode);
         await using (var db = _env.CreateDb())
             Assert.Equal(limit, await db.Assets.CountAsync());
-    }
-
-    /// <summary>A 3-frame 16×16 MP4 made with ffmpeg.</summary>
-    private byte[] MakeClip()
-    {
-        var path = Path.Combine(_env.Folder("drawn"), "clip.mp4");
-        var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var arg in new[]
-                 {
-                     "-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc=size=16x16:rate=3",
-                     "-frames:v", "3", "-pix_fmt", "yuv420p", path,
-                 })
-            psi.ArgumentList.Add(arg);
-        using var ffmpeg = Process.Start(psi)!;
-        var error = ffmpeg.StandardError.ReadToEnd();
-        ffmpeg.WaitForExit();
-        Assert.True(ffmpeg.ExitCode == 0, error);
-        return File.ReadAllBytes(path);
     }
 
     private object Pin(string sourceUrl, string file, string title = "") => new

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Microsoft.EntityFrameworkCore;
 using PelveNor.Core.Models;
 using PelveNor.Core.Services;
@@ -14,34 +13,13 @@ public class MovImportTests
     /// pixels tell which frame it is. Wider than the 1024 px previews, so a full-size frame and a
     /// preview differ. Stored losslessly (PNG in MOV), so the grey survives exactly.
     /// </summary>
-    private static string MakeClip(string folder, string fileName)
-    {
-        var path = Path.Combine(folder, fileName);
-        var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var a in new[]
-        {
-            "-v", "error", "-nostdin", "-y", "-f", "lavfi",
-            "-i", "color=c=black:s=1040x8:r=10:d=1,format=rgb24,geq=r=N*20:g=N*20:b=N*20",
-            "-c:v", "png", path,
-        }) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var err = p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, err);
-        return path;
-    }
+    private static string MakeClip(string folder, string fileName) => TestEnvironment.MakeClip(
+        folder, fileName, "color=c=black:s=1040x8:r=10:d=1,format=rgb24,geq=r=N*20:g=N*20:b=N*20", "-c:v", "png");
 
     private static byte GreyAt(string pngPath)
     {
         using var bitmap = SKBitmap.Decode(pngPath);
         return bitmap.GetPixel(2, 2).Red;
-    }
-
-    // Reports synchronously, unlike Progress<T>, so the list is complete when the call returns.
-    private sealed class ListProgress : IProgress<Asset>
-    {
-        public List<Asset> Reported { get; } = new();
-        public void Report(Asset value) => Reported.Add(value);
     }
 
     [Fact]
@@ -50,63 +28,54 @@ public class MovImportTests
         await using var env = await TestEnvironment.CreateAsync();
         var clip = MakeClip(env.Folder("videos"), "smoke clip.mov");
         var mov = env.Get<MovImportService>();
-        var progress = new ListProgress();
+        var reported = new List<Asset>();
 
-        var result = await mov.ImportMovAsync(clip, 4, progress, CancellationToken.None);
-        string? previewDir = null;
-        try
+        var result = await mov.ImportMovAsync(clip, 4, new SyncProgress<Asset>(reported.Add), CancellationToken.None);
+
+        Assert.True(result.IsSuccess, result.Error);
+        var assets = result.Value!.Assets;
+        // Cap 4 over 10 frames: every 3rd frame.
+        Assert.Equal(new int?[] { 0, 3, 6, 9 }, assets.Select(a => a.FrameIndex));
+        Assert.Equal(assets.Select(a => a.Id), reported.Select(a => a.Id));
+
+        await using (var db = env.CreateDb())
         {
-            Assert.True(result.IsSuccess, result.Error);
-            var assets = result.Value!.Assets;
-            previewDir = Path.GetDirectoryName(assets[0].FilePath);
-            // Cap 4 over 10 frames: every 3rd frame.
-            Assert.Equal(new int?[] { 0, 3, 6, 9 }, assets.Select(a => a.FrameIndex));
-            Assert.Equal(assets.Select(a => a.Id), progress.Reported.Select(a => a.Id));
-
-            await using (var db = env.CreateDb())
+            var group = await db.AssetGroups.Include(g => g.Assets).SingleAsync();
+            Assert.Equal(clip, group.SourceMovPath);
+            Assert.Equal(4, group.Assets.Count);
+            foreach (var a in group.Assets)
             {
-                var group = await db.AssetGroups.Include(g => g.Assets).SingleAsync();
-                Assert.Equal(clip, group.SourceMovPath);
-                Assert.Equal(4, group.Assets.Count);
-                foreach (var a in group.Assets)
-                {
-                    Assert.Equal(clip, a.SourceMovPath);
-                    Assert.True(File.Exists(a.ThumbnailPath), a.ThumbnailPath);
-                    // The preview is the asset's file, scaled down; the asset keeps the video's size.
-                    using var codec = SKCodec.Create(a.FilePath);
-                    Assert.Equal(1024, codec.Info.Width);
-                    Assert.Equal((1040, 8), (a.Width, a.Height));
-                    Assert.Equal(a.FrameIndex!.Value * 20, GreyAt(a.FilePath));
-                }
-            }
-
-            // Frames of a video group can't be taken out of it.
-            Assert.False((await env.Library.RemoveAssetsFromGroupAsync(assets.Select(a => a.Id))).IsSuccess);
-
-            // The queue writes its pending rows in the background.
-            var ids = assets.Select(a => a.Id).ToHashSet();
-            var pending = 0;
-            for (var i = 0; i < 50 && pending < ids.Count; i++)
-            {
-                await Task.Delay(100);
-                await using var db = env.CreateDb();
-                pending = await db.PendingTaggings.CountAsync(p => ids.Contains(p.AssetId));
-            }
-            Assert.Equal(ids.Count, pending);
-
-            var again = await mov.ImportMovAsync(clip, 4, null, CancellationToken.None);
-            Assert.True(again.IsSuccess, again.Error);
-            Assert.Empty(again.Value!.Assets);
-            await using (var db = env.CreateDb())
-            {
-                Assert.Equal(1, await db.AssetGroups.CountAsync());
-                Assert.Equal(4, await db.Assets.CountAsync());
+                Assert.Equal(clip, a.SourceMovPath);
+                Assert.True(File.Exists(a.ThumbnailPath), a.ThumbnailPath);
+                // The preview is the asset's file, scaled down; the asset keeps the video's size.
+                using var codec = SKCodec.Create(a.FilePath);
+                Assert.Equal(1024, codec.Info.Width);
+                Assert.Equal((1040, 8), (a.Width, a.Height));
+                Assert.Equal(a.FrameIndex!.Value * 20, GreyAt(a.FilePath));
             }
         }
-        finally
+
+        // Frames of a video group can't be taken out of it.
+        Assert.False((await env.Library.RemoveAssetsFromGroupAsync(assets.Select(a => a.Id))).IsSuccess);
+
+        // The queue writes its pending rows in the background.
+        var ids = assets.Select(a => a.Id).ToHashSet();
+        var pending = 0;
+        for (var i = 0; i < 50 && pending < ids.Count; i++)
         {
-            // Previews live in the shared test app-data folder, not in the environment's folder.
-            if (previewDir != null) Directory.Delete(previewDir, true);
+            await Task.Delay(100);
+            await using var db = env.CreateDb();
+            pending = await db.PendingTaggings.CountAsync(p => ids.Contains(p.AssetId));
+        }
+        Assert.Equal(ids.Count, pending);
+
+        var again = await mov.ImportMovAsync(clip, 4, null, CancellationToken.None);
+        Assert.True(again.IsSuccess, again.Error);
+        Assert.Empty(again.Value!.Assets);
+        await using (var db = env.CreateDb())
+        {
+            Assert.Equal(1, await db.AssetGroups.CountAsync());
+            Assert.Equal(4, await db.Assets.CountAsync());
         }
     }
 

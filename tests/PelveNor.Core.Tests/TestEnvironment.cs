@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -7,6 +8,7 @@ using PelveNor.Core.Services;
 using PelveNor.Core.Tagging;
 using PelveNor.Licensing.Client;
 using SkiaSharp;
+using Xunit;
 
 namespace PelveNor.Core.Tests;
 
@@ -20,16 +22,16 @@ public sealed class TestEnvironment : IAsyncDisposable
     /// <summary>
     /// Where code that reads ApplicationData (MOV frames, the default thumbnail and CLIP folders,
     /// the licence file) writes during tests: off Windows it follows XDG_CONFIG_HOME, which is
-    /// pointed here once for the whole test run so no test touches the user's folders. One fixed
-    /// folder, so repeated runs don't pile up new ones.
+    /// pointed here once for the whole test run so no test touches the user's folders. A new
+    /// folder per test process, deleted when the process ends, so runs side by side keep apart.
     /// </summary>
     public static string AppDataRoot { get; }
 
     static TestEnvironment()
     {
-        AppDataRoot = Path.Combine(Path.GetTempPath(), "pelvenor-tests-appdata");
-        Directory.CreateDirectory(AppDataRoot);
+        AppDataRoot = Directory.CreateTempSubdirectory("pelvenor-tests-appdata-").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppDataRoot);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => DeleteFolder(AppDataRoot);
     }
 
     public string Dir { get; } = Directory.CreateTempSubdirectory("pelvenor-lib-").FullName;
@@ -118,6 +120,29 @@ public sealed class TestEnvironment : IAsyncDisposable
     }
 
     /// <summary>
+    /// Makes a clip with ffmpeg from a lavfi <paramref name="source"/> (by default a 10-frame
+    /// 16×16 test pattern) and returns its path; the container follows the file's extension.
+    /// <paramref name="codecArgs"/> pick the encoding, by default 4:2:0 that every player reads.
+    /// </summary>
+    public static string MakeClip(string folder, string fileName,
+        string source = "testsrc=size=16x16:rate=10:duration=1", params string[] codecArgs)
+    {
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, fileName);
+        var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
+        foreach (var arg in new[] { "-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", source })
+            psi.ArgumentList.Add(arg);
+        foreach (var arg in codecArgs.Length > 0 ? codecArgs : ["-pix_fmt", "yuv420p"])
+            psi.ArgumentList.Add(arg);
+        psi.ArgumentList.Add(path);
+        using var ffmpeg = Process.Start(psi)!;
+        var error = ffmpeg.StandardError.ReadToEnd();
+        ffmpeg.WaitForExit();
+        Assert.True(ffmpeg.ExitCode == 0, error);
+        return path;
+    }
+
+    /// <summary>
     /// Draws the named PNGs into a new folder under Dir, adds it as a watched folder, scans it
     /// through the library and returns the imported assets by file name.
     /// </summary>
@@ -154,4 +179,10 @@ public sealed class TestEnvironment : IAsyncDisposable
         catch (IOException) { /* a file still held open stays in the temp folder */ }
         catch (UnauthorizedAccessException) { }
     }
+}
+
+/// <summary>Progress that reports on the calling thread, so the test sees every report before the call returns.</summary>
+internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
 }

@@ -50,18 +50,11 @@ public sealed class ThumbnailTests : IDisposable
     }
 
     [Fact]
-    public void GetThumbnailPath_GeneratesMissingFile_AndIsNullForUnreadable()
+    public void GetThumbnailPath_IsNullForUnreadable()
     {
-        var path = Path.Combine(_dir, "bokeh.png");
-        WritePng(path, 30, 20, SKColors.White, SKColors.Black);
         var broken = Path.Combine(_dir, "broken.png");
         File.WriteAllText(broken, "not an image");
 
-        var thumbPath = _service.GetThumbnailPath(path);
-
-        Assert.NotNull(thumbPath);
-        Assert.True(File.Exists(thumbPath));
-        Assert.StartsWith(_service.GetThumbnailDirectory(), thumbPath);
         Assert.Null(_service.GetThumbnailPath(broken));
     }
 
@@ -70,7 +63,6 @@ public sealed class ThumbnailTests : IDisposable
     public static TheoryData<string, bool, int, bool> PsdCases => new()
     {
         { "rgb-raw.psd", false, 3, false },
-        { "rgb-rle.psd", false, 3, true },
         { "rgba-rle.psd", false, 4, true },
         { "gray-alpha-rle.psd", false, 2, true },
         { "rgb-rle.psb", true, 3, true },

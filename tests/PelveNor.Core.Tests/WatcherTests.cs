@@ -13,13 +13,19 @@ public sealed class WatcherTests : IAsyncLifetime
     private TestEnvironment _env = null!;
     private WatcherService _watcher = null!;
     private string _watched = null!;
+    private int _watchedId;
+    // Folder Ids in the order FolderImported reported them.
+    private readonly List<int> _imported = new();
 
     public async Task InitializeAsync()
     {
         _env = await TestEnvironment.CreateAsync();
         _watched = _env.Folder("watched");
-        Assert.True((await _env.Library.AddWatchedFolderAsync(_watched, autoImport: true)).IsSuccess);
+        var added = await _env.Library.AddWatchedFolderAsync(_watched, autoImport: true);
+        Assert.True(added.IsSuccess, added.Error);
+        _watchedId = added.Value!.Id;
         _watcher = new WatcherService(_env.Library, _env.Get<ILicenseService>());
+        _watcher.FolderImported += id => { lock (_imported) _imported.Add(id); };
         await _watcher.StartAutoImportAsync();
     }
 
@@ -30,15 +36,35 @@ public sealed class WatcherTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task FileCopiedIntoAutoImportFolder_BecomesAsset()
+    public async Task FileCopiedIntoAutoImportFolder_BecomesAsset_AndFolderImportedIsRaised()
     {
         var source = TestEnvironment.DrawPng(_env.Folder("elsewhere"), "dust_01.png", SKColors.Gray);
 
         File.Copy(source, Path.Combine(_watched, "dust_01.png"));
 
-        await WaitForAssetCountAsync(1);
+        await WaitForImportedAsync(_watchedId);
         await using var db = _env.CreateDb();
         Assert.Equal(Path.Combine(_watched, "dust_01.png"), (await db.Assets.SingleAsync()).FilePath);
+    }
+
+    [Fact]
+    public async Task Resync_StartsFoldersSwitchedOn_AndStopsFoldersSwitchedOff()
+    {
+        var other = _env.Folder("other");
+        var otherId = (await _env.Library.AddWatchedFolderAsync(other, autoImport: true)).Value!.Id;
+        Assert.True((await _env.Library.UpdateWatchedFolderAsync(_watchedId, autoImport: false)).IsSuccess);
+
+        await _watcher.StartAutoImportAsync();
+        var source = _env.Folder("elsewhere");
+        File.Copy(TestEnvironment.DrawPng(source, "off.png", SKColors.Red), Path.Combine(_watched, "off.png"));
+        File.Copy(TestEnvironment.DrawPng(source, "on.png", SKColors.Blue), Path.Combine(other, "on.png"));
+
+        await WaitForImportedAsync(otherId);
+        // Events of both copies came at once, so a rescan of the switched-off folder would follow now.
+        await AssertAssetCountStaysAsync(1);
+        await using var db = _env.CreateDb();
+        Assert.Equal("on.png", (await db.Assets.SingleAsync()).FileName);
+        lock (_imported) Assert.DoesNotContain(_watchedId, _imported);
     }
 
     [Fact]
@@ -58,22 +84,34 @@ public sealed class WatcherTests : IAsyncLifetime
         File.Copy(TestEnvironment.DrawPng(folder, "a.png", SKColors.Red), Path.Combine(_watched, "a.png"));
         File.Copy(TestEnvironment.DrawPng(folder, "b.png", SKColors.Blue), Path.Combine(_watched, "b.png"));
 
-        await WaitForAssetCountAsync(limit);
-        // Long enough for any later rescan the events could start to have run.
-        await Task.Delay(TimeSpan.FromSeconds(2));
-        await using (var db = _env.CreateDb())
-            Assert.Equal(limit, await db.Assets.CountAsync());
+        await WaitForImportedAsync(_watchedId);
+        await AssertAssetCountStaysAsync(limit);
     }
 
-    private async Task WaitForAssetCountAsync(int count)
+    private async Task WaitForImportedAsync(int folderId)
     {
         var deadline = DateTime.UtcNow.AddSeconds(15);
         while (true)
         {
-            await using (var db = _env.CreateDb())
-                if (await db.Assets.CountAsync() >= count) return;
-            Assert.True(DateTime.UtcNow < deadline, $"fewer than {count} assets");
-            await Task.Delay(100);
+            lock (_imported)
+                if (_imported.Contains(folderId)) return;
+            Assert.True(DateTime.UtcNow < deadline, $"folder {folderId} imported nothing");
+            await Task.Delay(50);
         }
+    }
+
+    /// <summary>
+    /// Fails as soon as the library holds more than <paramref name="count"/> assets, watching for a
+    /// little longer than the watcher's quiet period: any rescan the copies started has run by then.
+    /// </summary>
+    private async Task AssertAssetCountStaysAsync(int count)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(1.5);
+        do
+        {
+            await using (var db = _env.CreateDb())
+                Assert.Equal(count, await db.Assets.CountAsync());
+            await Task.Delay(100);
+        } while (DateTime.UtcNow < deadline);
     }
 }

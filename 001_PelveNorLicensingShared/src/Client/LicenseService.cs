@@ -139,10 +139,18 @@ public sealed class LicenseService : ILicenseService
     public async Task ClearAsync()
     {
         _payload = null;
-        await Task.Run(() =>
+        try
         {
-            if (File.Exists(_licenseFilePath)) File.Delete(_licenseFilePath);
-        });
+            await Task.Run(() =>
+            {
+                if (File.Exists(_licenseFilePath)) File.Delete(_licenseFilePath);
+            });
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // This session is in the trial either way; a key file that could not be removed is
+            // sent to the server again at the next start, which decides whether it still holds.
+        }
         LicenseStatusChanged?.Invoke(this, LicenseStatus.NotActivated);
     }
 

@@ -15,8 +15,7 @@ public partial class ColorPickerDialog : Window
     // The tag palette of CreateTagDialog first, then darker and neutral shades.
     private static readonly string[] PaletteColors =
     [
-        "#F38BA8", "#FAB387", "#F9E2AF", "#A6E3A1", "#94E2D5", "#89B4FA",
-        "#B4BEFE", "#CBA6F7", "#F5C2E7", "#EBA0AC", "#74C7EC", "#A6ADC8",
+        .. CreateTagDialog.PaletteColors,
         "#D20F39", "#FE640B", "#DF8E1D", "#40A02B", "#179299", "#1E66F5",
         "#7287FD", "#8839EF", "#EA76CB", "#585B70", "#FFFFFF", "#11111B"
     ];

@@ -12,7 +12,7 @@ public partial class CreateTagDialog : Window
     /// Each entry must parse with ColorConverter; the hex string is kept in the swatch Tag and
     /// becomes the selected colour.
     /// </summary>
-    private static readonly string[] PaletteColors =
+    internal static readonly string[] PaletteColors =
     [
         "#F38BA8", "#FAB387", "#F9E2AF", "#A6E3A1", "#94E2D5", "#89B4FA",
         "#B4BEFE", "#CBA6F7", "#F5C2E7", "#EBA0AC",

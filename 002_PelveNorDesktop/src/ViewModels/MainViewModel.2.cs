@@ -101,6 +101,7 @@ public partial class MainViewModel : ObservableObject
     private readonly FfmpegManager _ffmpegManager;
     private readonly MovImportService _movImport;
     private readonly ExtensionImportService _extensionImport;
+    private readonly WatcherService _watcher;
     private System.Windows.Threading.Dispatcher _dispatcher = null!;
 
     public bool CanUseAiSearch => _licenseService.IsLicensed && _clipModelManager.ModelsExist;
@@ -186,6 +187,7 @@ public partial class MainViewModel : ObservableObject
         EmbeddingSearchService embeddingSearch,
         FfmpegManager ffmpegManager,
         MovImportService movImport,
+        WatcherService watcher,
         ExtensionImportService extensionImport)
     {
         _libraryService = libraryService;
@@ -202,8 +204,10 @@ public partial class MainViewModel : ObservableObject
         _ffmpegManager = ffmpegManager;
         _movImport = movImport;
         _extensionImport = extensionImport;
+        _watcher = watcher;
 
         _extensionImport.AssetImported += OnExtensionAssetImported;
+        _watcher.FolderImported += OnFolderImported;
 
         // The dispatcher is captured here, so the constructor must run on the UI thread. Tagging,
         // bridge, licence and thumbnail callbacks arrive on other threads and are marshalled

@@ -334,6 +334,9 @@ public partial class MainViewModel : ObservableObject
     private async Task RemoveTagFromSelectedAssetAsync(string tagName)
     {
         if (SelectedAsset is null) return;
+        // Captured once, so a click on another tile while the database is asked cannot move the
+        // removal to that tile.
+        var asset = SelectedAsset;
 
         var tagVm = Tags.FirstOrDefault(t => t.Name == tagName);
         // A tag can be missing from the loaded Tags list, so the full list from the database is
@@ -345,14 +348,14 @@ public partial class MainViewModel : ObservableObject
             var allTags = await _libraryService.GetAllTagsAsync();
             var entity = allTags.FirstOrDefault(t => t.Name == tagName);
             if (entity == null) return;
-            await _libraryService.RemoveTagFromAssetAsync(SelectedAsset.Id, entity.Id);
+            await _libraryService.RemoveTagFromAssetAsync(asset.Id, entity.Id);
         }
         else
         {
             await _libraryService.RemoveTagFromAssetAsync(SelectedAsset.Id, tagVm.Id);
         }
 
-        SelectedAsset.RemoveTagLocal(tagName);
+        asset.RemoveTagLocal(tagName);
         await LoadTagsAsync();
         StatusText = $"Removed tag '{tagName}'";
     }
@@ -397,10 +400,12 @@ public partial class MainViewModel : ObservableObject
     {
         if (SelectedAsset is null) return;
         if (!RequireLicense("Collections", "Organize assets into libraries and mood boards.")) return;
+        // Captured once, so a click on another tile while the picker is open cannot add that tile.
+        var asset = SelectedAsset;
 
         var allCollections = await _libraryService.GetAllCollectionsAsync();
         var available = allCollections
-            .Where(c => !SelectedAsset.CollectionNames.Contains(c.Name))
+            .Where(c => !asset.CollectionNames.Contains(c.Name))
             .ToList();
 
         if (available.Count == 0)
@@ -422,9 +427,11 @@ public partial class MainViewModel : ObservableObject
         var collection = available.FirstOrDefault(c => c.Name == dialog.ResultText);
         if (collection == null) return;
 
-        var result = await _libraryService.AddAssetToCollectionAsync(SelectedAsset.Id, collection.Id);
-        if (result.IsSuccess && !SelectedAsset.CollectionNames.Contains(collection.Name))
-            SelectedAsset.CollectionNames.Add(collection.Name);
+        var result = await _libraryService.AddAssetToCollectionAsync(asset.Id, collection.Id);
+        if (result.IsSuccess && !asset.CollectionNames.Contains(collection.Name))
+            asset.CollectionNames.Add(collection.Name);
+        // The sidebar's library counts follow the change.
+        await LoadCollectionsAsync();
 
         StatusText = string.Format(Locale.Strings.StatusAddedToLibrary, collection.Name);
     }
@@ -434,13 +441,17 @@ public partial class MainViewModel : ObservableObject
     {
         if (SelectedAsset is null) return;
         if (!RequireLicense("Collections", "Organize assets into libraries and mood boards.")) return;
+        // Captured once, so a click on another tile meanwhile cannot take that tile out instead.
+        var asset = SelectedAsset;
 
         var allCollections = await _libraryService.GetAllCollectionsAsync();
         var collection = allCollections.FirstOrDefault(c => c.Name == collectionName);
         if (collection == null) return;
 
-        await _libraryService.RemoveAssetFromCollectionAsync(SelectedAsset.Id, collection.Id);
-        SelectedAsset.CollectionNames.Remove(collectionName);
+        await _libraryService.RemoveAssetFromCollectionAsync(asset.Id, collection.Id);
+        asset.CollectionNames.Remove(collectionName);
+        // The sidebar's library counts follow the change.
+        await LoadCollectionsAsync();
         StatusText = string.Format(Locale.Strings.StatusRemovedFromLibrary, collectionName);
     }
 
@@ -496,6 +507,8 @@ public partial class MainViewModel : ObservableObject
                     SelectedAsset = null;
                 SelectedCount = SelectedAssets.Count;
                 await LoadGroupsAsync();
+                // Deleted assets leave their libraries, so the library counts follow.
+                await LoadCollectionsAsync();
                 _libraryAssetCount -= delResult.Value;
                 UpdateTrialWarning();
                 StatusText = string.Format(Locale.Strings.StatusDeletedDuplicates, delResult.Value);
@@ -574,7 +587,11 @@ public partial class MainViewModel : ObservableObject
         {
             _libraryAssetCountLoaded = false;
             await LoadTagsAsync();
+            // A removed folder's assets leave their libraries too.
+            await LoadCollectionsAsync();
             await LoadGroupsAsync();
+            // Folders added, removed or switched to or from auto-import are watched accordingly.
+            await _watcher.StartAutoImportAsync();
         }
         if (dialog.FoldersChanged)
             await SearchAsync();

@@ -30,6 +30,7 @@ public partial class MainViewModel : ObservableObject
         // selected asset's file name, otherwise an empty string.
         var dialog = new InputDialog(Strings.CreateGroupTitle, Strings.CreateGroupPrompt,
             string.IsNullOrWhiteSpace(SearchQuery) ? SelectedAssets.FirstOrDefault()?.FileName ?? "" : SearchQuery);
+        dialog.Owner = System.Windows.Application.Current.MainWindow;
         if (dialog.ShowDialog() != true)
             return Task.CompletedTask;
 
@@ -138,6 +139,7 @@ public partial class MainViewModel : ObservableObject
         if (group == null)
             return;
         var dialog = new InputDialog(Strings.RenameGroupDots, Strings.RenameGroupPrompt, group.Name);
+        dialog.Owner = System.Windows.Application.Current.MainWindow;
         if (dialog.ShowDialog() != true)
             return;
         try

@@ -33,6 +33,8 @@ public partial class MainViewModel
             return;
         }
         var folder = added.Value!;
+        // A new folder with auto-import on is watched from now on, not only after a restart.
+        await _watcher.StartAutoImportAsync();
 
         // The trial counts the whole library; the folder stays watched, so a rescan after
         // activation imports the rest.

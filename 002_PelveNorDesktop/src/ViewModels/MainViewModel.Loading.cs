@@ -212,6 +212,31 @@ public partial class MainViewModel
     }
 
     /// <summary>
+    /// A watched folder's auto-import brought in new files (on a watcher thread): tags, library
+    /// counts, the trial count and the grid are reloaded, as after a rescan.
+    /// </summary>
+    private void OnFolderImported(int folderId)
+    {
+        _dispatcher.BeginInvoke(async () =>
+        {
+            try
+            {
+                if (!_licenseService.IsLicensed) await CountLibraryAssetsAsync();
+                UpdateTrialWarning();
+                await LoadTagsAsync();
+                await LoadCollectionsAsync();
+                await RefreshCurrentViewAsync();
+            }
+            catch (Exception ex)
+            {
+                // Nothing awaits this handler; a failed reload shows in the status bar and the next
+                // search or import brings the view up to date.
+                StatusText = ex.Message;
+            }
+        });
+    }
+
+    /// <summary>
     /// Counts the whole library's assets, for the trial limit. It loads every asset, so it runs only
     /// unlicensed, where the library stays near the trial's size.
     /// </summary>

@@ -79,14 +79,6 @@ public class AppDbContext : DbContext
                 .WithMany(g => g.Assets)
                 .HasForeignKey(a => a.GroupId)
                 .OnDelete(DeleteBehavior.SetNull);
-
-            // Asset.Tags reads the same AssetTags join rows as a skip navigation; without this
-            // EF would add an Asset foreign key column to Tags instead.
-            entity.HasMany(a => a.Tags)
-                .WithMany()
-                .UsingEntity<AssetTag>(
-                    r => r.HasOne(at => at.Tag).WithMany(t => t.AssetTags).HasForeignKey(at => at.TagId),
-                    l => l.HasOne(at => at.Asset).WithMany(a => a.AssetTags).HasForeignKey(at => at.AssetId));
         });
 
         modelBuilder.Entity<AssetGroup>(entity =>

@@ -38,8 +38,6 @@ public class Asset
     public AssetState AssetState { get; set; }
     public ICollection<AssetTag> AssetTags { get; set; } = new List<AssetTag>();
     public ICollection<CollectionAsset> CollectionAssets { get; set; } = new List<CollectionAsset>();
-    // Skip navigation over the AssetTags join rows (configured in AppDbContext).
-    public ICollection<Tag> Tags { get; set; } = new List<Tag>();
 
     // Filled by the folder-collection scan and single-file import (LibraryService.6): the folder
     // collection the file sits in, a readable name, the media kind, "16-9" style aspect ratio and

@@ -12,9 +12,4 @@ public class AssetTag
     public TagSource Source { get; set; }
     public float Confidence { get; set; } = 1.0f;
     public bool IsConfirmedByUser { get; set; }
-
-    // The folder-collection scan (LibraryService.6) writes the source as SourceType; it is the
-    // same stored column as Source, not a second one.
-    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
-    public TagSource SourceType { get => Source; set => Source = value; }
 }

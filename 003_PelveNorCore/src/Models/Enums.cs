@@ -82,13 +82,3 @@ public enum MediaType
     OGG,
     FLAC
 }
-
-/// <summary>
-/// The folder-collection scan's name for the source of the tags it derives from the file itself;
-/// they are stored as TagSource.Keyword (derived from the file name), so clearing AI tags and
-/// re-tagging treat them like the other automatic tags.
-/// </summary>
-public static class TagSourceType
-{
-    public const TagSource Auto = TagSource.Keyword;
-}

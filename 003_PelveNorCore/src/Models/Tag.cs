@@ -1,5 +1,3 @@
-using System.ComponentModel.DataAnnotations.Schema;
-
 namespace PelveNor.Core.Models;
 
 public class Tag
@@ -9,8 +7,4 @@ public class Tag
     public TagCategory Category { get; set; }
     public string? Color { get; set; }
     public ICollection<AssetTag> AssetTags { get; set; } = new List<AssetTag>();
-
-    // Statistics read the tag's text as Value ("format:png" style names).
-    [NotMapped]
-    public string Value => Name;
 }

@@ -81,10 +81,10 @@ public partial class LibraryService : ILibraryService
                     a.IsVariant,
                     a.GroupId,
                     a.ContentHash,
-                    Tags = a.Tags.Select(t => t.Value).ToList(),
+                    Tags = a.AssetTags.Select(at => at.Tag.Name).ToList(),
                     TagConfidences = a.AssetTags
                         .Where(at => at.Confidence != null)
-                        .Select(at => new { TagValue = at.Tag.Value, Confidence = (float?)at.Confidence })
+                        .Select(at => new { TagValue = at.Tag.Name, Confidence = (float?)at.Confidence })
                         .ToList()
                 })
                 .ToListAsync();

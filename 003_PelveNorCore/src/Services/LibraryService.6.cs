@@ -666,8 +666,7 @@ public partial class LibraryService : ILibraryService
             .ToListAsync();
         var assetsByAspect = aspectRaw.ToDictionary(x => x.Ratio ?? "unknown", x => x.Count);
 
-        // Assets with no stored dimensions fall into one group whose key is just the "×"
-        // separator.
+        // Assets with no stored dimensions fall into one group whose key is "0×0".
         var resRaw = await db.Assets
             .GroupBy(a => new { a.Width, a.Height })
             .Select(g => new { Res = $"{g.Key.Width}×{g.Key.Height}", Count = g.Count() })
@@ -686,6 +685,8 @@ public partial class LibraryService : ILibraryService
         };
     }
 
+    /// <summary>
+    /// Load all collections with their asset counts for tag count display.
     /// <summary>
     /// Load all collections with their asset counts for tag count display.
     /// </summary>
@@ -745,31 +746,31 @@ public partial class LibraryService : ILibraryService
         var imageTag = GetTagForMediaType(mediaType);
         if (imageTag != null && !asset.AssetTags.Any(at => at.TagId == imageTag.Id))
         {
-            asset.AssetTags.Add(new AssetTag { TagId = imageTag.Id, SourceType = TagSourceType.Auto });
+            asset.AssetTags.Add(new AssetTag { TagId = imageTag.Id, Source = TagSource.Keyword });
             changed = true;
         }
 
         // Check resolution/aspect ratio
         if (dims?.AspectRatio == "16-9" && !asset.AssetTags.Any(at => at.Tag.Name == "16:9"))
         {
-            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("16:9"), SourceType = TagSourceType.Auto });
+            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("16:9"), Source = TagSource.Keyword });
             changed = true;
         }
         if (dims?.Height == 1080 && !asset.AssetTags.Any(at => at.Tag.Name == "1080p"))
         {
-            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("1080p"), SourceType = TagSourceType.Auto });
+            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("1080p"), Source = TagSource.Keyword });
             changed = true;
         }
         // The 1440p and 4K checks use greater-or-equal, so a 2160-high asset receives both tags,
         // while 1080p requires an exact height.
         if (dims?.Height >= 1440 && !asset.AssetTags.Any(at => at.Tag.Name == "1440p"))
         {
-            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("1440p"), SourceType = TagSourceType.Auto });
+            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("1440p"), Source = TagSource.Keyword });
             changed = true;
         }
         if (dims?.Height >= 2160 && !asset.AssetTags.Any(at => at.Tag.Name == "4K"))
         {
-            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("4K"), SourceType = TagSourceType.Auto });
+            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("4K"), Source = TagSource.Keyword });
             changed = true;
         }
 
@@ -790,7 +791,7 @@ public partial class LibraryService : ILibraryService
         var imageTag = GetTagForMediaType(asset.MediaType);
         if (imageTag != null && !existingTagIds.Contains(imageTag.Id))
         {
-            asset.AssetTags.Add(new AssetTag { TagId = imageTag.Id, SourceType = TagSourceType.Auto });
+            asset.AssetTags.Add(new AssetTag { TagId = imageTag.Id, Source = TagSource.Keyword });
             existingTagIds.Add(imageTag.Id);
             changed = true;
         }
@@ -798,25 +799,25 @@ public partial class LibraryService : ILibraryService
         // Resolution / aspect ratio tags
         if (dims?.AspectRatio == "16-9" && !existingTagIds.Contains(GetTagId("16:9")))
         {
-            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("16:9"), SourceType = TagSourceType.Auto });
+            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("16:9"), Source = TagSource.Keyword });
             existingTagIds.Add(GetTagId("16:9"));
             changed = true;
         }
         if (dims?.Height == 1080 && !existingTagIds.Contains(GetTagId("1080p")))
         {
-            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("1080p"), SourceType = TagSourceType.Auto });
+            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("1080p"), Source = TagSource.Keyword });
             existingTagIds.Add(GetTagId("1080p"));
             changed = true;
         }
         if (dims?.Height >= 1440 && !existingTagIds.Contains(GetTagId("1440p")))
         {
-            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("1440p"), SourceType = TagSourceType.Auto });
+            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("1440p"), Source = TagSource.Keyword });
             existingTagIds.Add(GetTagId("1440p"));
             changed = true;
         }
         if (dims?.Height >= 2160 && !existingTagIds.Contains(GetTagId("4K")))
         {
-            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("4K"), SourceType = TagSourceType.Auto });
+            asset.AssetTags.Add(new AssetTag { TagId = GetTagId("4K"), Source = TagSource.Keyword });
             existingTagIds.Add(GetTagId("4K"));
             changed = true;
         }

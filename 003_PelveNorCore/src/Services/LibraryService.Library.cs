@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using PelveNor.Core.Data;
 using PelveNor.Core.Models;
@@ -23,21 +22,15 @@ public partial class LibraryService
 
     private static readonly HashSet<string> MovExtensions = new(StringComparer.OrdinalIgnoreCase) { ".mov" };
 
-    // A trailing frame number with the separators before it: "_001", " 01", "-7", ".12", "001".
-    private static readonly Regex TrailingFrameNumber = new(@"[\s_.\-]*\d+$", RegexOptions.Compiled);
-
     /// <summary>
     /// Series stem of a file name: the name without extension and trailing frame number
     /// ("leak_001.png" → "leak"). Null when the name has no trailing number (not part of a run)
-    /// or nothing is left before it.
+    /// or nothing but digits and separators comes before it.
     /// </summary>
     private static string? ExtractStem(string fileName)
     {
-        var name = Path.GetFileNameWithoutExtension(fileName);
-        var match = TrailingFrameNumber.Match(name);
-        if (!match.Success) return null;
-        var stem = name[..match.Index].TrimEnd();
-        return stem.Length == 0 ? null : stem;
+        var match = MetadataService.TrailingNumber.Match(Path.GetFileNameWithoutExtension(fileName));
+        return match.Success ? match.Groups["name"].Value : null;
     }
 
     /// <summary>

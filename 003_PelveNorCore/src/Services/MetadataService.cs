@@ -13,8 +13,10 @@ public sealed class MetadataService : IMetadataService
     // "Intro - 3", "Intro - 3 Pink", "Vacation 2024 - 6": the name before the last " - N".
     private static readonly Regex DashEpisode = new(@"^(?<name>.+)\s+-\s+(?<num>\d+)(?:\s.*)?$", RegexOptions.Compiled);
 
-    // "leak_012", "leak 01", "leak.7", "leak-3": a trailing frame number after a separator.
-    private static readonly Regex TrailingNumber = new(@"^(?<name>.*?[^\s_.\-])[\s_.\-]+(?<num>\d+)$", RegexOptions.Compiled);
+    // "leak_012", "leak 01", "leak.7", "leak-3", "leak001": a trailing frame number, separators
+    // before it optional, after a name that is more than digits and separators ("2024" is none).
+    // LibraryService.ExtractStem reads series stems with it too.
+    internal static readonly Regex TrailingNumber = new(@"^(?<name>.*?[^\d\s_.\-].*?)(?<![\s_.\-])[\s_.\-]*(?<num>\d+)$", RegexOptions.Compiled);
 
     public Task<string?> DetectSeriesNameAsync(string filePath, CancellationToken ct = default)
         => Task.FromResult(Match(filePath)?.Groups["name"].Value.Trim());

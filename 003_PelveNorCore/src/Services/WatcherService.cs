@@ -5,8 +5,20 @@ namespace PelveNor.Core.Services;
 public class WatcherService : IDisposable
 {
     public event Action<string>? FileDetected;
+
+    /// <summary>
+    /// Raised with the watched folder's Id after a rescan started by its file events imported at
+    /// least one asset. Raised on a background thread; a UI handler must marshal to its own.
+    /// </summary>
+    public event Action<int>? FolderImported;
+
     private readonly ILibraryService _libraryService;
+    // Changed on the caller's (UI) thread and read on the file-event threads, so every access to
+    // it and to _folders holds the lock on _watchers.
     private readonly Dictionary<int, FileSystemWatcher> _watchers = new();
+    // The latest copy of each watched folder, replaced on every re-sync, so the handlers never
+    // act on an AutoImport flag the user has since switched off.
+    private readonly Dictionary<int, WatchedFolder> _folders = new();
     private readonly ILicenseService _license;
 
     // A copy raises several events and a file may still be being written when the first arrives,
@@ -26,12 +38,24 @@ public class WatcherService : IDisposable
     }
 
     /// <summary>
-    /// Starts watching every watched folder that has auto-import on. Called once at app start.
+    /// Watches every watched folder that has auto-import on. Called at app start and again
+    /// whenever folders are added, removed or switched: each call re-syncs, starting folders that
+    /// are now on and stopping those removed or switched off.
     /// </summary>
     public async Task StartAutoImportAsync()
     {
-        foreach (var folder in await _libraryService.GetWatchedFoldersAsync())
-            if (folder.AutoImport) StartWatching(folder);
+        var wanted = (await _libraryService.GetWatchedFoldersAsync())
+            .Where(f => f.AutoImport)
+            .ToDictionary(f => f.Id);
+        List<int> gone;
+        lock (_watchers)
+        {
+            gone = _watchers.Keys.Where(id => !wanted.ContainsKey(id)).ToList();
+            foreach (var id in _folders.Keys.Where(wanted.ContainsKey).ToList())
+                _folders[id] = wanted[id];
+        }
+        foreach (var id in gone) StopWatching(id);
+        foreach (var folder in wanted.Values) StartWatching(folder);
     }
 
     /// <summary>
@@ -39,39 +63,54 @@ public class WatcherService : IDisposable
     /// </summary>
     public void StartWatching(WatchedFolder folder)
     {
-        if (_watchers.ContainsKey(folder.Id)) return;
-        if (!Directory.Exists(folder.Path)) return;
-
-        var watcher = new FileSystemWatcher(folder.Path)
+        lock (_watchers)
         {
-            IncludeSubdirectories = true,
-            NotifyFilter = NotifyFilters.FileName | NotifyFilters.CreationTime,
-            EnableRaisingEvents = true
-        };
+            if (_watchers.ContainsKey(folder.Id)) return;
+            if (!Directory.Exists(folder.Path)) return;
 
-        // Raised on a thread-pool thread, possibly before the new file is fully written.
-        watcher.Created += (_, e) =>
-        {
-            FileDetected?.Invoke(e.FullPath);
-            if (folder.AutoImport) ScheduleImport(folder.Id);
-        };
-        // Downloads and some copy tools write under a temporary name and rename at the end.
-        watcher.Renamed += (_, e) =>
-        {
-            if (folder.AutoImport) ScheduleImport(folder.Id);
-        };
+            var watcher = new FileSystemWatcher(folder.Path)
+            {
+                IncludeSubdirectories = true,
+                NotifyFilter = NotifyFilters.FileName | NotifyFilters.CreationTime,
+                EnableRaisingEvents = true
+            };
 
-        _watchers[folder.Id] = watcher;
+            // Raised on a thread-pool thread, possibly before the new file is fully written.
+            watcher.Created += (_, e) =>
+            {
+                FileDetected?.Invoke(e.FullPath);
+                if (IsAutoImport(folder.Id)) ScheduleImport(folder.Id);
+            };
+            // Downloads and some copy tools write under a temporary name and rename at the end.
+            watcher.Renamed += (_, e) =>
+            {
+                if (IsAutoImport(folder.Id)) ScheduleImport(folder.Id);
+            };
+
+            _watchers[folder.Id] = watcher;
+            _folders[folder.Id] = folder;
+        }
     }
 
     public void StopWatching(int folderId)
     {
-        if (_watchers.TryGetValue(folderId, out var watcher))
+        lock (_watchers)
         {
-            // Disposing stops events before the entry is removed.
-            watcher.Dispose();
-            _watchers.Remove(folderId);
+            if (_watchers.TryGetValue(folderId, out var watcher))
+            {
+                // Disposing stops events before the entry is removed.
+                watcher.Dispose();
+                _watchers.Remove(folderId);
+                _folders.Remove(folderId);
+            }
         }
+    }
+
+    /// <summary>Whether the folder is watched now and its latest copy has auto-import on.</summary>
+    private bool IsAutoImport(int folderId)
+    {
+        lock (_watchers)
+            return _folders.TryGetValue(folderId, out var folder) && folder.AutoImport;
     }
 
     private void ScheduleImport(int folderId)
@@ -99,7 +138,8 @@ public class WatcherService : IDisposable
         await _scanGate.WaitAsync();
         try
         {
-            if (_disposed) return;
+            // The folder may have been removed or switched off during the quiet period.
+            if (_disposed || !IsAutoImport(folderId)) return;
             int? remaining = null;
             // Only a trial library is counted, and it holds a few hundred assets at most.
             if (!_license.IsLicensed)
@@ -107,7 +147,8 @@ public class WatcherService : IDisposable
                 remaining = _license.AssetsRemainingInTrial((await _libraryService.GetAllAssetsAsync()).Count);
                 if (remaining <= 0) return;
             }
-            await _libraryService.ScanFolderAsync(folderId, limit: remaining);
+            var imported = await _libraryService.ScanFolderAsync(folderId, limit: remaining);
+            if (imported.IsSuccess && imported.Value > 0) FolderImported?.Invoke(folderId);
         }
         catch (Exception)
         {
@@ -123,7 +164,11 @@ public class WatcherService : IDisposable
     public void Dispose()
     {
         _disposed = true;
-        foreach (var w in _watchers.Values) w.Dispose();
-        _watchers.Clear();
+        lock (_watchers)
+        {
+            foreach (var w in _watchers.Values) w.Dispose();
+            _watchers.Clear();
+            _folders.Clear();
+        }
     }
 }
