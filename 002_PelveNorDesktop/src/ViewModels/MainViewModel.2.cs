@@ -206,13 +206,15 @@ public partial class MainViewModel : ObservableObject
         _extensionImport = extensionImport;
         _watcher = watcher;
 
-        _extensionImport.AssetImported += OnExtensionAssetImported;
-        _watcher.FolderImported += OnFolderImported;
 
         // The dispatcher is captured here, so the constructor must run on the UI thread. Tagging,
         // bridge, licence and thumbnail callbacks arrive on other threads and are marshalled
         // through it.
         _dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+        // Subscribed after the capture: the local API and the watcher already run, and their
+        // handlers marshal through the dispatcher.
+        _extensionImport.AssetImported += OnExtensionAssetImported;
+        _watcher.FolderImported += OnFolderImported;
         // The backing fields are assigned directly, so loading settings raises no change
         // notifications. Any handlers that persist these properties are not triggered at startup.
         _gridColumns = _settings.Get("GridColumns", 4);
