@@ -70,8 +70,9 @@ public partial class MainViewModel
             bool useAi = similarId == null && AiSearchEnabled && CanUseAiSearch && query.Length > 0;
             var color = ColorFilterRange(SelectedColorFilter);
 
-            var results = await _libraryService.SearchAssetsAsync(
-                query: useAi || similarId != null ? null : query,
+            // Every filter but the text; AI search runs it once with the text and once without.
+            Task<List<Asset>> SearchWith(string? text) => _libraryService.SearchAssetsAsync(
+                query: text,
                 tagIds: SelectedTags.Select(t => t.Id).ToList(),
                 andLogic: UseAndLogic,
                 collectionIds: SelectedCollections.Select(c => c.Id).ToList(),
@@ -86,6 +87,9 @@ public partial class MainViewModel
                 grayOnly: color.GrayOnly ? true : null,
                 untagged: FilterUntagged ? true : null,
                 noCollection: FilterNoCollection ? true : null);
+            var results = await SearchWith(useAi || similarId != null ? null : query);
+            // Keyword matches still rank on top of the meaning matches (PatchNotes 1.1.0).
+            var keywordMatches = useAi ? await SearchWith(query) : new List<Asset>();
             ct.ThrowIfCancellationRequested();
 
             // The CLIP text encoder runs synchronously inside these calls, so they go to the
@@ -102,10 +106,11 @@ public partial class MainViewModel
             {
                 // Ranked hits keep their score order and still have to pass the other filters.
                 var byId = results.ToDictionary(a => a.Id);
-                results = ranked.Where(r => byId.ContainsKey(r.AssetId))
-                    .OrderByDescending(r => r.Score)
+                var keywordIds = keywordMatches.Select(a => a.Id).ToHashSet();
+                results = keywordMatches.Concat(ranked.Where(r => byId.ContainsKey(r.AssetId) && !keywordIds.Contains(r.AssetId))
+                        .OrderByDescending(r => r.Score)
+                        .Select(r => byId[r.AssetId]))
                     .Take(AiSearchMaxResults)
-                    .Select(r => byId[r.AssetId])
                     .ToList();
             }
 
