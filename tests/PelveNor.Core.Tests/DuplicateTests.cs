@@ -16,7 +16,9 @@ public class DuplicateTests
         var original = Draw(folder, "flare.png", 400, 300, stripes: false);
         var copy = Path.Combine(folder, "flare copy.png");
         File.Copy(original, copy);
-        var resized = Draw(folder, "flare small.jpg", 160, 120, stripes: false);
+        // 200×150 JPEG hashes a couple of bits away from the exact pair, so it can only join that
+        // pair's group: the identical pair is never a candidate in the similar-content pass.
+        var resized = Draw(folder, "flare small.jpg", 200, 150, stripes: false);
         var unrelated = Draw(folder, "grain.png", 400, 300, stripes: true);
         var missing = Path.Combine(folder, "gone.png");
         var ids = await AddAssetsAsync(env, original, copy, resized, unrelated, missing);
@@ -25,6 +27,7 @@ public class DuplicateTests
 
         var group = Assert.Single(groups);
         Assert.Equal(ids[..3].Order(), group.Assets.Select(a => a.Id).Order());
+        Assert.Equal(DuplicateReason.SimilarContent, group.Reason);
         await using var db = env.CreateDb();
         var hashes = await db.Assets.OrderBy(a => a.Id).Select(a => a.PerceptualHash).ToListAsync();
         // Hashes are stored for the next run; the unreadable file stays unhashed so it is retried.

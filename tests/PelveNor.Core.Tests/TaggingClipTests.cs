@@ -37,6 +37,26 @@ public sealed class TaggingClipTests
     }
 
     [Fact]
+    public async Task Licensed_EveryAssetOfABatchGetsItsEmbedding()
+    {
+        await using var env = await CreateWithModelsAsync(licensed: true);
+        var ids = new List<int>();
+        for (var i = 0; i < 4; i++)
+            ids.Add(await env.AddAssetAsync(env.DrawFlat($"batch_{i}.png", SKColors.Red)));
+        var queue = env.Get<TaggingQueue>();
+        queue.Start();
+        var idle = TaggingTestKit.WaitIdleAsync(queue);
+
+        // Workers that ask for CLIP while the first one is still loading it wait for the load, and
+        // two workers that create the same new tag at once both end up using one row.
+        queue.EnqueueMany(ids);
+        await idle;
+
+        await using var db = env.CreateDb();
+        Assert.All(await db.Assets.ToListAsync(), a => Assert.NotNull(a.ClipEmbedding));
+    }
+
+    [Fact]
     public async Task Trial_LeavesClipAndEmbeddingAlone()
     {
         await using var env = await CreateWithModelsAsync(licensed: false);

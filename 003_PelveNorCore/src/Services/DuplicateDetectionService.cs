@@ -63,6 +63,23 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
             foreach (var a in byx) used.Add(a.Id);
         }
 
+        // A near copy of an exact group's picture (a resize, a re-save) would find no partner in
+        // the pass below, since the identical members are already used, so it joins that group
+        // here. The group then holds more than identical hashes, and the dialog would call it an
+        // exact match, so its reason becomes SimilarContent.
+        for (int g = 0; g < result.Count; g++)
+        {
+            ulong groupHash = result[g].Assets[0].PerceptualHash!.Value;
+            var near = hashed
+                .Where(a => !used.Contains(a.Id) &&
+                            _hashService.HammingDistance(groupHash, a.PerceptualHash!.Value) <= SimilarityThreshold)
+                .ToList();
+            if (near.Count == 0) continue;
+            result[g].Assets.AddRange(near.Select(ToDuplicateAsset));
+            result[g] = result[g] with { Reason = DuplicateReason.SimilarContent };
+            foreach (var a in near) used.Add(a.Id);
+        }
+
         var remaining = hashed
             .Where(a => !used.Contains(a.Id))
             .OrderBy(a => a.PerceptualHash)

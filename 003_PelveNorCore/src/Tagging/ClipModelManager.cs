@@ -142,8 +142,8 @@ public sealed class ClipModelManager
 
             foreach (var (url, path) in downloads)
             {
-                // Only missing files are fetched, so a half-finished pair downloads just the
-                // absent one. Existing files are not checked.
+                // Only missing files are fetched, so a half-finished set of four downloads just the
+                // absent ones. Existing files are not checked.
                 if (File.Exists(path)) continue;
 
                 string fileName = Path.GetFileName(path);
@@ -197,7 +197,8 @@ public sealed class ClipModelManager
     }
 
     /// <summary>
-    /// Deletes only the current model's two files. The folder and .txt files remain.
+    /// Deletes only the current model's two .onnx files. The folder and the tokenizer files
+    /// (vocab.json, merges.txt) remain.
     /// </summary>
     public bool DeleteModels()
     {

@@ -65,9 +65,16 @@ namespace PelveNor.Core.Tagging
 
         private void EnsureInitialized()
         {
-            // Only the flag check is locked, so the first caller claims loading and concurrent
-            // callers return at once without waiting. They can see the sessions as still null and
-            // get empty results until loading finishes.
+            // The whole load runs under the init lock, so callers that arrive while another is
+            // loading wait for it and then find the sessions ready instead of null; otherwise
+            // those queue workers would store no CLIP tags and no embedding for their assets.
+            lock (_initLock) LoadOnce();
+        }
+
+        private void LoadOnce()
+        {
+            // Runs with _initLock already held (see EnsureInitialized), so the lock below is
+            // re-entrant and the flag check and the loading after it are one step.
             lock (_initLock)
             {
                 if (_initAttempted)
@@ -173,6 +180,19 @@ namespace PelveNor.Core.Tagging
         }
 
         private List<TagSuggestion> RunInference(string imageFilePath)
+        {
+            // Under the init lock, so an idle Unload or Dispose waits for a running Run instead of
+            // freeing the native sessions beneath it. Unload may have run since SuggestAsync
+            // checked the sessions, hence the second check.
+            lock (_initLock)
+            {
+                if (_visualSession == null || _textSession == null || _cachedTextFeatures == null)
+                    return new List<TagSuggestion>();
+                return RunInferenceLocked(imageFilePath);
+            }
+        }
+
+        private List<TagSuggestion> RunInferenceLocked(string imageFilePath)
         {
             var imageTensor = PreprocessImage(imageFilePath);
             if (imageTensor == null) return new List<TagSuggestion>();
@@ -522,6 +542,13 @@ namespace PelveNor.Core.Tagging
         // Public embedding helpers
         public float[]? ComputeImageEmbedding(string imagePath)
         {
+            // Load, session check and Run all happen under the init lock, so Unload or Dispose
+            // (an idle queue, app exit) waits for this inference rather than freeing its session.
+            lock (_initLock) return ComputeImageEmbeddingLocked(imagePath);
+        }
+
+        private float[]? ComputeImageEmbeddingLocked(string imagePath)
+        {
             // Image embeddings need only the visual session. The text cache is used only to
             // truncate hidden-state outputs, and that step is skipped when the cache is absent.
             EnsureInitialized();
@@ -567,6 +594,13 @@ namespace PelveNor.Core.Tagging
         }
 
         public float[]? ComputeTextEmbedding(string text)
+        {
+            // Under the init lock for the same reason as ComputeImageEmbedding: AI search can run
+            // while the queue's idle Unload frees the sessions.
+            lock (_initLock) return ComputeTextEmbeddingLocked(text);
+        }
+
+        private float[]? ComputeTextEmbeddingLocked(string text)
         {
             EnsureInitialized();
             if (_textSession == null) return null;
@@ -656,7 +690,8 @@ namespace PelveNor.Core.Tagging
         {
             // Caches and the init flag are not reset here.
             // Under the init lock, so a queue worker unloading the models at the same moment (the
-            // queue goes idle as the app exits) cannot free the same native sessions twice.
+            // queue goes idle as the app exits) cannot free the same native sessions twice, and a
+            // running inference, which holds the lock, finishes before its session is freed.
             lock (_initLock)
             {
                 _visualSession?.Dispose();

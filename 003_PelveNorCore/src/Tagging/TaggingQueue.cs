@@ -347,7 +347,16 @@ public sealed class TaggingQueue : IDisposable
                 };
                 db.Tags.Add(tag);
                 // Saved immediately because the AssetTag below needs the generated Tag.Id.
-                await db.SaveChangesAsync(ct); // need ID before AssetTag
+                try
+                {
+                    await db.SaveChangesAsync(ct); // need ID before AssetTag
+                }
+                catch (DbUpdateException)
+                {
+                    // Another worker saved the same new tag first (Name is unique): use its row.
+                    db.Entry(tag).State = EntityState.Detached;
+                    tag = await db.Tags.FirstAsync(t => t.Name == suggestion.TagName, ct);
+                }
             }
 
             // Check for existing AssetTag
