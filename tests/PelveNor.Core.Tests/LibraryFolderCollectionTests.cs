@@ -20,6 +20,7 @@ public class LibraryFolderCollectionTests
         var root = env.Folder("root");
         TestEnvironment.DrawPng(root, "Intro - 1.png", SKColors.Red, 64, 36);
         TestEnvironment.DrawPng(root, "Intro - 2.png", SKColors.Red, 64, 36);
+        File.WriteAllText(Path.Combine(root, "readme.txt"), "not a picture");
         var warmDir = env.Folder("root", "Warm");
         TestEnvironment.DrawPng(warmDir, "a.png", SKColors.Orange);
         TestEnvironment.DrawPng(warmDir, "b.png", SKColors.Orange);
@@ -73,7 +74,7 @@ public class LibraryFolderCollectionTests
         Assert.True(loose.Id > 0);
         Assert.True(File.Exists(loose.ThumbnailPath));
         Assert.Equal((48, 48, ".png", MediaType.PNG), (loose.Width, loose.Height, loose.FileType, loose.MediaType));
-        Assert.Equal(["PNG"], (await lib.GetAssetByIdAsync(loose.Id)).Value!.AssetTags.Select(at => at.Tag.Name));
+        Assert.Equal([("PNG", TagSource.Keyword)], (await lib.GetAssetByIdAsync(loose.Id)).Value!.AssetTags.Select(at => (at.Tag.Name, at.Source)));
         await using (var db = env.CreateDb())
             Assert.Equal(1, (await db.CollectionAssets.SingleAsync(ca => ca.AssetId == loose.Id)).Order);
 

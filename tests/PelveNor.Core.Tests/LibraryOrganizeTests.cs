@@ -192,6 +192,8 @@ public class LibraryOrganizeTests
     {
         await using var env = await TestEnvironment.CreateAsync();
         var assets = await env.ImportPngsAsync("pics", "leak_001.png", "leak_002.png", "leak 03.png", "dust_1.png", "solo.png");
+        // The same stem in another folder is not part of the run.
+        await env.ImportPngsAsync("other", "leak_004.png");
 
         var series = await env.Library.DetectSeriesAsync();
 

@@ -65,6 +65,23 @@ public class LibraryServiceTests
     }
 
     [Fact]
+    public async Task Two_scans_of_one_folder_at_once_both_succeed_and_import_each_file_once()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        var folder = env.Folder("watched");
+        foreach (var name in new[] { "a.png", "b.png", "c.png", "d.png" })
+            TestEnvironment.DrawPng(folder, name, SKColors.Teal);
+        var watched = (await env.Library.AddWatchedFolderAsync(folder)).Value!;
+
+        // The user's rescan and a watcher's rescan, started together as they may be in the app.
+        var scans = await Task.WhenAll(env.Library.ScanFolderAsync(watched.Id), env.Library.ScanFolderAsync(watched.Id));
+
+        Assert.All(scans, s => Assert.True(s.IsSuccess, s.Error));
+        Assert.Equal(4, scans.Sum(s => s.Value));
+        Assert.Equal(4, (await env.Library.GetAllAssetsAsync()).Count);
+    }
+
+    [Fact]
     public async Task Scan_limit_is_what_the_trial_leaves_so_the_library_stops_at_the_trial_limit()
     {
         const int trialLimit = 3;
@@ -73,6 +90,9 @@ public class LibraryServiceTests
         var folder = env.Folder("second");
         foreach (var name in new[] { "c.png", "d.png", "e.png" })
             TestEnvironment.DrawPng(folder, name, SKColors.Green);
+        // Videos that import nothing must not take the places meant for the pictures.
+        for (var i = 0; i < 10; i++)
+            File.WriteAllText(Path.Combine(folder, $"broken{i}.mov"), "not a video");
         var watched = (await env.Library.AddWatchedFolderAsync(folder)).Value!;
 
         // The caller passes the remaining budget, as MainViewModel does: limit - library size.
@@ -123,6 +143,7 @@ public class LibraryServiceTests
     {
         await using var env = await TestEnvironment.CreateAsync();
         var kept = await env.ImportPngsAsync("kept", "a.png", "b.png");
+        TestEnvironment.MakeClip(env.Folder("dropped"), "leak.mov"); // 10 frames, kept in app data
         await env.ImportPngsAsync("dropped", "c.png");
         var folders = await env.Library.GetWatchedFoldersAsync();
         var keptFolder = folders.Single(f => f.Path.EndsWith("kept"));
@@ -132,16 +153,21 @@ public class LibraryServiceTests
         Assert.False((await env.Library.AddWatchedFolderAsync(Path.Combine(env.Dir, "missing"))).IsSuccess);
         var counts = await env.Library.GetWatchedFolderAssetCountsAsync();
         Assert.Equal(2, counts[keptFolder.Id]);
-        Assert.Equal(1, counts[droppedFolder.Id]);
+        Assert.Equal(11, counts[droppedFolder.Id]);
 
         Assert.True((await env.Library.UpdateWatchedFolderAsync(keptFolder.Id, autoImport: false)).IsSuccess);
         Assert.False((await env.Library.GetWatchedFoldersAsync()).Single(f => f.Id == keptFolder.Id).AutoImport);
 
+        var framePaths = (await env.Library.GetAllAssetsAsync()).Where(a => a.SourceMovPath != null).Select(a => a.FilePath).ToList();
         await env.Library.RemoveWatchedFolderAsync(keptFolder.Id);
         await env.Library.RemoveWatchedFolderAsync(droppedFolder.Id, deleteAssets: true);
+        // The extracted frame images go with their rows; the user's own files stay.
+        Assert.All(framePaths, p => Assert.False(File.Exists(p)));
+        Assert.True(File.Exists(Path.Combine(droppedFolder.Path, "leak.mov")) && File.Exists(Path.Combine(droppedFolder.Path, "c.png")));
 
         Assert.Empty(await env.Library.GetWatchedFoldersAsync());
         Assert.Equal(kept.Keys.Order(), (await env.Library.GetAllAssetsAsync()).Select(a => a.FileName).Order());
+        Assert.Empty(await env.Library.GetAllGroupsAsync());
     }
 
     [Fact]

@@ -48,6 +48,25 @@ public sealed class WatcherTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task FileWrittenSlowly_IsImportedOnceComplete()
+    {
+        var png = File.ReadAllBytes(TestEnvironment.DrawPng(_env.Folder("elsewhere"), "slow.png", SKColors.Gray));
+
+        // Ten writes a quarter second apart: longer than the quiet period in all, shorter between writes.
+        await using (var file = File.Create(Path.Combine(_watched, "slow.png")))
+            foreach (var chunk in png.Chunk(png.Length / 10 + 1))
+            {
+                await file.WriteAsync(chunk);
+                await file.FlushAsync();
+                await Task.Delay(250);
+            }
+
+        await WaitForImportedAsync(_watchedId);
+        await using var db = _env.CreateDb();
+        Assert.Equal(png.Length, (await db.Assets.SingleAsync()).FileSize);
+    }
+
+    [Fact]
     public async Task Resync_StartsFoldersSwitchedOn_AndStopsFoldersSwitchedOff()
     {
         var other = _env.Folder("other");

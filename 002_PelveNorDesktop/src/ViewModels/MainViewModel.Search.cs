@@ -215,8 +215,10 @@ public partial class MainViewModel
         "Blue" => (195, 254, null, null, false),
         "Purple" => (255, 284, null, null, false),
         "Pink" => (285, 344, null, null, false),
-        "Gray" => (null, null, null, null, true),
-        "Dark" => (null, null, null, 0.25f, false),
+        // Brightness 0 means "not colour-analysed yet" (as the stats count it), and such an asset
+        // has no hues either, so Gray and Dark start just above 0.
+        "Gray" => (null, null, float.Epsilon, null, true),
+        "Dark" => (null, null, float.Epsilon, 0.25f, false),
         "Light" => (null, null, 0.75f, null, false),
         _ => (null, null, null, null, false)
     };

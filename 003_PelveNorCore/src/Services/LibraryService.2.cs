@@ -140,18 +140,24 @@ namespace PelveNor.Core.Services
             {
                 // This is a plain string prefix match, not a folder-boundary check. A folder at
                 // C:\Art also matches assets under C:\Artwork.
+                // Video frames are extracted into the app's data folder, so they are found by the
+                // video they came from.
                 var assets = await db.Assets
-                    .Where(a => a.FilePath.StartsWith(folder.Path))
+                    .Where(a => a.FilePath.StartsWith(folder.Path)
+                                || (a.SourceMovPath != null && a.SourceMovPath.StartsWith(folder.Path)))
                     .ToListAsync();
 
                 if (assets.Count > 0)
                 {
-                    var assetIds = assets.Select(a => a.Id).ToList();
-                    // Join rows are queued before their assets in the same save, so no link row is
-                    // left pointing at a deleted asset.
-                    db.AssetTags.RemoveRange(db.AssetTags.Where(at => assetIds.Contains(at.AssetId)));
-                    db.CollectionAssets.RemoveRange(db.CollectionAssets.Where(ca => assetIds.Contains(ca.AssetId)));
-                    db.Assets.RemoveRange(assets);
+                    var assetIds = assets.Where(a => a.SourceMovPath == null).Select(a => a.Id).ToList();
+                    var frameIds = assets.Where(a => a.SourceMovPath != null).Select(a => a.Id).ToList();
+                    // The bulk delete also takes their thumbnails, the groups left empty and the tags
+                    // no asset uses any more; the user's files on disk stay, while the frame images
+                    // the app extracted go with their rows. It runs before the folder goes, so a
+                    // failure leaves the folder to remove again.
+                    var deleted = await DeleteAssetsAsync(assetIds, false);
+                    if (deleted.IsSuccess && frameIds.Count > 0) deleted = await DeleteAssetsAsync(frameIds, true);
+                    if (!deleted.IsSuccess) return Result<bool>.Failure(deleted.Error!, deleted.Exception!);
                 }
             }
 

@@ -82,20 +82,21 @@ namespace PelveNor.Core.Services
             await using var db = _dbFactory.CreateDbContext();
             var standalone = await db.Assets.AsNoTracking()
                 .Where(a => a.GroupId == null)
-                .Select(a => new { a.Id, a.FileName })
+                .Select(a => new { a.Id, a.FileName, a.FilePath })
                 .ToListAsync();
 
             // Assets whose stem is null are dropped; ties in size are ordered by stem, so results
             // are deterministic.
+            // A run lives in one folder: the same stem in two folders makes two series.
             var groups = standalone
-                .Select(r => new { r.Id, Stem = ExtractStem(r.FileName) })
+                .Select(r => new { r.Id, Stem = ExtractStem(r.FileName), Folder = Path.GetDirectoryName(r.FilePath) })
                 .Where(x => x.Stem != null)
-                .GroupBy(x => x.Stem!)
+                .GroupBy(x => (Stem: x.Stem!, x.Folder))
                 .Where(g => g.Count() >= 2)
                 .OrderByDescending(g => g.Count())
                 .ThenBy(g => g.Key);
 
-            return groups.Select(g => new DetectedSeries(g.Key, g.Select(x => x.Id).ToList())).ToList();
+            return groups.Select(g => new DetectedSeries(g.Key.Stem, g.Select(x => x.Id).ToList())).ToList();
         }
     }
 }

@@ -77,6 +77,10 @@ public partial class LibraryService : ILibraryService
             {
                 var fileName = Path.GetFileName(filePath);
                 if (_ignored.Contains(fileName)) continue;
+                // Only pictures the thumbnailer reads become assets here; videos are split into
+                // frames by the MOV importer through the watched-folder scan.
+                var extension = Path.GetExtension(filePath);
+                if (!SupportedExtensions.Contains(extension) || MovExtensions.Contains(extension)) continue;
 
                 result.FilesScanned++;
                 allFiles.Add((rootPath, filePath));
@@ -422,7 +426,7 @@ public partial class LibraryService : ILibraryService
         var imageTag = GetTagForMediaType(mediaType);
         if (imageTag != null)
         {
-            asset.AssetTags.Add(new AssetTag { TagId = imageTag.Id });
+            asset.AssetTags.Add(new AssetTag { TagId = imageTag.Id, Source = TagSource.Keyword });
         }
 
         // The context is created only after the file work is done, so a failure in thumbnail or

@@ -20,7 +20,9 @@ public partial class LibraryService : ILibraryService
         foreach (var p in paths)
         {
             var prefix = p.Path;
-            dict[p.Id] = await db.Assets.CountAsync(a => a.FilePath.StartsWith(prefix));
+            // 動画のフレームはアプリのデータフォルダにあるため、元動画のパスで数える。
+            dict[p.Id] = await db.Assets.CountAsync(a => a.FilePath.StartsWith(prefix)
+                || (a.SourceMovPath != null && a.SourceMovPath.StartsWith(prefix)));
         }
         return dict;
     }

@@ -99,6 +99,11 @@ public partial class LibraryService : ILibraryService
         return Result<WatchedFolder>.Success(folder);
     }
 
+    // The user's rescan and a watcher's rescan may start together, and both would insert the same
+    // new files; scans run one at a time across every LibraryService instance (the service is
+    // scoped), so the second sees what the first imported.
+    private static readonly SemaphoreSlim ScanGate = new(1, 1);
+
     public async Task<Result<int>> ScanFolderAsync(
         int watchedFolderId,
         CancellationToken ct = default,
@@ -108,6 +113,32 @@ public partial class LibraryService : ILibraryService
         Action<string>? onMovSkippedNoFfmpeg = null,
         bool includeVideos = true,
         bool forceReprocess = false)
+    {
+        await ScanGate.WaitAsync(ct);
+        // Cancelled however the scan leaves, so a producer still waiting on the full channel after
+        // the consumer's save threw is released instead of hanging on.
+        using var scanCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        try
+        {
+            return await ScanFolderBodyAsync(watchedFolderId, scanCts.Token, progress, maxAssets,
+                movFrameCap, onMovSkippedNoFfmpeg, includeVideos, forceReprocess);
+        }
+        finally
+        {
+            scanCts.Cancel();
+            ScanGate.Release();
+        }
+    }
+
+    private async Task<Result<int>> ScanFolderBodyAsync(
+        int watchedFolderId,
+        CancellationToken ct,
+        IProgress<Asset>? progress,
+        int? maxAssets,
+        int movFrameCap,
+        Action<string>? onMovSkippedNoFfmpeg,
+        bool includeVideos,
+        bool forceReprocess)
     {
         await using var db = _dbFactory.CreateDbContext();
         var folder = await db.WatchedFolders.FindAsync(new object[] { watchedFolderId }, ct);
@@ -139,16 +170,6 @@ public partial class LibraryService : ILibraryService
         // again.
         var newFiles = files.Where(f => !existingSet.Contains(f) && !importedMovs.Contains(f)).ToList();
 
-        // Videos this pass leaves out must not use up the cap either.
-        if (!includeVideos)
-            newFiles = newFiles.Where(f => !MovExtensions.Contains(Path.GetExtension(f))).ToList();
-
-        // Cap: if maxAssets set, import at most maxAssets new files this pass. The caller passes
-        // what the trial leaves of its library-wide limit, so the library size is not subtracted
-        // again here.
-        if (maxAssets.HasValue)
-            newFiles = newFiles.Take(maxAssets.Value).ToList();
-
         // Videos go through the MOV importer (which owns its own ffmpeg frame
         // pipeline). Peel them off so the static-image pipeline doesn't try.
         var movFiles = includeVideos
@@ -157,6 +178,13 @@ public partial class LibraryService : ILibraryService
         // Videos are always removed from the image list, even when includeVideos is false. In that
         // case they are dropped from this pass entirely rather than imported as images.
         newFiles = newFiles.Where(f => !MovExtensions.Contains(Path.GetExtension(f))).ToList();
+
+        // Cap: if maxAssets set, import at most maxAssets new pictures this pass. The caller passes
+        // what the trial leaves of its library-wide limit, so the library size is not subtracted
+        // again here. The cap applies after the videos are split off, so a video that then
+        // imports nothing holds no place; the videos get what the pictures leave, frame by frame.
+        if (maxAssets.HasValue)
+            newFiles = newFiles.Take(maxAssets.Value).ToList();
 
         // Pipeline: producer = file walk → channel; consumer = EF insert in batches.
         // Worker count: use all cores up to a sensible cap so the disk/decoder is the

@@ -74,11 +74,18 @@ public class WatcherService : IDisposable
                 NotifyFilter = NotifyFilters.FileName | NotifyFilters.CreationTime,
                 EnableRaisingEvents = true
             };
+            // A long copy raises Created once, at its start; writes and growth are watched too, so
+            // the quiet period runs from the file's last write, not from its creation.
+            watcher.NotifyFilter |= NotifyFilters.LastWrite | NotifyFilters.Size;
 
             // Raised on a thread-pool thread, possibly before the new file is fully written.
             watcher.Created += (_, e) =>
             {
                 FileDetected?.Invoke(e.FullPath);
+                if (IsAutoImport(folder.Id)) ScheduleImport(folder.Id);
+            };
+            watcher.Changed += (_, e) =>
+            {
                 if (IsAutoImport(folder.Id)) ScheduleImport(folder.Id);
             };
             // Downloads and some copy tools write under a temporary name and rename at the end.
