@@ -57,6 +57,24 @@ public class DuplicateTests
         Assert.Equal(ids[..2], group.Assets.Select(a => a.Id).Order());
     }
 
+    [Fact]
+    public async Task Video_frames_are_left_out_of_the_duplicate_search()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        var folder = env.Folder("pack");
+        var original = Draw(folder, "flare.png", 400, 300, stripes: false);
+        File.Copy(original, Path.Combine(folder, "flare copy.png"));
+        // Flat clips: every frame of both videos hashes the same.
+        TestEnvironment.MakeClip(folder, "grey.mov", "color=c=gray:size=16x16:rate=10:duration=1");
+        TestEnvironment.MakeClip(folder, "grey again.mov", "color=c=gray:size=16x16:rate=10:duration=1");
+        var watched = (await env.Library.AddWatchedFolderAsync(folder)).Value!;
+        Assert.Equal(22, (await env.Library.ScanFolderAsync(watched.Id)).Value);
+
+        var groups = await env.Get<IDuplicateDetectionService>().FindDuplicatesAsync();
+
+        Assert.Equal(["flare copy.png", "flare.png"], Assert.Single(groups).Assets.Select(a => Path.GetFileName(a.FilePath)).Order());
+    }
+
     private static async Task<int[]> AddAssetsAsync(TestEnvironment env, params string[] paths)
     {
         await using var db = env.CreateDb();

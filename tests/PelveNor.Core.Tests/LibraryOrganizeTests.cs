@@ -74,17 +74,33 @@ public class LibraryOrganizeTests
 
         Assert.True((await lib.ConfirmTagAsync(a, "Bokeh")).IsSuccess);
         Assert.False((await lib.ConfirmTagAsync(a, "Mine")).IsSuccess);
+        Assert.Equal(1, (await lib.ClearAiTagsAsync([b])).Value);
+        Assert.Equal(["Mine"], (await lib.GetAssetByIdAsync(b)).Value!.AssetTags.Select(at => at.Tag.Name));
         var approved = await lib.ApproveAiTagsAsync([a, b]);
         await using (var db = env.CreateDb())
         {
             // An explicit confidence of 0 is stored as 0, not replaced by the column default.
             Assert.Equal(0f, (await db.AssetTags.SingleAsync(at => at.AssetId == a && at.Tag.Name == "Bokeh")).Confidence);
-            Assert.Equal(3, await db.AssetTags.CountAsync(at => at.IsConfirmedByUser));
+            Assert.Equal(2, await db.AssetTags.CountAsync(at => at.IsConfirmedByUser));
         }
-        Assert.Equal(2, approved.Value);
-        Assert.Equal(3, (await lib.ClearAiTagsAsync([a, b])).Value);
-        Assert.Equal(["Mine"], (await lib.GetAssetByIdAsync(b)).Value!.AssetTags.Select(at => at.Tag.Name));
-        Assert.Empty((await lib.GetAssetByIdAsync(a)).Value!.AssetTags);
+        Assert.Equal(1, approved.Value);
+        // A re-tag's clear leaves what the user confirmed or approved.
+        Assert.Equal(0, (await lib.ClearAiTagsAsync([a])).Value);
+        Assert.Equal(["Bokeh", "Dreamy"], (await lib.GetAssetByIdAsync(a)).Value!.AssetTags.Select(at => at.Tag.Name).Order());
+    }
+
+    [Fact]
+    public async Task Tag_and_library_names_are_case_insensitive()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        var lib = env.Library;
+        await lib.CreateTagAsync("Grit", TagCategory.Type);
+        var dust = (await lib.CreateTagAsync("Dust", TagCategory.Type)).Value!;
+        await lib.CreateCollectionAsync("Moody");
+
+        Assert.False((await lib.CreateTagAsync("grit", TagCategory.Mood)).IsSuccess);
+        Assert.False((await lib.RenameTagAsync(dust.Id, "GRIT")).IsSuccess);
+        Assert.False((await lib.CreateCollectionAsync("moody")).IsSuccess);
     }
 
     [Fact]

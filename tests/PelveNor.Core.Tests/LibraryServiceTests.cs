@@ -1,3 +1,4 @@
+using ImageMagick;
 using Microsoft.EntityFrameworkCore;
 using PelveNor.Core.Models;
 using PelveNor.Core.Tagging;
@@ -168,6 +169,45 @@ public class LibraryServiceTests
         Assert.Empty(await env.Library.GetWatchedFoldersAsync());
         Assert.Equal(kept.Keys.Order(), (await env.Library.GetAllAssetsAsync()).Select(a => a.FileName).Order());
         Assert.Empty(await env.Library.GetAllGroupsAsync());
+    }
+
+    [Fact]
+    public async Task A_watched_folder_counts_and_removes_only_its_own_assets_not_those_of_a_folder_its_name_prefixes()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        await env.ImportPngsAsync("art", "a.png");
+        TestEnvironment.MakeClip(env.Folder("artwork"), "leak.mov"); // 10 frames, found by their video
+        await env.ImportPngsAsync("artwork", "b.png", "c.png");
+        var folders = await env.Library.GetWatchedFoldersAsync();
+        var art = folders.Single(f => f.Path.EndsWith("art"));
+        var artwork = folders.Single(f => f.Path.EndsWith("artwork"));
+
+        var counts = await env.Library.GetWatchedFolderAssetCountsAsync();
+        Assert.Equal((1, 12), (counts[art.Id], counts[artwork.Id]));
+
+        Assert.True((await env.Library.RemoveWatchedFolderAsync(art.Id, deleteAssets: true)).IsSuccess);
+        Assert.Equal(12, (await env.Library.GetAllAssetsAsync()).Count);
+    }
+
+    [Fact]
+    public async Task Scan_stores_the_pixel_size_of_psd_tiff_tga_and_exr_files()
+    {
+        await using var env = await TestEnvironment.CreateAsync();
+        var folder = env.Folder("masters");
+        var planes = Enumerable.Range(0, 3).Select(_ => Enumerable.Repeat((byte)120, 16 * 12).ToArray()).ToArray();
+        File.WriteAllBytes(Path.Combine(folder, "master.psd"), PsdWriter.Write(16, 12, 3, planes, rle: false, psb: false));
+        foreach (var (name, format) in new[] { ("sheet.tif", MagickFormat.Tiff), ("paper.tga", MagickFormat.Tga), ("glow.exr", MagickFormat.Exr) })
+        {
+            using var image = new MagickImage(new MagickColor(200, 100, 50), 40, 20) { Format = format };
+            image.Write(Path.Combine(folder, name));
+        }
+        var watched = (await env.Library.AddWatchedFolderAsync(folder)).Value!;
+
+        Assert.Equal(4, (await env.Library.ScanFolderAsync(watched.Id)).Value);
+
+        var sizes = (await env.Library.GetAllAssetsAsync()).ToDictionary(a => a.FileName, a => (a.Width, a.Height));
+        Assert.Equal((16, 12), sizes["master.psd"]);
+        Assert.All(["sheet.tif", "paper.tga", "glow.exr"], name => Assert.Equal((40, 20), sizes[name]));
     }
 
     [Fact]

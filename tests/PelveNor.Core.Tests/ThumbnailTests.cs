@@ -25,7 +25,7 @@ public sealed class ThumbnailTests : IDisposable
         var path = Path.Combine(_dir, "leak.png");
         WritePng(path, 600, 300, SKColors.Red, SKColors.Blue);
 
-        var thumb = await AssertThumbnailAsync(path, 600, 300, cacheHitKnowsSize: true);
+        var thumb = await AssertThumbnailAsync(path, 600, 300);
 
         Assert.Equal((256, 128), (thumb.Width, thumb.Height));
         AssertColor(new SKColor(255, 0, 0), thumb.GetPixel(20, 64));
@@ -90,7 +90,7 @@ public sealed class ThumbnailTests : IDisposable
         var path = Path.Combine(_dir, name);
         File.WriteAllBytes(path, PsdWriter.Write(w, h, gray ? 1 : 3, planes, rle, psb));
 
-        using var thumb = await AssertThumbnailAsync(path, w, h, cacheHitKnowsSize: true);
+        using var thumb = await AssertThumbnailAsync(path, w, h);
 
         var left = thumb.GetPixel(2, 1);
         var right = thumb.GetPixel(7, 2);
@@ -117,7 +117,7 @@ public sealed class ThumbnailTests : IDisposable
             image.Write(path);
         }
 
-        using var thumb = await AssertThumbnailAsync(path, 40, 20, cacheHitKnowsSize: true);
+        using var thumb = await AssertThumbnailAsync(path, 40, 20);
 
         AssertColor(new SKColor(200, 100, 50), thumb.GetPixel(10, 10));
     }
@@ -138,8 +138,8 @@ public sealed class ThumbnailTests : IDisposable
         var path = Path.Combine(_dir, "paper.tga");
         File.WriteAllBytes(path, bytes);
 
-        // SKCodec cannot read a TGA header, so a cache hit reports 0 x 0 ("unknown").
-        using var thumb = await AssertThumbnailAsync(path, w, h, cacheHitKnowsSize: false);
+        // SKCodec cannot read a TGA header; a cache hit gets the size from ImageMagick's ping.
+        using var thumb = await AssertThumbnailAsync(path, w, h);
 
         AssertColor(new SKColor(200, 100, 50), thumb.GetPixel(3, 3));
     }
@@ -148,7 +148,7 @@ public sealed class ThumbnailTests : IDisposable
     /// Generates twice (miss, then cache hit), checks the reported original size and returns the
     /// decoded thumbnail.
     /// </summary>
-    private async Task<SKBitmap> AssertThumbnailAsync(string path, int width, int height, bool cacheHitKnowsSize)
+    private async Task<SKBitmap> AssertThumbnailAsync(string path, int width, int height)
     {
         var first = await _service.GenerateThumbnailAsync(path);
         Assert.True(first.IsSuccess, first.Error);
@@ -156,8 +156,7 @@ public sealed class ThumbnailTests : IDisposable
 
         var hit = await _service.GenerateThumbnailAsync(path);
         Assert.Equal(first.Value.ThumbnailPath, hit.Value!.ThumbnailPath);
-        if (cacheHitKnowsSize)
-            Assert.Equal((width, height), (hit.Value.Width, hit.Value.Height));
+        Assert.Equal((width, height), (hit.Value.Width, hit.Value.Height));
 
         return SKBitmap.Decode(first.Value.ThumbnailPath);
     }

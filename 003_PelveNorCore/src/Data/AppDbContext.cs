@@ -99,11 +99,15 @@ public class AppDbContext : DbContext
 
         modelBuilder.Entity<Tag>(entity =>
         {
-            // Unique at the database level; whether "Foo" and "foo" collide depends on SQLite's
-            // default collation, which is case-sensitive, so case-insensitive uniqueness must be
-            // checked in code.
+            // Unique at the database level. ILibraryService treats "Foo" and "foo" as one name and
+            // SQLite's default collation is case-sensitive, so the column compares with NOCASE:
+            // the unique index and every == on the name follow it.
+            entity.Property(t => t.Name).UseCollation("NOCASE");
             entity.HasIndex(t => t.Name).IsUnique();
         });
+
+        // Library names are case-insensitive too (ILibraryService), for the same reason.
+        modelBuilder.Entity<Collection>(entity => entity.Property(c => c.Name).UseCollation("NOCASE"));
 
         modelBuilder.Entity<WatchedFolder>(entity =>
         {

@@ -24,7 +24,9 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
         CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
-        var assets = await db.Assets.OrderBy(a => a.Id).ToListAsync(ct);
+        // Video frames are left out: neighbouring frames look alike by nature, and they form a
+        // sealed group the library won't regroup, so deleting a "copy" would leave it short.
+        var assets = await db.Assets.Where(a => a.SourceMovPath == null).OrderBy(a => a.Id).ToListAsync(ct);
         int total = assets.Count;
         var unhashed = assets.Where(a => a.PerceptualHash is null).ToList();
         int scanned = total - unhashed.Count;

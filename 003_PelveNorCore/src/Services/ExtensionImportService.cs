@@ -145,12 +145,6 @@ public sealed class ExtensionImportService
 
         var asset = AssetImportHelper.BuildAsset(filePath);
         asset.ThumbnailPath = thumb.Value!.ThumbnailPath;
-        // The header read in BuildAsset misses some formats the thumbnail decoder reads.
-        if (asset.Width == 0 && thumb.Value.Width > 0)
-        {
-            asset.Width = thumb.Value.Width;
-            asset.Height = thumb.Value.Height;
-        }
         asset.SourceUrl = request.SourceUrl;
         db.Assets.Add(asset);
         await db.SaveChangesAsync(ct);

@@ -138,13 +138,13 @@ namespace PelveNor.Core.Services
 
             if (deleteAssets)
             {
-                // This is a plain string prefix match, not a folder-boundary check. A folder at
-                // C:\Art also matches assets under C:\Artwork.
+                // The prefix ends in a separator, so a folder at C:\Art leaves C:\Artwork alone.
                 // Video frames are extracted into the app's data folder, so they are found by the
                 // video they came from.
+                var prefix = FolderPrefix(folder.Path);
                 var assets = await db.Assets
-                    .Where(a => a.FilePath.StartsWith(folder.Path)
-                                || (a.SourceMovPath != null && a.SourceMovPath.StartsWith(folder.Path)))
+                    .Where(a => a.FilePath.StartsWith(prefix)
+                                || (a.SourceMovPath != null && a.SourceMovPath.StartsWith(prefix)))
                     .ToListAsync();
 
                 if (assets.Count > 0)
@@ -436,9 +436,9 @@ namespace PelveNor.Core.Services
             var ids = assetIds.ToList();
             await using var db = _dbFactory.CreateDbContext();
             // Every link whose source is not Manual is removed, so "AI" here means any non-manual
-            // source.
+            // source. Links the user confirmed stay: re-tag runs must not undo an approval.
             var aiTags = await db.AssetTags
-                .Where(at => ids.Contains(at.AssetId) && at.Source != TagSource.Manual)
+                .Where(at => ids.Contains(at.AssetId) && at.Source != TagSource.Manual && !at.IsConfirmedByUser)
                 .ToListAsync();
             db.AssetTags.RemoveRange(aiTags);
             await db.SaveChangesAsync();

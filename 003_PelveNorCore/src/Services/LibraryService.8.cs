@@ -19,7 +19,7 @@ public partial class LibraryService : ILibraryService
         var dict = new Dictionary<int, int>(paths.Count);
         foreach (var p in paths)
         {
-            var prefix = p.Path;
+            var prefix = FolderPrefix(p.Path);
             // 動画のフレームはアプリのデータフォルダにあるため、元動画のパスで数える。
             dict[p.Id] = await db.Assets.CountAsync(a => a.FilePath.StartsWith(prefix)
                 || (a.SourceMovPath != null && a.SourceMovPath.StartsWith(prefix)));

@@ -23,6 +23,13 @@ public partial class LibraryService
     private static readonly HashSet<string> MovExtensions = new(StringComparer.OrdinalIgnoreCase) { ".mov" };
 
     /// <summary>
+    /// A watched folder's path ending in a separator, so matching files by prefix takes only what
+    /// lies inside it ("…/art/" does not match "…/artwork/x.png").
+    /// </summary>
+    private static string FolderPrefix(string folderPath)
+        => Path.EndsInDirectorySeparator(folderPath) ? folderPath : folderPath + Path.DirectorySeparatorChar;
+
+    /// <summary>
     /// Series stem of a file name: the name without extension and trailing frame number
     /// ("leak_001.png" → "leak"). Null when the name has no trailing number (not part of a run)
     /// or nothing but digits and separators comes before it.
@@ -91,8 +98,9 @@ public partial class LibraryService
     {
         await using var db = _dbFactory.CreateDbContext();
         // Same prefix match as the per-folder counts.
+        var prefix = FolderPrefix(folderPath);
         var known = await db.Assets
-            .Where(a => a.FilePath.StartsWith(folderPath) && a.SourceMovPath == null)
+            .Where(a => a.FilePath.StartsWith(prefix) && a.SourceMovPath == null)
             .Select(a => new { a.Id, a.FilePath, a.ThumbnailPath })
             .ToListAsync(ct);
         foreach (var asset in known)

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using PelveNor.Core.Models;
-using SkiaSharp;
 
 namespace PelveNor.Core.Services;
 
@@ -42,22 +41,11 @@ public sealed class MetadataService : IMetadataService
         => Task.FromResult(MediaTypeFromExtension(Path.GetExtension(filePath)));
 
     /// <summary>
-    /// Width and height from the image header through SkiaSharp's codec, or (0, 0) for formats it
-    /// can't read (PSD, EXR, TIFF, videos) and for missing files.
+    /// Width and height from the image header, read the way the thumbnailer reads it (PSD/PSB and
+    /// EXR headers, SkiaSharp's codec, ImageMagick for TIFF, TGA and the rest), or (0, 0) for
+    /// unreadable and missing files.
     /// </summary>
-    public static (int Width, int Height) ReadImageSize(string filePath)
-    {
-        try
-        {
-            using var codec = SKCodec.Create(filePath);
-            return codec == null ? (0, 0) : (codec.Info.Width, codec.Info.Height);
-        }
-        catch (Exception)
-        {
-            // A locked or vanished file reads as "size unknown", like an undecodable one.
-            return (0, 0);
-        }
-    }
+    public static (int Width, int Height) ReadImageSize(string filePath) => ThumbnailService.ReadImageDimensions(filePath);
 
     public static MediaType MediaTypeFromExtension(string extension) => extension.TrimStart('.').ToLowerInvariant() switch
     {

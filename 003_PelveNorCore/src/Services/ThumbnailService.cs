@@ -165,7 +165,7 @@ public class ThumbnailService : IThumbnailService
         catch { return null; }
     }
 
-    private static (int w, int h) ReadImageDimensions(string filePath)
+    internal static (int w, int h) ReadImageDimensions(string filePath)
     {
         var ext = Path.GetExtension(filePath);
 
@@ -200,6 +200,14 @@ public class ThumbnailService : IThumbnailService
             using var stream = File.OpenRead(filePath);
             using var codec = SKCodec.Create(stream);
             if (codec is not null) return (codec.Info.Width, codec.Info.Height);
+        }
+        catch { }
+
+        // TIFF, TGA and the rest that DecodeImage hands to ImageMagick: it pings the header only.
+        try
+        {
+            var info = new ImageMagick.MagickImageInfo(filePath);
+            return ((int)info.Width, (int)info.Height);
         }
         catch { }
 

@@ -11,7 +11,7 @@ using PelveNor.Core.Data;
 namespace PelveNor.Core.Migrations
 {
     [DbContext(typeof(AppDbContext))]
-    [Migration("20261213155212_InitialCreate")]
+    [Migration("20261213171653_InitialCreate")]
     partial class InitialCreate
     {
         /// <inheritdoc />
@@ -232,7 +232,8 @@ namespace PelveNor.Core.Migrations
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("TEXT");
+                        .HasColumnType("TEXT")
+                        .UseCollation("NOCASE");
 
                     b.Property<string>("RootFolderPath")
                         .HasColumnType("TEXT");
@@ -292,7 +293,8 @@ namespace PelveNor.Core.Migrations
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("TEXT");
+                        .HasColumnType("TEXT")
+                        .UseCollation("NOCASE");
 
                     b.HasKey("Id");
 
