@@ -23,7 +23,17 @@ public partial class AssetViewModel : ObservableObject, IGridItem
     /// <summary>A frame taken from a video; its full-resolution file is extracted on demand.</summary>
     public bool IsMovFrame => SourceMovPath != null;
 
-    [ObservableProperty] private string? _thumbnailPath;
+    private string? _thumbnailPath;
+
+    /// <summary>
+    /// Raises PropertyChanged on every set, even for the same path: a regenerated thumbnail is
+    /// rewritten under its old path, and the tile reloads the file only when told.
+    /// </summary>
+    public string? ThumbnailPath
+    {
+        get => _thumbnailPath;
+        set { _thumbnailPath = value; OnPropertyChanged(); }
+    }
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(BlendModeText))]
     private BlendMode _suggestedBlendMode;
