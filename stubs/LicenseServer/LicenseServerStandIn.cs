@@ -1,3 +1,6 @@
+// Stand-in for the PelveNor licence server, which can't be had here: the loopback listener that
+// stubs/LicenseServer's Program.cs runs. It refuses every activation and validation, so the app
+// always stays in trial.
 using System.Net;
 using System.Text.Json;
 using PelveNor.Licensing.Shared;
