@@ -6,13 +6,20 @@ namespace PelveNor.Desktop.Services;
 
 /// <summary>
 /// Checks a JSON update manifest (see <see cref="UpdateInfo"/>) at the address in the
-/// "UpdateManifestUrl" setting, downloads the installer it names and starts it. The product has
-/// no fixed update address, so with the setting empty nothing is contacted: the startup check
-/// stays silent and the manual check reports that no address is set.
+/// "UpdateManifestUrl" setting, downloads the installer it names and starts it. The real update
+/// server can't be had, so the setting defaults to the stand-in in stubs/UpdateServer on this
+/// machine; with the setting set empty nothing is contacted: the startup check stays silent and
+/// the manual check reports that no address is set.
 /// </summary>
 public sealed class UpdateService : IDisposable
 {
     public const string ManifestUrlSettingKey = "UpdateManifestUrl";
+
+    /// <summary>
+    /// Read while the setting is absent: the stand-in in stubs/UpdateServer on its default port,
+    /// which repeats 53940 because that program cannot reference this project.
+    /// </summary>
+    public const string DefaultManifestUrl = "http://127.0.0.1:53940/manifest.json";
 
     private static readonly TimeSpan ManifestTimeout = TimeSpan.FromSeconds(15);
     private static readonly JsonSerializerOptions ManifestJsonOptions = new() { PropertyNameCaseInsensitive = true };
@@ -150,7 +157,7 @@ public sealed class UpdateService : IDisposable
         _http.Dispose();
     }
 
-    private string ManifestUrl => _settings.Get(ManifestUrlSettingKey, "");
+    private string ManifestUrl => _settings.Get(ManifestUrlSettingKey, DefaultManifestUrl);
 
     /// <summary>
     /// Compares on three parts, so "1.3" and "1.3.0" count as the same version.
