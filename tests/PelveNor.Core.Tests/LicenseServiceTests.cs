@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using PelveNor.Licensing.Client;
 using PelveNor.Licensing.Shared;
@@ -34,7 +33,7 @@ public sealed class LicenseServiceTests : IDisposable
     [Fact]
     public async Task Activate_AgainstStandIn_IsRefused_AndNothingSaved()
     {
-        using var server = LicenseServerStandIn.Start(FreePort());
+        using var server = LicenseServerStandIn.Start(TestEnvironment.FreePort());
         var service = new LicenseService(server.Url, KeyPath);
         var changes = 0;
         service.LicenseStatusChanged += (_, _) => changes++;
@@ -50,7 +49,7 @@ public sealed class LicenseServiceTests : IDisposable
     [Fact]
     public async Task Activate_UnreachableServer_IsRefused()
     {
-        var service = new LicenseService($"http://127.0.0.1:{FreePort()}/", KeyPath);
+        var service = new LicenseService($"http://127.0.0.1:{TestEnvironment.FreePort()}/", KeyPath);
 
         var status = await service.ActivateAsync("PNOR-1234-5678-9ABC");
 
@@ -64,7 +63,7 @@ public sealed class LicenseServiceTests : IDisposable
     {
         Directory.CreateDirectory(Path.GetDirectoryName(KeyPath)!);
         File.WriteAllText(KeyPath, "PNOR-1234-5678-9ABC");
-        using var server = LicenseServerStandIn.Start(FreePort());
+        using var server = LicenseServerStandIn.Start(TestEnvironment.FreePort());
         var service = new LicenseService(server.Url, KeyPath);
 
         var status = service.LoadSavedLicense();
@@ -78,7 +77,7 @@ public sealed class LicenseServiceTests : IDisposable
     {
         Directory.CreateDirectory(Path.GetDirectoryName(KeyPath)!);
         File.WriteAllText(KeyPath, "PNOR-1234-5678-9ABC");
-        var service = new LicenseService($"http://127.0.0.1:{FreePort()}/", KeyPath);
+        var service = new LicenseService($"http://127.0.0.1:{TestEnvironment.FreePort()}/", KeyPath);
         var reported = new List<LicenseStatus>();
         service.LicenseStatusChanged += (_, s) => reported.Add(s);
 
@@ -100,7 +99,7 @@ public sealed class LicenseServiceTests : IDisposable
         var fingerprint = thisMachine ? LicenseService.ThisMachineFingerprint : "0123456789ABCDEF0123456789ABCDEF";
         var expires = expiresAt is null ? "null" : $"\"{expiresAt}\"";
         var answer = $$$"""{"status":"Valid","payload":{"tier":"{{{tier}}}","expiresAt":{{{expires}}},"machineFingerprint":"{{{fingerprint}}}"}}""";
-        var port = FreePort();
+        var port = TestEnvironment.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -125,14 +124,5 @@ public sealed class LicenseServiceTests : IDisposable
         Assert.False(service.IsLicensed);
         Assert.Equal(LicenseTier.Trial, service.CurrentTier);
         Assert.False(service.CanUseAiTagging());
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }

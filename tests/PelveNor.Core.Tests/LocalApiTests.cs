@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using PelveNor.Core.Data;
@@ -217,11 +216,7 @@ public sealed class LocalApiTests : IAsyncLifetime
     /// <summary>Serves <see cref="_served"/> on a free loopback port.</summary>
     private void StartPinServer()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _pinServerUrl = $"http://127.0.0.1:{port}/";
+        _pinServerUrl = $"http://127.0.0.1:{TestEnvironment.FreePort()}/";
         _pinServer = new HttpListener();
         _pinServer.Prefixes.Add(_pinServerUrl);
         _pinServer.Start();

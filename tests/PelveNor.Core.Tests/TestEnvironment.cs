@@ -173,6 +173,16 @@ public sealed class TestEnvironment : IAsyncDisposable
         }
     }
 
+    /// <summary>A loopback port nothing listens on at the moment, for a server the test starts.</summary>
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     private static void DeleteFolder(string path)
     {
         try { Directory.Delete(path, recursive: true); }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using PelveNor.Desktop.Services;
 using PelveNor.Stubs.UpdateServer;
 using Xunit;
@@ -23,7 +21,7 @@ public sealed class UpdateServiceTests : IDisposable
         var settings = new SettingsService();
         using var updates = new UpdateService(settings);
 
-        using (var server = UpdateServerStandIn.Start(FreePort(), newer, installer))
+        using (var server = UpdateServerStandIn.Start(TestEnvironment.FreePort(), newer, installer))
         {
             settings.Set(UpdateService.ManifestUrlSettingKey, server.ManifestUrl);
             var offered = await updates.CheckForUpdateAsync();
@@ -43,20 +41,11 @@ public sealed class UpdateServiceTests : IDisposable
             }
         }
 
-        var same = UpdateServerStandIn.Start(FreePort(), UpdateService.CurrentVersion, installer);
+        var same = UpdateServerStandIn.Start(TestEnvironment.FreePort(), UpdateService.CurrentVersion, installer);
         settings.Set(UpdateService.ManifestUrlSettingKey, same.ManifestUrl);
         Assert.Null(await updates.CheckForUpdateAsync());
 
         same.Dispose();
         await Assert.ThrowsAsync<HttpRequestException>(updates.CheckForUpdateAsync);
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }
