@@ -52,6 +52,11 @@ public class LibraryFolderCollectionTests
         Assert.Equal(4, (await lib.GetStatsAsync()).TotalAssets);
         Assert.Equal(2, (await lib.GetCollectionsForTagCountingAsync()).Single().Count);
         Assert.Equal(4, (await lib.GetTagsForTagCountingAsync()).Single(t => t.Tag.Name == "PNG").Count);
+
+        // A folder gone since the last scan takes its collection with it.
+        Directory.Delete(warmDir, recursive: true);
+        Assert.Equal(2, (await lib.ScanAsync([root])).RemovedAssets);
+        Assert.Empty(await lib.GetAllCollectionsAsync());
     }
 
     [Fact]

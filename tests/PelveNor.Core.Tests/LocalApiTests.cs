@@ -53,6 +53,7 @@ public sealed class LocalApiTests : IAsyncLifetime
         _import.AssetImported += a => { lock (_announced) _announced.Add(a); };
         _api = new LocalApiService(
             appVersion: "1.3.0",
+            pairingRequestor: () => Task.FromResult<string?>(Token),
             tokenValidator: token => token == Token,
             isPaired: () => true,
             importHandler: _import.ImportAsync);
@@ -79,6 +80,22 @@ public sealed class LocalApiTests : IAsyncLifetime
         Assert.Equal("1.3.0", body.GetProperty("appVersion").GetString());
         Assert.Equal(_api.ListeningPort, body.GetProperty("port").GetInt32());
         Assert.Equal("paired", body.GetProperty("pairState").GetString());
+    }
+
+    [Theory]
+    [InlineData("https://pins.example", null)]
+    [InlineData("chrome-extension://pelvenor", "chrome-extension://pelvenor")]
+    public async Task Pair_TokenIsReadableByAnExtension_NotByAWebPage(string origin, string? allowed)
+    {
+        foreach (var method in new[] { HttpMethod.Options, HttpMethod.Post })
+        {
+            using var request = new HttpRequestMessage(method, ApiUrl("pair"));
+            request.Headers.Add("Origin", origin);
+            using var response = await _http.SendAsync(request);
+
+            Assert.True(response.IsSuccessStatusCode);
+            Assert.Equal(allowed, response.Headers.TryGetValues("Access-Control-Allow-Origin", out var values) ? values.Single() : null);
+        }
     }
 
     [Fact]

@@ -45,7 +45,12 @@ public partial class LibraryService : ILibraryService
                 .Where(ca => ids.Contains(ca.AssetId))
                 .ExecuteDeleteAsync();
 
-            // Delete thumbnail files
+            await db.Assets
+                .Where(a => ids.Contains(a.Id))
+                .ExecuteDeleteAsync();
+
+            // Delete thumbnail files, once their rows are gone, so a failed delete leaves no row
+            // pointing at a missing thumbnail.
             foreach (var asset in assetInfo)
             {
                 if (!string.IsNullOrEmpty(asset.ThumbnailPath))
@@ -56,10 +61,6 @@ public partial class LibraryService : ILibraryService
                     catch { /* non-fatal */ }
                 }
             }
-
-            await db.Assets
-                .Where(a => ids.Contains(a.Id))
-                .ExecuteDeleteAsync();
 
             // This uses group IDs read before the delete, since the asset rows that named them no
             // longer exist.

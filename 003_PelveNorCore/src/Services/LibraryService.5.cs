@@ -56,12 +56,15 @@ namespace PelveNor.Core.Services
             if (await db.Assets.AnyAsync(a => ids.Contains(a.Id) && a.SourceMovPath != null))
                 return Result<AssetGroup>.Failure("MOV-frame assets can't be moved into another group.");
 
+            // Ids of assets that no longer exist leave no member, and a group needs one.
+            var memberAssets = await db.Assets.Where(a => ids.Contains(a.Id)).ToListAsync();
+            if (memberAssets.Count == 0) return Result<AssetGroup>.Failure("A group must have at least one asset.");
+
             var group = new AssetGroup { Name = trimmed };
             db.AssetGroups.Add(group);
             // Saved first so the database assigns group.Id before members are pointed at it.
             await db.SaveChangesAsync();
 
-            var memberAssets = await db.Assets.Where(a => ids.Contains(a.Id)).ToListAsync();
             // Old group IDs are captured before reassignment; afterwards every member holds the
             // new ID and the old ones would be lost.
             var previousGroups = memberAssets.Where(a => a.GroupId.HasValue).Select(a => a.GroupId!.Value).Distinct().ToList();

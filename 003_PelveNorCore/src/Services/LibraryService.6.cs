@@ -290,11 +290,11 @@ public partial class LibraryService : ILibraryService
         if (thumbTasks.Count > 0)
         {
             progress?.Report(new ScanProgress { Phase = $"Generating thumbnails ({thumbTasks.Count} files)...", TotalItems = thumbTasks.Count });
-            // WhenAll rethrows on failure. Only cancellation is caught here; other faults
-            // propagate out of this await. Individual task errors are also observed again in the
-            // loop below.
+            // WhenAll rethrows on failure. Every fault is caught here, since each task's error is
+            // observed again in the loop below and counted for its own file.
             try { await Task.WhenAll(thumbTasks).ConfigureAwait(false); }
             catch (OperationCanceledException) { /* partial thumbnails are acceptable on cancel */ }
+            catch (Exception) { /* counted per file below */ }
 
             for (int t = 0; t < thumbTasks.Count; t++)
             {
@@ -373,14 +373,16 @@ public partial class LibraryService : ILibraryService
         }
 
         // --- Phase 7: Collection cleanup ---
-        var emptyRootPaths = collectionMap
+        // Every stored folder collection is checked, since collectionMap holds only folders that
+        // still have files.
+        var emptyRootPaths = existingCollectionsByPath
             .Where(kvp => !allFiles.Any(f => string.Equals(Path.GetDirectoryName(f.FilePath), kvp.Key, StringComparison.OrdinalIgnoreCase)))
             .Select(kvp => kvp.Key)
             .ToList();
 
         foreach (var folderPath in emptyRootPaths)
         {
-            if (collectionMap.Remove(folderPath, out var col))
+            if (existingCollectionsByPath.Remove(folderPath, out var col))
                 db.Collections.Remove(col);
         }
 
@@ -689,8 +691,6 @@ public partial class LibraryService : ILibraryService
         };
     }
 
-    /// <summary>
-    /// Load all collections with their asset counts for tag count display.
     /// <summary>
     /// Load all collections with their asset counts for tag count display.
     /// </summary>

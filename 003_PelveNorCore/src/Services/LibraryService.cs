@@ -203,17 +203,23 @@ public partial class LibraryService : ILibraryService
         var producerTask = Task.Run(async () =>
         {
             var channelWriter = channel.Writer;
-            foreach (var file in newFiles)
+            try
             {
-                if (ct.IsCancellationRequested) break;
-                var asset  = AssetImportHelper.BuildAsset(file);
-                asset.ThumbnailPath = _thumbnailService.GetThumbnailPath(file);
-                await channelWriter.WriteAsync(asset, ct);
+                foreach (var file in newFiles)
+                {
+                    if (ct.IsCancellationRequested) break;
+                    var asset  = AssetImportHelper.BuildAsset(file);
+                    asset.ThumbnailPath = _thumbnailService.GetThumbnailPath(file);
+                    await channelWriter.WriteAsync(asset, ct);
+                }
             }
-            // Complete is what ends ReadAllAsync below. A cancelled loop still breaks out and
-            // reaches this line. If WriteAsync throws, Complete is skipped, so the consumer relies
-            // on the same token to stop reading.
-            channelWriter.Complete();
+            finally
+            {
+                // Complete is what ends ReadAllAsync below. A cancelled loop, or one that threw
+                // while building an asset, still reaches this line, so the consumer never waits
+                // on; the exception surfaces where the producer is awaited.
+                channelWriter.Complete();
+            }
         }, ct);
 
         // Consumer: read from the channel and insert in batches.

@@ -107,7 +107,7 @@ public sealed class LocalApiService : IDisposable
         if (method == "OPTIONS")
         {
             ctx.Response.StatusCode = 204;
-            ctx.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+            AllowExtensionOrigin(ctx);
             ctx.Response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
             ctx.Response.Headers.Add("Access-Control-Allow-Headers", "Content-Type, Authorization");
             ctx.Response.Close();
@@ -233,10 +233,21 @@ public sealed class LocalApiService : IDisposable
         var bytes = Encoding.UTF8.GetBytes(json);
         ctx.Response.StatusCode = status;
         ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+        AllowExtensionOrigin(ctx);
         ctx.Response.ContentLength64 = bytes.Length;
         ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
         ctx.Response.Close();
+    }
+
+    /// <summary>
+    /// Only a browser extension's own origin may read the answers; a web page open in the browser
+    /// may still send a request, but never reads the pairing token it would be given.
+    /// </summary>
+    private static void AllowExtensionOrigin(HttpListenerContext ctx)
+    {
+        var origin = ctx.Request.Headers["Origin"];
+        if (origin != null && (origin.StartsWith("chrome-extension://") || origin.StartsWith("moz-extension://")))
+            ctx.Response.Headers.Add("Access-Control-Allow-Origin", origin);
     }
 
     public void Dispose()

@@ -38,9 +38,10 @@ public class ThumbnailService : IThumbnailService
             // survive and be returned as cached.
             var outName = $"{hash}_{Path.GetFileNameWithoutExtension(sourceFilePath)}.png";
             var outPath = Path.Combine(_thumbnailDir, outName);
-            // A delete failure is ignored, and generation then returns the existing file as a
-            // cache hit.
-            try { if (File.Exists(outPath)) File.Delete(outPath); } catch { }
+            // A delete failure is reported, since generation would otherwise return the stale
+            // file as a cache hit.
+            try { if (File.Exists(outPath)) File.Delete(outPath); }
+            catch (Exception ex) { return Result<ThumbnailResult>.Failure($"Could not remove the old thumbnail: {ex.Message}"); }
 
             return GenerateThumbnail(sourceFilePath);
         }, ct);
@@ -221,9 +222,9 @@ public class ThumbnailService : IThumbnailService
             return (originalWidth, originalHeight);
 
         // Aspect ratio is kept. For example, 1024 x 512 gives a scale of 0.25 and a size of 256 x
-        // 128. A very thin image can truncate to 0 on one side.
+        // 128. A very thin image keeps at least one pixel on its short side.
         var scale = Math.Min((float)maxSize / originalWidth, (float)maxSize / originalHeight);
-        return ((int)(originalWidth * scale), (int)(originalHeight * scale));
+        return (Math.Max(1, (int)(originalWidth * scale)), Math.Max(1, (int)(originalHeight * scale)));
     }
 
     private static readonly HashSet<string> PsdExtensions =

@@ -100,7 +100,8 @@ namespace PelveNor.Core.Tagging
                 _visualSession?.Dispose();
                 _textSession?.Dispose();
 
-                var options = new SessionOptions
+                // The sessions keep their own copy, so the options' native handle goes with this block.
+                using var options = new SessionOptions
                 {
                     GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
                     IntraOpNumThreads = 2

@@ -31,6 +31,8 @@ public sealed class ExemplarTagger
     private readonly object _cacheLock = new();
 
     private List<TagPrototype>? _prototypes;
+    // Counts Invalidate calls, so a build that read the labels before one is not cached.
+    private int _generation;
 
     public ExemplarTagger(IDbContextFactory<AppDbContext> dbFactory, TaggingLogger? logger = null)
     {
@@ -43,7 +45,7 @@ public sealed class ExemplarTagger
     /// reflects new corrections immediately instead of serving a stale snapshot.
     public void Invalidate()
     {
-        lock (_cacheLock) _prototypes = null;
+        lock (_cacheLock) { _prototypes = null; _generation++; }
     }
 
     /// <summary>
@@ -80,18 +82,21 @@ public sealed class ExemplarTagger
 
     private async Task<List<TagPrototype>> GetPrototypesAsync()
     {
+        int generation;
         lock (_cacheLock)
         {
             // Checked under the lock, but the build below runs outside it so no await happens
             // while the lock is held.
             if (_prototypes != null) return _prototypes;
+            generation = _generation;
         }
 
         var built = await BuildPrototypesFromDbAsync();
         lock (_cacheLock)
         {
             // Two callers can build at once; the first result stored wins, so every caller gets
-            // the same list and a build that lands after Invalidate still fills the cache.
+            // the same list. A build that lands after Invalidate is used once but not cached.
+            if (generation != _generation) return built;
             _prototypes ??= built;
             return _prototypes;
         }

@@ -34,7 +34,8 @@ public sealed class KeywordTagger
     /// start/end. Prefix or suffix matching is deliberately avoided because it
     /// fires on accidental substrings ("rainbow" contains "rain", "city"
     /// contains "cit", "clear" contains "ear", "stuff" contains "tuff").
-    /// Keywords containing a space are matched as plain substrings.
+    /// Keywords containing a space are matched as plain substrings, with
+    /// underscores and hyphens in the stem read as spaces.
     ///
     /// Plurals, verb forms, and regional spelling variants are listed
     /// explicitly rather than relying on normalization - packs use both "wave"
@@ -200,11 +201,10 @@ public sealed class KeywordTagger
     /// </summary>
     private static bool ContainsWord(string text, string keyword)
     {
-        // A keyword with a space skips the boundary checks. It also only ever matches a real
-        // space, so "lens flare" does not match the stem "lens_flare". That stem is still caught
-        // by "flare" as a whole word.
+        // A keyword with a space skips the boundary checks. Underscores and hyphens in the stem
+        // count as that space, so "lens flare" matches "lens_flare" and "lens-flare" too.
         if (keyword.Contains(' '))
-            return text.Contains(keyword, StringComparison.Ordinal);
+            return text.Replace('_', ' ').Replace('-', ' ').Contains(keyword, StringComparison.Ordinal);
 
         // The search restarts after each rejected occurrence. Skipping to its end loses nothing
         // for all-letter keywords. Any occurrence that starts inside a rejected one is preceded by
