@@ -82,9 +82,8 @@ public partial class CreateTagDialog : Window
     private void OnColorTextChanged(object sender, TextChangedEventArgs e)
     {
         var text = ColorBox.Text.Trim();
-        // Accepts "#RRGGBB" or "#RGB" by length only; other text keeps the previous selection, and
-        // invalid digits fall back to grey in UpdatePreview.
-        if (text.StartsWith("#") && (text.Length == 7 || text.Length == 4))
+        // Accepts "#RRGGBB" or "#RGB" of hex digits only; other text keeps the previous selection.
+        if (text.StartsWith("#") && (text.Length == 7 || text.Length == 4) && text.Skip(1).All(Uri.IsHexDigit))
         {
             _selectedColor = text;
             UpdatePreview(text);

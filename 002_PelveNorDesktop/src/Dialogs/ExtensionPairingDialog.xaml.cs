@@ -22,9 +22,9 @@ public partial class ExtensionPairingDialog : Window
         _countdown = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         _countdown.Tick += OnTick;
         _countdown.Start();
-        // Called once right away so the text is filled before the first tick; a zero or negative
-        // timeout closes as denied straight away.
-        UpdateCountdown();
+        // Called once the window is loaded, so the text is filled before the first tick and a zero
+        // or negative timeout closes as denied straight away (DialogResult needs a shown window).
+        Loaded += (_, _) => UpdateCountdown();
     }
 
     private void OnTick(object? sender, EventArgs e) => UpdateCountdown();

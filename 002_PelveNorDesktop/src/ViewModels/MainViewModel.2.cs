@@ -165,7 +165,8 @@ public partial class MainViewModel : ObservableObject
     {
         if (SelectedAssets.Count == 0) return;
         // Each asset is saved one after another. The view model is updated before the store write.
-        foreach (var asset in SelectedAssets)
+        // A copy of the selection is walked, since the user may change it during the awaits.
+        foreach (var asset in SelectedAssets.ToList())
         {
             asset.SuggestedBlendMode = mode;
             await _libraryService.UpdateAssetAsync(asset.Id, mode);
@@ -298,13 +299,13 @@ public partial class MainViewModel : ObservableObject
                 // The 200 ms wait lets more ids arrive so that one LoadTagsAsync covers the whole
                 // burst instead of one reload per asset.
                 await Task.Delay(200);
+                // The flag is cleared before the queue is drained. An id enqueued from here on
+                // is either drained below or schedules a new pass, so no update is lost. The same
+                // id may appear twice in the list, which only costs an extra fetch.
+                Interlocked.Exchange(ref _tagRefreshScheduled, 0);
                 var idsToRefresh = new List<int>();
                 while (_pendingTagUpdates.TryDequeue(out var id))
                     idsToRefresh.Add(id);
-                // The flag is cleared only after the queue is drained. An id enqueued after this
-                // point schedules a new pass, so no update is lost. The same id may appear twice
-                // in the list, which only costs an extra fetch.
-                Interlocked.Exchange(ref _tagRefreshScheduled, 0);
 
                 foreach (var id in idsToRefresh)
                 {

@@ -433,7 +433,9 @@ public partial class MainViewModel : ObservableObject
         // The sidebar's library counts follow the change.
         await LoadCollectionsAsync();
 
-        StatusText = string.Format(Locale.Strings.StatusAddedToLibrary, collection.Name);
+        StatusText = result.IsSuccess
+            ? string.Format(Locale.Strings.StatusAddedToLibrary, collection.Name)
+            : result.Error ?? Locale.Strings.SomethingWentWrong;
     }
 
     [RelayCommand]

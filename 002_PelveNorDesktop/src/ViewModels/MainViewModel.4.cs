@@ -23,89 +23,95 @@ public partial class MainViewModel : ObservableObject
         var totalImported = 0;
         int? maxAssets = _licenseService.IsLicensed ? null : _licenseService.TrialAssetLimit;
 
-        int movFrameCap = _settings.Get("MovFrameCap", 300);
-        bool movsSkippedNoFfmpeg = false;
-        for (int i = 0; i < folders.Count; i++)
+        try
         {
-            var f = folders[i];
-            var folderName = Path.GetFileName(f.Path);
-            StatusText = string.Format(Locale.Strings.StatusScanning, folderName, i + 1, folders.Count);
-
-            // Progress<T> posts back to the context that created it, here the UI thread, so
-            // mutating Assets and the counter inside the callback stays on the dispatcher.
-            var progress = new Progress<Asset>(asset =>
+            int movFrameCap = _settings.Get("MovFrameCap", 300);
+            bool movsSkippedNoFfmpeg = false;
+            for (int i = 0; i < folders.Count; i++)
             {
-                totalImported++;
-                Assets.Add(new AssetViewModel(asset));
-                StatusText = $"Scanning {folderName}... +{totalImported} new";
-                UpdateTrialWarning();
-            });
+                var f = folders[i];
+                var folderName = Path.GetFileName(f.Path);
+                StatusText = string.Format(Locale.Strings.StatusScanning, folderName, i + 1, folders.Count);
 
-            // The trial cap counts every asset in the library, not just this rescan's imports, so it
-            // is recomputed per folder from the library's own count; a licensed build
-            // passes null for no limit.
-            var remaining = maxAssets.HasValue ? maxAssets.Value - await CountLibraryAssetsAsync() : (int?)null;
-            // Once the trial cap is reached the remaining folders are not scanned at all; a cap of
-            // 500 with 498 loaded leaves 2 for this folder and 0 for the next.
-            if (remaining.HasValue && remaining.Value <= 0) break;
-
-            await _libraryService.ScanFolderAsync(
-                f.Id,
-                progress: progress,
-                limit: remaining,
-                movFrameCapOverride: movFrameCap,
-                onMovsSkippedNoFfmpeg: _ => movsSkippedNoFfmpeg = true,
-                forceReprocess: true);
-        }
-
-        // Once the user declines in this session, later rescans skip the prompt, and the skipped
-        // videos stay unimported until the tool is downloaded through the menu command.
-        if (movsSkippedNoFfmpeg && !_skipMovsThisSession)
-        {
-            var dlg = new Dialogs.FfmpegDownloadDialog(_ffmpegManager)
-            {
-                Owner = System.Windows.Application.Current.MainWindow
-            };
-            // All three checks must pass: the dialog closing with true alone does not prove the
-            // download finished or that the manager can now find the tool.
-            var wantsDownload = dlg.ShowDialog() == true && dlg.DownloadSucceeded && _ffmpegManager.IsAvailable;
-            if (wantsDownload)
-            {
-                _skipMovsThisSession = false;
-                // The second pass rescans every folder with forceReprocess so the videos skipped
-                // in the first pass are picked up, and it draws on the same trial budget as the
-                // first pass.
-                for (int i = 0; i < folders.Count; i++)
+                // Progress<T> posts back to the context that created it, here the UI thread, so
+                // mutating Assets and the counter inside the callback stays on the dispatcher.
+                var progress = new Progress<Asset>(asset =>
                 {
-                    var f = folders[i];
-                    var folderName = Path.GetFileName(f.Path);
-                    var progressWithMov = new Progress<Asset>(asset =>
+                    totalImported++;
+                    Assets.Add(new AssetViewModel(asset));
+                    StatusText = $"Scanning {folderName}... +{totalImported} new";
+                    UpdateTrialWarning();
+                });
+
+                // The trial cap counts every asset in the library, not just this rescan's imports, so it
+                // is recomputed per folder from the library's own count; a licensed build
+                // passes null for no limit.
+                var remaining = maxAssets.HasValue ? maxAssets.Value - await CountLibraryAssetsAsync() : (int?)null;
+                // Once the trial cap is reached the remaining folders are not scanned at all; a cap of
+                // 500 with 498 loaded leaves 2 for this folder and 0 for the next.
+                if (remaining.HasValue && remaining.Value <= 0) break;
+
+                await _libraryService.ScanFolderAsync(
+                    f.Id,
+                    progress: progress,
+                    limit: remaining,
+                    movFrameCapOverride: movFrameCap,
+                    onMovsSkippedNoFfmpeg: _ => movsSkippedNoFfmpeg = true,
+                    forceReprocess: true);
+            }
+
+            // Once the user declines in this session, later rescans skip the prompt, and the skipped
+            // videos stay unimported until the tool is downloaded through the menu command.
+            if (movsSkippedNoFfmpeg && !_skipMovsThisSession)
+            {
+                var dlg = new Dialogs.FfmpegDownloadDialog(_ffmpegManager)
+                {
+                    Owner = System.Windows.Application.Current.MainWindow
+                };
+                // All three checks must pass: the dialog closing with true alone does not prove the
+                // download finished or that the manager can now find the tool.
+                var wantsDownload = dlg.ShowDialog() == true && dlg.DownloadSucceeded && _ffmpegManager.IsAvailable;
+                if (wantsDownload)
+                {
+                    _skipMovsThisSession = false;
+                    // The second pass rescans every folder with forceReprocess so the videos skipped
+                    // in the first pass are picked up, and it draws on the same trial budget as the
+                    // first pass.
+                    for (int i = 0; i < folders.Count; i++)
                     {
-                        totalImported++;
-                        Assets.Add(new AssetViewModel(asset));
-                        UpdateTrialWarning();
-                    });
-                    var remaining = maxAssets.HasValue ? maxAssets.Value - await CountLibraryAssetsAsync() : (int?)null;
-                    if (remaining.HasValue && remaining.Value <= 0) break;
-                    // No skip callback is passed here, so a second failure to process videos does
-                    // not reopen the dialog in this run.
-                    await _libraryService.ScanFolderAsync(
-                        f.Id,
-                        progress: progressWithMov,
-                        limit: remaining,
-                        movFrameCapOverride: movFrameCap,
-                        forceReprocess: true);
+                        var f = folders[i];
+                        var folderName = Path.GetFileName(f.Path);
+                        var progressWithMov = new Progress<Asset>(asset =>
+                        {
+                            totalImported++;
+                            Assets.Add(new AssetViewModel(asset));
+                            UpdateTrialWarning();
+                        });
+                        var remaining = maxAssets.HasValue ? maxAssets.Value - await CountLibraryAssetsAsync() : (int?)null;
+                        if (remaining.HasValue && remaining.Value <= 0) break;
+                        // No skip callback is passed here, so a second failure to process videos does
+                        // not reopen the dialog in this run.
+                        await _libraryService.ScanFolderAsync(
+                            f.Id,
+                            progress: progressWithMov,
+                            limit: remaining,
+                            movFrameCapOverride: movFrameCap,
+                            forceReprocess: true);
+                    }
+                }
+                else
+                {
+                    _skipMovsThisSession = true;
                 }
             }
-            else
-            {
-                _skipMovsThisSession = true;
-            }
+        }
+        finally
+        {
+            // Busy ends before the tag reload, so the final status text is set after the UI is no
+            // longer marked busy; in finally, so a scan that throws does not leave the UI busy.
+            EndBusy();
         }
 
-        // Busy ends before the tag reload, so the final status text is set after the UI is no
-        // longer marked busy.
-        EndBusy();
         if (maxAssets.HasValue) await CountLibraryAssetsAsync();
         UpdateTrialWarning();
         await LoadTagsAsync();

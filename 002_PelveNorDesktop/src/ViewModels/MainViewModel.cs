@@ -137,15 +137,18 @@ public partial class MainViewModel : ObservableObject
 
         var assetIds = SelectedAssets.Select(a => a.Id).ToList();
         var result = await _libraryService.AddAssetsToCollectionsAsync(assetIds, [collection.Id]);
-        // A failed result is reported as zero assets added, yet the local collection names below
-        // are still updated.
+        // A failed result is reported as zero assets added, and the local collection names below
+        // stay as they are.
         var added = result.IsSuccess ? result.Value : 0;
 
         // Update local state - only add the name if not already present.
-        foreach (var asset in SelectedAssets)
+        if (result.IsSuccess)
         {
-            if (!asset.CollectionNames.Contains(collection.Name))
-                asset.CollectionNames.Add(collection.Name);
+            foreach (var asset in SelectedAssets)
+            {
+                if (!asset.CollectionNames.Contains(collection.Name))
+                    asset.CollectionNames.Add(collection.Name);
+            }
         }
 
         await LoadCollectionsAsync();
@@ -202,8 +205,9 @@ public partial class MainViewModel : ObservableObject
             var result = await _libraryService.DeleteAssetsAsync(ids, deleteFromDisk);
             if (!result.IsSuccess)
             {
-                // On failure the tiles stay removed from the view; only the status text reports
-                // the error.
+                // On failure the view is reloaded, so the tiles still in the library come back;
+                // the status text reports the error.
+                await RefreshCurrentViewAsync();
                 StatusText = result.Error ?? "Delete failed.";
                 return;
             }
