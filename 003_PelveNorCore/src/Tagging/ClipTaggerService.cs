@@ -100,7 +100,7 @@ namespace PelveNor.Core.Tagging
                 _visualSession?.Dispose();
                 _textSession?.Dispose();
 
-                // The sessions keep their own copy, so the options' native handle goes with this block.
+                // The sessions keep their own copy, so the options are released with this block.
                 using var options = new SessionOptions
                 {
                     GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
