@@ -15,7 +15,7 @@ public sealed class StringsResxTests
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "PelveNor.sln"))) root = root.Parent!;
-        var locale = Path.Combine(root.FullName, "002_PelveNorDesktop", "src", "Locale");
+        var locale = Path.Combine(root.FullName, "src", "PelveNor.Desktop", "Locale");
         var en = Read(Path.Combine(locale, "Strings.resx"));
         var ru = Read(Path.Combine(locale, "Strings.ru.resx"));
 
