@@ -39,7 +39,7 @@ public class Asset
     public ICollection<AssetTag> AssetTags { get; set; } = new List<AssetTag>();
     public ICollection<CollectionAsset> CollectionAssets { get; set; } = new List<CollectionAsset>();
 
-    // Filled by the folder-collection scan and single-file import (LibraryService.6): the folder
+    // Filled by the folder-collection scan and single-file import (ScanAsync, ImportFileAsync): the folder
     // collection the file sits in, a readable name, the media kind, "16-9" style aspect ratio and
     // the "Name - N" series it belongs to.
     public int? CollectionId { get; set; }

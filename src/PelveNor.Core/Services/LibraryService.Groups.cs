@@ -5,7 +5,7 @@ using PelveNor.Core.Models;
 namespace PelveNor.Core.Services;
 
 /// <summary>
-/// The group calls and helpers the other LibraryService parts rely on but none of them held.
+/// Group calls (delete, rename, cover) and the helpers the other LibraryService parts share.
 /// </summary>
 public partial class LibraryService
 {

@@ -29,7 +29,7 @@ public partial class LibraryService : ILibraryService
         _taggingQueue = taggingQueue;
         _movImport = movImport;
         _exemplarTagger = exemplarTagger;
-        // The folder-collection calls (LibraryService.6) read files through these two; the
+        // The folder-collection calls (ScanAsync, ImportFileAsync…) read files through these two; the
         // metadata reader has no state, so one is made when DI has none registered.
         _thumbnails = new ThumbnailAdapter(thumbnailService);
         _metadata = metadata ?? new MetadataService();

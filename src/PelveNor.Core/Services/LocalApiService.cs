@@ -5,15 +5,14 @@ using System.Text.Json;
 namespace PelveNor.Core.Services;
 
 /// <summary>
-/// ローカルIPC API の HTTP サーバー。OVSC（Photoshop UXP プラグイン）からのインポートを受ける (§13.4.12)。
+/// ローカルIPC API の HTTP サーバー。OVSC（Photoshop UXP プラグイン）からのインポートを受ける。
 /// ループバック（<c>127.0.0.1</c>）のみで待ち受け、ポートは 53917→53918→53919 の順に
-/// 利用できるものを採用 (§12.10)。
-/// 仕様書通りの最小構成として health / pair をこの段階で実装した。
-/// import（Phase 3 S-3.8）は body 受信→ブリッジ経由で Core のインポート処理を呼ぶ。
+/// 利用できるものを採用。
+/// import は body 受信→ブリッジ経由で Core のインポート処理を呼ぶ。
 /// </summary>
 public sealed class LocalApiService : IDisposable
 {
-    /// <summary>候補ポート順（§12.10）。</summary>
+    /// <summary>候補ポート順。</summary>
     public static readonly int[] CandidatePorts = { 53917, 53918, 53919 };
 
     private readonly string _appVersion;
@@ -47,7 +46,7 @@ public sealed class LocalApiService : IDisposable
         foreach (var port in CandidatePorts)
         {
             var l = new HttpListener();
-            // ループバック限定（§12.7.3 / INV-9）。インターネット/LAN からは到達不能。
+            // ループバック限定。インターネット/LAN からは到達不能。
             l.Prefixes.Add($"http://127.0.0.1:{port}/");
             try
             {
@@ -148,7 +147,7 @@ public sealed class LocalApiService : IDisposable
             return;
         }
 
-        // Authorization: Bearer <token>。欠落/不正は 401（§13.4.1）。
+        // Authorization: Bearer <token>。欠落/不正は 401。
         var authz = ctx.Request.Headers["Authorization"];
         var token = (authz != null && authz.StartsWith("Bearer ")) ? authz["Bearer ".Length..].Trim() : null;
         if (!_validateToken(token!))
@@ -219,7 +218,7 @@ public sealed class LocalApiService : IDisposable
 
         if (token == null)
         {
-            // 手動拒否（タイムアウトで自動拒否の場合も含む §12.7）。
+            // 手動拒否（タイムアウトで自動拒否の場合も含む）。
             WriteJson(ctx, 403, new { error = "pairing_denied" });
             return;
         }

@@ -117,7 +117,7 @@ public partial class CreateTagDialog : Window
 
         TagName = TagNameBox.Text.Trim();
         // Assumes an item is selected and its Tag holds a TagCategory; the XAML preselects
-        // Primary.
+        // Type.
         TagCategory = (TagCategory)((ComboBoxItem)CategoryBox.SelectedItem).Tag;
         // Null tells the caller no colour was chosen.
         TagColor = string.IsNullOrWhiteSpace(_selectedColor) ? null : _selectedColor;
