@@ -58,11 +58,11 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
 
         // Identical hashes form exact groups first; their members are marked used so they never
         // appear again as similar matches.
-        foreach (var byx in hashed.GroupBy(a => a.PerceptualHash!.Value).Where(g => g.Count() > 1))
+        foreach (var sameHash in hashed.GroupBy(a => a.PerceptualHash!.Value).Where(g => g.Count() > 1))
         {
-            var members = byx.Select(a => ToDuplicateAsset(a)).ToList();
+            var members = sameHash.Select(a => ToDuplicateAsset(a)).ToList();
             result.Add(new DuplicateGroup(members, DuplicateReason.ExactHash));
-            foreach (var a in byx) used.Add(a.Id);
+            foreach (var a in sameHash) used.Add(a.Id);
         }
 
         // A near copy of an exact group's picture (a resize, a re-save) would find no partner in

@@ -60,8 +60,7 @@ public sealed class EmbeddingSearchService
         // of an exception.
         if (queryEmbedding is null) return new List<(int, float)>();
 
-        List<(int AssetId, float Score)> ranked = await RankBySimilarityAsync(queryEmbedding, maxResults);
-        return ranked;
+        return await RankBySimilarityAsync(queryEmbedding, maxResults);
     }
 
     /// <summary>
@@ -122,8 +121,7 @@ public sealed class EmbeddingSearchService
         float[]? queryEmbedding = ClipTaggerService.DeserializeEmbedding(self.ClipEmbedding);
         if (queryEmbedding is null) return new List<(int, float)>();
 
-        var hits = await RankBySimilarityAsync(queryEmbedding, maxResults, excludeId: assetId);
-        return hits;
+        return await RankBySimilarityAsync(queryEmbedding, maxResults, excludeId: assetId);
     }
 
     /// <summary>

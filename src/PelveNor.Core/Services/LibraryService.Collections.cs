@@ -305,8 +305,7 @@ public partial class LibraryService : ILibraryService
             if (collection == null) return Result<Collection>.Failure($"Library not found: {collectionId}");
             // Whitespace-only or null input clears the description to null rather than storing an
             // empty string.
-            var trimmed = string.IsNullOrWhiteSpace(description) ? null : description.Trim();
-            collection.Description = trimmed;
+            collection.Description = string.IsNullOrWhiteSpace(description) ? null : description.Trim();
             await db.SaveChangesAsync();
             return Result<Collection>.Success(collection);
         }
@@ -550,8 +549,8 @@ public partial class LibraryService : ILibraryService
                 a.GroupId = group.Id;
             await db.SaveChangesAsync();
 
-            // Old groups are collected before the reassignment because GroupId is overwritten on
-            // line 478.
+            // Old groups are collected before the reassignment because GroupId is overwritten
+            // above.
             await PurgeEmptyGroupsAsync(db, previousGroupIds);
             return Result<AssetGroup>.Success(group);
         }

@@ -226,14 +226,12 @@ public partial class LibraryService : ILibraryService
 
                     // Auto-tag existing
                     var dimensions = await _metadata.GetDimensionsAsync(filePath, ct);
-                    int autoTagged = 0;
                     // Returns true when any auto tag was added to the asset's tag collection,
                     // which counts the asset once in AutoTaggedCount however many tags it gained.
                     if (UpdateAssetTagsWithMetadata(existing, filePath, rootPath, dimensions))
                     {
-                        autoTagged++;
+                        result.AutoTaggedCount++;
                     }
-                    result.AutoTaggedCount += autoTagged;
                 }
                 else
                 {

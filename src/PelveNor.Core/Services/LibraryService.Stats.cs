@@ -66,18 +66,15 @@ public partial class LibraryService : ILibraryService
         };
 
         // Gray holds the assets that have no hue at all, not assets whose hue maps to gray.
-        var grayCount = await db.Assets
+        colorDistribution["Gray"] = await db.Assets
             .CountAsync(a => a.DominantHue == null && a.DominantHue2 == null && a.DominantHue3 == null);
-        colorDistribution["Gray"] = grayCount;
 
         // An asset with brightness exactly 0 is not counted as Dark.
-        var darkCount = await db.Assets
+        colorDistribution["Dark"] = await db.Assets
             .CountAsync(a => a.AvgBrightness > 0 && a.AvgBrightness <= 0.25f);
-        colorDistribution["Dark"] = darkCount;
 
-        var lightCount = await db.Assets
+        colorDistribution["Light"] = await db.Assets
             .CountAsync(a => a.AvgBrightness >= 0.75f);
-        colorDistribution["Light"] = lightCount;
 
         // An asset with up to three hues is counted once per hue, so the hue buckets can add up to
         // more than the number of assets. Dark and Light are counted separately and can overlap

@@ -164,7 +164,6 @@ public partial class LibraryService : ILibraryService
         var importedMovs = new HashSet<string>(importedMovPaths, StringComparer.OrdinalIgnoreCase);
 
         var imported = 0;
-        var existingCount = existingSet.Count;
         // The skip test is an exact, case-insensitive comparison of path strings. A file reached
         // through a differently spelled but equivalent path is not matched and gets imported
         // again.

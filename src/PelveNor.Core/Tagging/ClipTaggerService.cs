@@ -264,9 +264,9 @@ namespace PelveNor.Core.Tagging
 
             var suggestions = new List<TagSuggestion>();
             suggestions.AddRange(PickTags(typeProbabilities, similarities, 0,
-                minConfidence: 0.15f, maxTags: 2));
+                minConfidence: ClipVocabulary.MinTypeConfidence, maxTags: ClipVocabulary.MaxTypeTagsPerAsset));
             suggestions.AddRange(PickTags(moodProbabilities, similarities, typeCount,
-                minConfidence: 0.20f, maxTags: 1)); // strict: "one mood or none"
+                minConfidence: ClipVocabulary.MinMoodConfidence, maxTags: ClipVocabulary.MaxMoodTagsPerAsset)); // strict: "one mood or none"
 
             return suggestions;
         }
@@ -311,10 +311,10 @@ namespace PelveNor.Core.Tagging
                     int idx = cacheOffset + x.localIdx;
                     // Reject entries stay in the softmax so they can take probability mass away
                     // from real tags, but they are never returned.
-                    if (_cachedTagNames![idx] == "__reject__") return false;
+                    if (_cachedTagNames![idx] == ClipVocabulary.RejectTagSentinel) return false;
                     if (x.p < minConfidence) return false;
                     // Semantic sanity check
-                    if (similarities[idx] < 0.22f) return false;
+                    if (similarities[idx] < ClipVocabulary.MinSimilarityThreshold) return false;
                     return true;
                 })
                 .OrderByDescending(x => x.p)
@@ -447,7 +447,7 @@ namespace PelveNor.Core.Tagging
                         int eosPos = 0;
                         for (int t = 0; t < tokens.Length; t++)
                         {
-                            if (tokens[t] == 49407) { eosPos = t; break; }
+                            if (tokens[t] == ClipTokenizer.EotToken) { eosPos = t; break; }
                         }
                         vector = vector.Skip(eosPos * hiddenDim).Take(hiddenDim).ToArray();
                         if (i == 0) _logger?.LogMessage($"[CLIP] Extracted EOS embedding at pos {eosPos}, dim={vector.Length}");
@@ -655,7 +655,7 @@ namespace PelveNor.Core.Tagging
                         int eosPos = 0;
                         for (int t = 0; t < tokens.Length; t++)
                         {
-                            if (tokens[t] == 49407) { eosPos = t; break; }
+                            if (tokens[t] == ClipTokenizer.EotToken) { eosPos = t; break; }
                         }
                         vector = vector.Skip(eosPos * hiddenDim).Take(hiddenDim).ToArray();
                     }

@@ -15,7 +15,7 @@ internal sealed class ClipTokenizer
     /// Start and end marker ids sit at the top of the id range, just below VocabSize.
     /// </summary>
     private const int SotToken = 49406;
-    private const int EotToken = 49407;
+    internal const int EotToken = 49407;
     private const int VocabSize = 49408;
 
     private readonly Dictionary<string, int>? _vocab;
@@ -107,15 +107,15 @@ internal sealed class ClipTokenizer
     /// </summary>
     private string ApplyBpe(string word)
     {
-        var pairs = new List<string>(word.Split(' '));
-        if (pairs.Count <= 1) return word;
+        var symbols = new List<string>(word.Split(' '));
+        if (symbols.Count <= 1) return word;
 
-        while (pairs.Count > 1)
+        while (symbols.Count > 1)
         {
             int bestRank = -1, bestPos = -1;
-            for (var i = 0; i < pairs.Count - 1; i++)
+            for (var i = 0; i < symbols.Count - 1; i++)
             {
-                var pair = (pairs[i], pairs[i + 1]);
+                var pair = (symbols[i], symbols[i + 1]);
                 // Rank is the pair's position in the merge list, so earlier lines win; IndexOf
                 // makes each pass a linear scan of that list.
                 var rank = _merges!.IndexOf(pair);
@@ -128,12 +128,11 @@ internal sealed class ClipTokenizer
 
             if (bestPos < 0) break;
 
-            var newToken = pairs[bestPos] + pairs[bestPos + 1];
-            pairs[bestPos] = newToken;
-            pairs.RemoveAt(bestPos + 1);
+            symbols[bestPos] += symbols[bestPos + 1];
+            symbols.RemoveAt(bestPos + 1);
         }
 
-        return string.Join(" ", pairs);
+        return string.Join(" ", symbols);
     }
 
     private static List<int> SimpleTokenize(string text)

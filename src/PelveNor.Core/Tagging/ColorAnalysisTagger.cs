@@ -36,7 +36,7 @@ public sealed class ColorAnalysisTagger
             using var bitmap = original.Resize(new SKImageInfo(AnalysisSize, AnalysisSize), SKFilterQuality.Low);
             if (bitmap is null) return (suggestions, stats);
 
-            var totalAlphaZero = 0;
+            var lowAlphaSamples = 0;
             // Transparent areas are drawn over black, so colour statistics treat them as black
             // background.
             using var composite = new SKBitmap(AnalysisSize, AnalysisSize, SKColorType.Rgba8888, SKAlphaType.Premul);
@@ -51,7 +51,7 @@ public sealed class ColorAnalysisTagger
                 {
                     // Alpha is read from the resized bitmap, because the composite is opaque after
                     // the black clear.
-                    if (bitmap.GetPixel(x, y).Alpha < 128) totalAlphaZero++;
+                    if (bitmap.GetPixel(x, y).Alpha < 128) lowAlphaSamples++;
                 }
             }
 
@@ -127,7 +127,7 @@ public sealed class ColorAnalysisTagger
 
             if (totalPixels == 0) return (suggestions, stats);
 
-            var alphaRatio = (double)totalAlphaZero / totalPixels;
+            var alphaRatio = (double)lowAlphaSamples / totalPixels;
             var avgBrightness = sumBrightness / totalPixels;
             var avgSaturation = sumSaturation / totalPixels;
 

@@ -287,14 +287,14 @@ public sealed class TaggingQueue : IDisposable
 
         // ── Skip conditions ──────────────────────────────────────────
         // Skip only if user has already confirmed enough Type tags to trust the manual work.
-        var confirmedTypeTagCount = asset.AssetTags
+        var manualTypeTagCount = asset.AssetTags
             .Count(at => at.Source == TagSource.Manual && at.Tag is { Category: TagCategory.Type });
 
         // Three or more manual Type tags means the user's tagging is trusted and auto-tagging is
         // skipped.
-        if (confirmedTypeTagCount >= 3)
+        if (manualTypeTagCount >= 3)
         {
-            _logger.LogQueueSkip(assetId, $"has {confirmedTypeTagCount} confirmed manual Type tags");
+            _logger.LogQueueSkip(assetId, $"has {manualTypeTagCount} confirmed manual Type tags");
             await RemovePendingAsync(assetId, db, ct);
             await db.SaveChangesAsync(ct);
             return;
