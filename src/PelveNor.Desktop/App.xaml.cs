@@ -89,9 +89,6 @@ public partial class App : Application
         // Start the local API server
         var localApi = _serviceProvider.GetRequiredService<LocalApiService>();
         localApi.Start();
-        // Reading IsRunning discards the value; Start is not checked for success before the window
-        // opens.
-        _ = localApi.IsRunning;
 
         var mainWindow = _serviceProvider.GetRequiredService<MainWindow>();
         mainWindow.Show();

@@ -14,8 +14,7 @@ public partial class ExtensionInstallDialog : Window
         InitializeComponent();
 
         // The path is shown even when the bundle is missing, so it can still be copied.
-        var path = ExtensionBundle.ResolvePath();
-        PathBox.Text = path;
+        PathBox.Text = ExtensionBundle.ResolvePath();
 
         var steps = new List<Step>
         {

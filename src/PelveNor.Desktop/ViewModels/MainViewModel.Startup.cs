@@ -384,8 +384,8 @@ public partial class MainViewModel : ObservableObject
         StatusText = Strings.StatusLoadingLibrary;
         try
         {
-            var fixed_ = await _libraryService.BackfillTagColorsAsync();
-            if (fixed_ > 0) StatusText = string.Format(Strings.StatusAssignedColors, fixed_);
+            var recoloredTags = await _libraryService.BackfillTagColorsAsync();
+            if (recoloredTags > 0) StatusText = string.Format(Strings.StatusAssignedColors, recoloredTags);
             await LoadCollectionsAsync();
             await LoadTagsAsync();
             await LoadGroupsAsync();
@@ -413,10 +413,10 @@ public partial class MainViewModel : ObservableObject
             const int RepairConcurrency = 3;
             // Parallelism is half the processor count, capped at 3 and at least 1. With 4 cores it
             // is 2, with 16 cores it is 3, and with 1 core it is 1.
-            var repairDegreeP = Math.Max(1, Math.Min(Environment.ProcessorCount / 2, RepairConcurrency));
+            var degreeOfParallelism = Math.Max(1, Math.Min(Environment.ProcessorCount / 2, RepairConcurrency));
 
             await Parallel.ForEachAsync(missing,
-                new ParallelOptions { MaxDegreeOfParallelism = repairDegreeP },
+                new ParallelOptions { MaxDegreeOfParallelism = degreeOfParallelism },
                 async (item, ct) =>
                 {
                     var result = await _thumbnailService.RegenerateThumbnailAsync(item.sourcePath, ct);
